@@ -132,7 +132,7 @@ public sealed partial class NearbyPromptWindow : Window
     private void Accept_Click(object sender, RoutedEventArgs e)
     {
         // IsChecked is nullable; only an explicit true means always accept.
-        Finish(AlwaysBox.IsChecked == true ? NearbyDecision.AlwaysAccept : NearbyDecision.Accept);
+        Finish(AlwaysBox.IsChecked == true ? NearbyDecision.AcceptAlways : NearbyDecision.Accept);
     }
 
     private void Decline_Click(object sender, RoutedEventArgs e)
