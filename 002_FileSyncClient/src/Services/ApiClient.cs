@@ -1,6 +1,7 @@
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
+using FileSyncClient.Services.Replica;
 
 namespace FileSyncClient.Services
 {
