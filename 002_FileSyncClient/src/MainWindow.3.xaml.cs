@@ -385,7 +385,7 @@ public sealed partial class MainWindow : Window
         {
             return _settings.ApiBaseUrl.TrimEnd('/');
         }
-        string text = "https://sync-portal.example".TrimEnd('/');
+        string text = (_settings.UseLocalServer ? _settings.LocalServerUrl : AppSettings.DefaultServer).TrimEnd('/');
         // Only a web address.
         if (!Uri.TryCreate(text, UriKind.Absolute, out var u) || (u.Scheme != "https" && u.Scheme != "http"))
         {
