@@ -1,0 +1,106 @@
+// Stand-in for the website's account database: one in-memory account with its devices, the
+// pairings between its PCs and phones, and the codes and links being handed out. Nothing is kept
+// after the process ends.
+using System.Security.Cryptography;
+using System.Text.Json;
+
+namespace WebsiteStandIn;
+
+/// <summary>A signed-in device of the account: a PC ("windows") or a phone ("android").</summary>
+public sealed class Device
+{
+    public long Id { get; init; }
+    public string Name { get; set; } = "";
+    public string Type { get; init; } = "windows";
+    public string PublicKey { get; set; } = "";
+    public string? HardwareId { get; set; }
+    public string Token { get; set; } = "";
+    public List<string> LanHosts { get; set; } = new();
+    public DateTime? LastSeenUtc { get; set; }
+    /// <summary>Duplicate-PC role: "none", "main" or "copy"; MainId is the main PC of a copy.</summary>
+    public string Role { get; set; } = "none";
+    public long MainId { get; set; }
+    /// <summary>What a copy last reported (replica.php report).</summary>
+    public long? Synced { get; set; }
+    public long? Total { get; set; }
+    public JsonElement? Status { get; set; }
+}
+
+/// <summary>A phone-QR sign-in started with link.php start.</summary>
+public sealed class LinkRequest
+{
+    public string Code { get; init; } = "";
+    public string Secret { get; init; } = "";
+    public DateTime ExpiresUtc { get; init; }
+    public string DeviceName { get; init; } = "";
+    public string PublicKey { get; init; } = "";
+    public string? HardwareId { get; init; }
+    public bool Profile { get; init; }
+    /// <summary>"pending", "approved" or "cancelled"; "expired" is worked out from ExpiresUtc.</summary>
+    public string State { get; set; } = "pending";
+    public Device? Device { get; set; }
+}
+
+public sealed class Account
+{
+    public readonly object Lock = new();
+
+    public long UserId { get; } = 1;
+    public string UserName { get; set; } = "Owner";
+    public string Email { get; set; } = "owner@example.test";
+    public string Password { get; set; } = "password1";
+    public bool? ConsentAccepted { get; set; }
+
+    /// <summary>The plan: free unless a test's own call (/test/set_plan) sets another.</summary>
+    public Plan Plan { get; set; } = Plan.Free;
+
+    public Dictionary<long, Device> Devices { get; } = new();
+    /// <summary>Pairings as (PC id, phone id).</summary>
+    public HashSet<(long Pc, long Phone)> Pairings { get; } = new();
+    /// <summary>Phone pairing codes (pair.php create): code to PC id and expiry.</summary>
+    public Dictionary<string, (long Pc, DateTime ExpiresUtc)> PairCodes { get; } = new();
+    /// <summary>Duplicate-PC codes (replica.php create_code): code to main PC id and expiry.</summary>
+    public Dictionary<string, (long Main, DateTime ExpiresUtc)> CopyCodes { get; } = new();
+    public Dictionary<string, LinkRequest> Links { get; } = new();
+    /// <summary>Share links registered by the PCs (share.php register): id to expiry.</summary>
+    public Dictionary<string, DateTime> Shares { get; } = new();
+
+    private long _nextId = 100;
+
+    public Device AddDevice(string name, string type, string publicKey, string? hardwareId)
+    {
+        // The same PC signing in again keeps its device row, with a new token.
+        var d = hardwareId == null ? null
+            : Devices.Values.FirstOrDefault(x => x.HardwareId == hardwareId && x.Type == type);
+        d ??= new Device { Id = ++_nextId, Type = type };
+        d.Name = name;
+        d.PublicKey = publicKey;
+        d.HardwareId = hardwareId;
+        d.Token = NewSecret();
+        Devices[d.Id] = d;
+        return d;
+    }
+
+    public Device? ByToken(string? token) =>
+        string.IsNullOrEmpty(token) ? null : Devices.Values.FirstOrDefault(d => d.Token == token);
+
+    public static string NewSecret() => Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
+
+    public static string NewCode() => RandomNumberGenerator.GetInt32(0, 100_000_000).ToString("D8");
+}
+
+/// <summary>The account's plan, in the shape PlanState reads from "entitlements".</summary>
+public sealed record Plan(string Tier, Dictionary<string, int> Features, DateTime? EndsAtUtc)
+{
+    /// <summary>The free plan: none of the paid features, and no duplicate PC.</summary>
+    public static Plan Free => new("Free", new() { ["drive"] = 0, ["chat"] = 0, ["face_recognition"] = 0, ["duplicates"] = 0 }, null);
+
+    public object Entitlements() => new
+    {
+        tier = new { name = Tier },
+        features = Features,
+        ends_at = EndsAtUtc?.ToString("o"),
+        fallback = EndsAtUtc == null ? new Dictionary<string, int>() : Free.Features,
+        fallback_name = EndsAtUtc == null ? null : "Free",
+    };
+}

@@ -1,0 +1,204 @@
+// Stand-in for the website's API endpoints ({ApiBaseUrl}/api/*.php): sign-in, phone pairing, the
+// heartbeat, the plan, duplicate PCs, keys, remote-access signalling, share links and the release
+// check. Only the endpoints and actions the program calls, answered in the shapes it reads.
+using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+
+namespace WebsiteStandIn;
+
+public static partial class Website
+{
+    static void MapApi(WebApplication app, Account a)
+    {
+        // ---- sign-in ---------------------------------------------------------------------------
+
+        Post(app, a, "login.php", false, (b, _) =>
+        {
+            if (!RightPassword(a, Str(b, "email"), Str(b, "password")))
+                return Err(403, "Wrong email or password.", "wrong_password");
+            var d = a.AddDevice(Str(b, "device_name") ?? "PC", Str(b, "device_type") ?? "windows",
+                Str(b, "public_key") ?? "", Str(b, "hardware_id"));
+            return Ok(Login(a, d));
+        });
+
+        Post(app, a, "auth_options.php", false, (_, _) =>
+            Ok(new { google = new { enabled = false, desktop_client_id = "" } }));
+
+        // Google is a sign-in service that is not rebuilt here.
+        Post(app, a, "google_login.php", false, (_, _) =>
+            Err(400, "Sign-in with Google is not available on this stand-in website. Use email and password, or a phone.", "google_unavailable"));
+
+        Post(app, a, "link.php", false, (b, _) =>
+        {
+            var action = Str(b, "action");
+            if (action == "start")
+            {
+                var link = new LinkRequest
+                {
+                    Code = Account.NewCode(), Secret = Account.NewSecret(), ExpiresUtc = DateTime.UtcNow.AddMinutes(5),
+                    DeviceName = Str(b, "device_name") ?? "PC", PublicKey = Str(b, "public_key") ?? "",
+                    HardwareId = Str(b, "hardware_id"), Profile = True(b, "profile"),
+                };
+                a.Links[link.Secret] = link;
+                return Ok(new { code = link.Code, secret = link.Secret, expires_in_seconds = 300 });
+            }
+            if (Str(b, "secret") is not { } secret || !a.Links.TryGetValue(secret, out var l))
+                return Err(404, "That sign-in code is not known.", "unknown_link");
+            if (action == "cancel") { l.State = "cancelled"; return Ok(); }
+            if (action != "poll") return BadAction();
+            var state = l.State == "pending" && DateTime.UtcNow > l.ExpiresUtc ? "expired" : l.State;
+            if (state != "approved") return Ok(new { state });
+            if (l.Profile)
+                return Ok(new { state, profile = true, user_id = a.UserId, user_name = a.UserName, email = a.Email });
+            var d = l.Device!;
+            return Ok(new { state, device_id = d.Id, user_id = a.UserId, user_name = a.UserName, device_token = d.Token });
+        });
+
+        Post(app, a, "check_login.php", false, (b, _) =>
+            RightPassword(a, Str(b, "email"), Str(b, "password"))
+                ? Ok(new { user_id = a.UserId, user_name = a.UserName, email = a.Email })
+                : Err(403, "Wrong email or password.", "wrong_password"));
+
+        // A wrong password is 403, not 401: 401 would tell the program the device was removed.
+        Post(app, a, "verify_password.php", true, (b, _) =>
+            Str(b, "password") == a.Password ? Ok() : Err(403, "That password is not right.", "wrong_password"));
+
+        Post(app, a, "account.php", true, (b, _) =>
+        {
+            switch (Str(b, "action"))
+            {
+                case "set_password":
+                    if (string.IsNullOrEmpty(Str(b, "new"))) return Err(400, "Enter a password.");
+                    a.Password = Str(b, "new")!;
+                    return Ok();
+                case "rename_device":
+                    if (Long(b, "device_id") is not { } id || !a.Devices.TryGetValue(id, out var d))
+                        return Err(404, "No such device on the account.");
+                    d.Name = Str(b, "name") ?? d.Name;
+                    return Ok();
+                default: return BadAction();
+            }
+        });
+
+        Post(app, a, "consent.php", true, (b, _) => Str(b, "action") switch
+        {
+            "status" => Ok(new { accepted = a.ConsentAccepted == true }),
+            "answer" => Answer(() => a.ConsentAccepted = True(b, "accepted")),
+            _ => BadAction(),
+        });
+
+        // ---- phones ----------------------------------------------------------------------------
+
+        Post(app, a, "pair.php", true, (b, me) =>
+        {
+            switch (Str(b, "action"))
+            {
+                case "create":
+                    var code = Account.NewCode();
+                    a.PairCodes[code] = (me!.Id, DateTime.UtcNow.AddMinutes(10));
+                    return Ok(new { code, expires_in_seconds = 600 });
+                case "unpair":
+                    a.Pairings.Remove((me!.Id, Long(b, "phone_id") ?? 0));
+                    return Ok();
+                default: return BadAction();
+            }
+        });
+
+        Post(app, a, "pairing_check.php", true, (b, me) =>
+        {
+            var asked = b.ValueKind == JsonValueKind.Object && b.TryGetProperty("phone_ids", out var ids) && ids.ValueKind == JsonValueKind.Array
+                ? ids.EnumerateArray().Where(x => x.TryGetInt64(out _)).Select(x => x.GetInt64()) : Enumerable.Empty<long>();
+            return Ok(new { paired = asked.Where(id => a.Pairings.Contains((me!.Id, id))).ToList() });
+        });
+
+        Post(app, a, "heartbeat.php", true, (b, me) =>
+        {
+            if (b.ValueKind == JsonValueKind.Object && b.TryGetProperty("lan_hosts", out var hosts) && hosts.ValueKind == JsonValueKind.Array)
+                me!.LanHosts = hosts.EnumerateArray().Select(h => h.GetString() ?? "").Where(h => h != "").ToList();
+            return Ok(new
+            {
+                device = new { id = me!.Id, user_id = a.UserId },
+                paired = PairedWith(a, me).Select(p => new
+                    { id = p.Id, name = p.Name, type = p.Type, user_id = a.UserId, user_name = a.UserName, public_key = p.PublicKey }),
+                phones = PhonePlans(a, me),
+                entitlements = a.Plan.Entitlements(),
+                server_time = DateTime.UtcNow.ToString("o"),
+                replica = Replica(a, me),
+                peers = Peers(a, me),
+            });
+        });
+
+        // The stand-in has no push service: the wake-up is answered, never sent.
+        Post(app, a, "push.php", true, (b, me) =>
+        {
+            if (Str(b, "action") != "wake_phone") return BadAction();
+            if (!a.Pairings.Contains((me!.Id, Long(b, "phone_id") ?? 0))) return Err(404, "That phone is not paired with this PC.");
+            return Ok(new { result = "not sent: the stand-in website has no push service" });
+        });
+
+        // ---- plan and keys ---------------------------------------------------------------------
+
+        Post(app, a, "plan.php", true, (_, me) =>
+            Ok(new { entitlements = a.Plan.Entitlements(), phones = PhonePlans(a, me!), server_time = DateTime.UtcNow.ToString("o") }));
+
+        Post(app, a, "keys.php", true, (b, _) => Str(b, "action") == "pc_state"
+            ? Ok(new { users = new[] { new { user_id = a.UserId, enabled = false, phone_unlock = false } } })
+            : BadAction());
+
+        // ---- the duplicate PC ------------------------------------------------------------------
+
+        Post(app, a, "replica.php", true, (b, me) => ReplicaCall(a, b, me!));
+
+        // ---- remote access and share links: no phone ever offers a session here ----------------
+
+        Post(app, a, "rtc.php", true, (b, _) => Str(b, "action") switch
+        {
+            "poll" => Ok(new { sessions = Array.Empty<object>(), http_jobs = Array.Empty<object>(), guests = Array.Empty<object>(),
+                               relays = Array.Empty<object>(), ice_servers = Array.Empty<object>() }),
+            "candidates" => Ok(new { candidates = Array.Empty<object>() }),
+            "answer" or "candidate" or "close" or "http_result" => Ok(),
+            _ => BadAction(),
+        });
+
+        Post(app, a, "tuning.php", true, (_, _) => Ok(new { version = "stand-in-1", refresh_hours = 24, values = new { } }));
+
+        Post(app, a, "share.php", true, (b, _) =>
+        {
+            switch (Str(b, "action"))
+            {
+                case "register":
+                    if (Str(b, "share_id") is not { Length: > 0 } id) return Err(400, "No share_id.");
+                    a.Shares[id] = DateTime.UtcNow.AddMinutes(Long(b, "minutes") ?? 0);
+                    return Ok();
+                case "revoke":
+                    a.Shares.Remove(Str(b, "share_id") ?? "");
+                    return Ok();
+                case "candidates": return Ok(new { candidates = Array.Empty<object>() });
+                case "hold" or "answer" or "candidate" or "close": return Ok();
+                default: return BadAction();
+            }
+        });
+
+        // ---- updates: AppUpdate asks with a plain GET ------------------------------------------
+
+        app.MapGet("/api/release_latest.php", () => Ok(new { available = false }));
+    }
+
+    static bool RightPassword(Account a, string? email, string? password) =>
+        string.Equals(email?.Trim(), a.Email, StringComparison.OrdinalIgnoreCase) && password == a.Password;
+
+    static object Login(Account a, Device d) =>
+        new { device_id = d.Id, user_id = a.UserId, user_name = a.UserName, device_token = d.Token };
+
+    static IResult BadAction() => Err(400, "Unknown action.", "bad_action");
+
+    static IResult Answer(Action change) { change(); return Ok(); }
+
+    static IEnumerable<Device> PairedWith(Account a, Device pc) =>
+        a.Devices.Values.Where(p => a.Pairings.Contains((pc.Id, p.Id))).OrderBy(p => p.Id);
+
+    /// <summary>Each paired phone's plan, as PlanState reads "phones": the account's plan.</summary>
+    static object PhonePlans(Account a, Device pc) =>
+        PairedWith(a, pc).Select(p => new { id = p.Id, user_id = a.UserId, features = a.Plan.Features }).ToList();
+}
