@@ -69,9 +69,10 @@ public sealed class Account
 
     public Device AddDevice(string name, string type, string publicKey, string? hardwareId)
     {
-        // The same PC signing in again keeps its device row, with a new token.
+        // The same PC signing in again (same hardware id, and the key pair it keeps) keeps its
+        // device row, with a new token.
         var d = hardwareId == null ? null
-            : Devices.Values.FirstOrDefault(x => x.HardwareId == hardwareId && x.Type == type);
+            : Devices.Values.FirstOrDefault(x => x.HardwareId == hardwareId && x.PublicKey == publicKey && x.Type == type);
         d ??= new Device { Id = ++_nextId, Type = type };
         d.Name = name;
         d.PublicKey = publicKey;

@@ -1,0 +1,169 @@
+using System.Net.Http.Json;
+using System.Reflection;
+using System.Text.Json;
+using FileSyncClient.Services;
+using FileSyncClient.Services.Plan;
+using Microsoft.AspNetCore.Builder;
+using WebsiteStandIn;
+using Xunit;
+
+namespace FileSyncClient.Tests;
+
+/// <summary>ApiClient against the website stand-in (stubs/Website) on 127.0.0.1.</summary>
+public sealed class ApiClientTests : IAsyncLifetime
+{
+    readonly Account _account = new();
+    WebApplication _site = null!;
+    string _url = "";
+
+    public async Task InitializeAsync()
+    {
+        // The registry is Windows-only: on Linux the machine id MachineId would read is given instead.
+        if (!OperatingSystem.IsWindows())
+            typeof(MachineId).GetField("_value", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, "pc|test-machine");
+        _site = await Website.StartAsync(0, _account);
+        _url = Website.BaseUrl(_site);
+    }
+
+    public async Task DisposeAsync() => await _site.DisposeAsync();
+
+    (AppSettings Settings, ApiClient Api) Pc(string name = "PC-1")
+    {
+        var settings = new AppSettings { ApiBaseUrl = _url + "/", DeviceName = name };
+        return (settings, new ApiClient(settings));
+    }
+
+    async Task<(AppSettings Settings, ApiClient Api)> SignedInPc(string name = "PC-1")
+    {
+        var pc = Pc(name);
+        await pc.Api.LoginAsync(_account.Email, _account.Password);
+        return pc;
+    }
+
+    /// <summary>A test-only control on the stand-in: what a phone or the owner does on the website.</summary>
+    async Task<JsonElement> Control(string name, object body)
+    {
+        using var http = new HttpClient();
+        var response = await http.PostAsJsonAsync($"{_url}/test/{name}", body);
+        response.EnsureSuccessStatusCode();
+        return await response.Content.ReadFromJsonAsync<JsonElement>();
+    }
+
+    [Fact]
+    public async Task SignIn_WithPassword_AndWithPhoneQrLink()
+    {
+        var (settings, api) = await SignedInPc();
+        Assert.True(settings.IsLoggedIn);
+        Assert.Equal(_account.Devices[settings.DeviceId].Token, settings.Token);
+        Assert.Equal((_account.UserId, "Owner"), (settings.UserId, settings.UserName));
+
+        var wrong = await Assert.ThrowsAsync<ApiException>(() => Pc().Api.LoginAsync(_account.Email, "nope"));
+        Assert.Equal("wrong_password", wrong.Code);
+        // Signed in, a wrong password is still a refusal, not a removed device.
+        Assert.Equal("wrong_password", (await Assert.ThrowsAsync<ApiException>(() => api.VerifyOwnerPasswordAsync("nope"))).Code);
+        Assert.Equal("google_unavailable", (await Assert.ThrowsAsync<ApiException>(() => api.GoogleLoginAsync("c", "r", "v"))).Code);
+
+        var (linked, linkApi) = Pc("PC-2");
+        var (code, secret, _) = await linkApi.LinkStartAsync();
+        Assert.Equal("pending", (await linkApi.LinkPollAsync(secret)).state);
+        Assert.False(linked.IsLoggedIn);
+        await Control("link_confirm", new { code });
+        Assert.Equal("approved", (await linkApi.LinkPollAsync(secret)).state);
+        Assert.True(linked.IsLoggedIn);
+        Assert.NotEqual(settings.DeviceId, linked.DeviceId);
+        Assert.Equal(_account.Devices[linked.DeviceId].Token, linked.Token);
+    }
+
+    [Fact]
+    public async Task PairPhone_HeartbeatListsIt()
+    {
+        var (_, api) = await SignedInPc();
+        var (code, expiresIn) = await api.CreatePairingCodeAsync();
+        Assert.True(expiresIn > 0);
+        var phone = await Control("pair_phone", new { code, name = "Pixel", public_key = "cGhvbmUta2V5" });
+        long phoneId = phone.GetProperty("phone_id").GetInt64();
+
+        var paired = Assert.Single(await api.HeartbeatAsync());
+        Assert.Equal((phoneId, "Pixel", "android", "cGhvbmUta2V5"), (paired.Id, paired.Name, paired.Type, paired.PublicKey));
+        Assert.Equal(_account.UserId, paired.UserId);
+        Assert.True(await api.IsPhonePairedAsync(phoneId));
+
+        await api.UnpairPhoneAsync(phoneId);
+        Assert.Empty(await api.HeartbeatAsync());
+        Assert.False(await api.IsPhonePairedAsync(phoneId));
+    }
+
+    [Fact]
+    public async Task Heartbeat_ReadsPlanServerTimeAndPeers()
+    {
+        var (_, main) = await SignedInPc("Main");
+        // The PC's clock is three hours slow; the website's time corrects it.
+        var plan = new PlanState(null, () => DateTime.UtcNow.AddHours(-3));
+        main.Plan = plan;
+        await main.HeartbeatAsync();
+        Assert.Equal("Free", plan.OwnerPlan()!.Value.Tier);
+        Assert.False(plan.Allows(PlanState.Chat));
+        Assert.InRange(plan.TrustedNow(), DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddMinutes(1));
+
+        // The free plan has no duplicate PC: the website refuses the claim.
+        var (copySettings, copy) = await SignedInPc("Copy");
+        var first = await main.ReplicaAsync(new { action = "create_code" });
+        var refused = await Assert.ThrowsAsync<ApiException>(() => copy.ReplicaAsync(new { action = "claim", code = first.GetProperty("code").GetString() }));
+        Assert.Equal("upgrade_required", refused.Code);
+
+        await Control("set_plan", new { tier = "Plus", features = new { duplicates = 1 } });
+        await main.PlanAsync();
+        Assert.True(plan.Allows(PlanState.Chat));
+        var code = (await main.ReplicaAsync(new { action = "create_code" })).GetProperty("code").GetString();
+        await copy.ReplicaAsync(new { action = "claim", code });
+        await copy.HeartbeatAsync();
+        Assert.Equal("main", Assert.Single(copy.LastPeers).Role);
+
+        await main.HeartbeatAsync();
+        var peer = Assert.Single(main.LastPeers);
+        Assert.Equal((copySettings.DeviceId, "Copy", "copy", copySettings.PublicKey), (peer.Id, peer.Name, peer.Role, peer.PublicKey));
+        Assert.NotNull(peer.LanHosts);
+        Assert.Equal("main", main.LastReplica!.Value.GetProperty("role").GetString());
+    }
+
+    [Fact]
+    public async Task RevokedToken_IsDeviceRemoved()
+    {
+        var (settings, api) = await SignedInPc();
+        await api.HeartbeatAsync();
+        await Control("revoke_token", new { device_id = settings.DeviceId });
+        await Assert.ThrowsAsync<DeviceRemovedException>(() => api.HeartbeatAsync());
+        await Assert.ThrowsAsync<DeviceRemovedException>(() => api.PlanAsync());
+    }
+
+    [Fact]
+    public async Task OfflineMode_RefusesEveryCallButPlan_BeforeSending()
+    {
+        var (settings, api) = await SignedInPc();
+        var me = _account.Devices[settings.DeviceId];
+        me.LastSeenUtc = null;
+        int devices = _account.Devices.Count;
+        api.IsOffline = () => true;
+        var calls = new Func<Task>[]
+        {
+            () => api.LoginAsync(_account.Email, _account.Password), () => api.AuthOptionsAsync(),
+            () => api.GoogleLoginAsync("c", "r", "v"), () => api.LinkStartAsync(), () => api.LinkPollAsync("s"),
+            () => api.CheckLoginAsync(_account.Email, _account.Password), () => api.VerifyOwnerPasswordAsync("x"),
+            () => api.SetPasswordAsync("x"), () => api.HeartbeatAsync(), () => api.CreatePairingCodeAsync(),
+            () => api.RenameDeviceAsync(1, "x"), () => api.UnpairPhoneAsync(1), () => api.IsPhonePairedAsync(1),
+            () => api.ConsentAsync(new { action = "status" }), () => api.KeysAsync(new { action = "pc_state" }),
+            () => api.WakePhoneAsync(1), () => api.ReplicaAsync(new { action = "status" }), () => api.RtcAsync(new { action = "poll" }),
+            () => api.RemoteAsync(new { }), () => api.ShareAsync(new { action = "hold" }), () => api.TuningAsync(new { }),
+        };
+        foreach (var call in calls)
+            Assert.Equal("offline", (await Assert.ThrowsAsync<ApiException>(call)).Code);
+        // Nothing reached the website: no device signed in, and this one was never seen.
+        Assert.Equal(devices, _account.Devices.Count);
+        Assert.Null(me.LastSeenUtc);
+
+        api.Plan = new PlanState(null);
+        await api.PlanAsync();
+        Assert.NotNull(me.LastSeenUtc);
+        Assert.Equal("Free", api.Plan.OwnerPlan()!.Value.Tier);
+    }
+}
