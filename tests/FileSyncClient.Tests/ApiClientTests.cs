@@ -83,9 +83,14 @@ public sealed class ApiClientTests : IAsyncLifetime
         var phone = await Control("pair_phone", new { code, name = "Pixel", public_key = "cGhvbmUta2V5" });
         long phoneId = phone.GetProperty("phone_id").GetInt64();
 
-        var paired = Assert.Single(await api.HeartbeatAsync());
+        var devices = await api.HeartbeatAsync();
+        var paired = Assert.Single(devices);
         Assert.Equal((phoneId, "Pixel", "android", "cGhvbmUta2V5"), (paired.Id, paired.Name, paired.Type, paired.PublicKey));
         Assert.Equal(_account.UserId, paired.UserId);
+        // As MainWindow does after each heartbeat: the list is kept for the next start, key and all.
+        PairedPhonesCache.Init(Path.Combine(Path.GetTempPath(), "apiclient-tests-" + Guid.NewGuid().ToString("N")));
+        PairedPhonesCache.Save(devices);
+        Assert.Equal("cGhvbmUta2V5", Assert.Single(PairedPhonesCache.Load()!).PublicKey);
         Assert.True(await api.IsPhonePairedAsync(phoneId));
 
         await api.UnpairPhoneAsync(phoneId);
