@@ -144,12 +144,12 @@ public sealed class ChatService
     {
         var deleted = Store.Delete(messageId, viewer);
         if (deleted is not { } d) return false;
-        if (d.FileRelativePath is not null)
+        if (d.Path is not null)
         {
             try
             {
                 string root = Path.GetFullPath(ChatFolder);
-                string full = Path.GetFullPath(Path.Combine(root, d.FileRelativePath));
+                string full = Path.GetFullPath(Path.Combine(root, d.Path));
                 // Only files under the chat folder are removed: a relative path that resolves
                 // outside it through ".." is skipped. The appended separator stops a sibling
                 // folder whose name merely starts with the same text, such as "chat2" next to

@@ -448,7 +448,7 @@ public sealed class EncryptionManager : IEncryptionKeys
         byte[] KeyFor(long? owner) => owner == null ? key : KeyForUser(owner);
         int photos = store.CountToConvert(folders, target);
         var chatFiles = chat.Store.AttachmentsOfSender(userId)
-            .Select(a => (a.Id, Path.GetFullPath(Path.Combine(chat.ChatFolder, a.Rel))))
+            .Select(a => (a.MessageId, Path.GetFullPath(Path.Combine(chat.ChatFolder, a.Path))))
             .Where(a => File.Exists(a.Item2) && FileCrypto.IsEncrypted(a.Item2) != target).ToList();
         // Drive files belong only to this PC's own account.
         var driveFiles = userId == _pcAccount()

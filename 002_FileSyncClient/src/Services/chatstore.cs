@@ -267,7 +267,7 @@ public sealed partial class ChatStore
             deleted || r.IsDBNull(5) ? null : r.GetString(5),
             deleted || r.IsDBNull(6) ? null : r.GetString(6),
             deleted || r.IsDBNull(7) ? null : r.GetInt64(7),
-            r.GetString(8), r.GetString(9),
+            r.GetString(8), r.GetString(9), null,
             ReplyTo: r.IsDBNull(10) ? null : r.GetInt64(10),
             Deleted: deleted);
     }
@@ -405,7 +405,7 @@ public sealed partial class ChatStore
     }
 
     /// <summary>A conversation page, oldest → newest. `before` pages backwards.</summary>
-    public List<ChatMessage> Messages(string convo, long viewer, long? before, int limit)
+    public List<ChatMessage> Messages(string convo, long viewer, long? before = null, int limit = 50)
     {
         var list = new List<ChatMessage>();
         using var db = Open();
@@ -616,7 +616,7 @@ public sealed partial class ChatStore
         }
         // The placeholder message carries no ReplyTo, so Decorate loads only the reactions.
         var reactions = Decorate(db, new ChatMessage(id, convo, 0, "", "text",
-            null, null, null, "", "")).Reactions ?? [];
+            null, null, null, "", "", null)).Reactions ?? [];
         return (convo, participants, reactions);
     }
 
