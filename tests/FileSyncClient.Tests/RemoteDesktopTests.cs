@@ -1,5 +1,7 @@
 using System.Text.Json;
 using System.Threading.Channels;
+using FileSyncClient.Services;
+using FileSyncClient.Services.RemoteDesktop;
 using TelriRio.Agent;
 using Xunit;
 
@@ -226,5 +228,51 @@ public class RemoteDesktopTests
         for (int i = 0; i < 10 && !key; i++) key = (await NextPicture(media, viewer)).Key;
         Assert.True(key);
         session.Dispose();
+    }
+
+    /// <summary>The website's remote.php, in memory: one viewer's offer on the first poll, and every call kept.</summary>
+    sealed class MemorySite : IRemoteSite
+    {
+        public readonly List<JsonElement> Calls = [];
+        int _polls;
+        public JsonElement Call(object body)
+        {
+            var b = JsonSerializer.SerializeToElement(body);
+            lock (Calls) Calls.Add(b);
+            var reply = b.GetProperty("action").GetString() == "poll" && _polls++ == 0
+                ? new { offers = new[] { new { sid = "s1", sdp = Offer, who = "Ann" } } }
+                : (object)new { };
+            return JsonSerializer.SerializeToElement(reply);
+        }
+        public JsonElement? Find(string action)
+        {
+            lock (Calls) return Calls.FirstOrDefault(c => c.GetProperty("action").GetString() == action) is { ValueKind: JsonValueKind.Object } c ? c : null;
+        }
+    }
+
+    [Fact]
+    public async Task Manager_AnswersAnOffer_SignOutWithdrawsTheHost()
+    {
+        var site = new MemorySite();
+        var peer = new MemoryPeer();
+        var dir = Path.Combine(Path.GetTempPath(), "rd-" + Guid.NewGuid().ToString("N"));
+        var settings = new AppSettings { DeviceId = 7, TokenProtected = "token" };
+        new RemoteDesktopManager(settings, site, new PinVault(dir), new Ui(), _ => peer).Dispose();
+
+        var manager = new RemoteDesktopManager(settings, site, new PinVault(dir), new Ui(), _ => peer);
+        manager.Start();
+        for (int i = 0; i < 100 && site.Find("answer") == null; i++) await Task.Delay(50);
+        var answer = site.Find("answer")!.Value;
+        Assert.Equal("s1", answer.GetProperty("sid").GetString());
+        Assert.Equal(peer.AnswerSdp, answer.GetProperty("sdp").GetString());
+        Assert.Equal(Offer, peer.RemoteSdp);
+        Assert.NotNull(site.Find("candidate"));
+        Assert.Equal(1, manager.Sessions);
+
+        await manager.SignOutAsync();
+        Assert.NotNull(site.Find("withdraw"));
+        Assert.NotNull(site.Find("close"));
+        Assert.Equal(0, manager.Sessions);
+        Assert.True(peer.Disposed);
     }
 }

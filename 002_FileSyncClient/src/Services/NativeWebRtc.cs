@@ -9,7 +9,7 @@ namespace FileSyncClient.Services;
 /// JSON message per send) and a media channel ("media") that carries our ChunkedTransfer chunks one per
 /// message.
 /// </summary>
-public sealed class NativePeer : IDisposable
+public sealed class NativePeer : TelriRio.Agent.IRtcPeer
 {
     private readonly int _id;
     private bool _disposed;
@@ -18,6 +18,8 @@ public sealed class NativePeer : IDisposable
     public event Action<string /*candidate*/, string /*mid*/>? LocalCandidate;
     public event Action<NativeState>? StateChanged;
     public event Action<NativeChannel>? DataChannel;
+    // The agent's interface sees the same event; Invoke wraps its handler so add and remove match.
+    event Action<TelriRio.Agent.IRtcChannel>? TelriRio.Agent.IRtcPeer.DataChannel { add => DataChannel += value!.Invoke; remove => DataChannel -= value!.Invoke; }
 
     /// <summary>
     /// Callbacks are static and receive only the native id, so these tables map ids back to managed
@@ -197,7 +199,7 @@ public sealed class NativePeer : IDisposable
 }
 
 /// <summary>One data channel of a peer connection.</summary>
-public sealed class NativeChannel
+public sealed class NativeChannel : TelriRio.Agent.IRtcChannel
 {
     internal readonly int Id;
     /// <summary>Channel label ("ctl" or "media"), used to tell channels apart.</summary>
