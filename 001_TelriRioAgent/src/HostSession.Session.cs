@@ -245,6 +245,7 @@ public sealed class HostSession : IDisposable
     {
         private readonly DesktopCapture _capture;
         private readonly H264Encoder _encoder;
+        private bool _abandoned;
 
         public ScreenSource(HostSessionOptions o)
         {
@@ -257,9 +258,14 @@ public sealed class HostSession : IDisposable
         public int Height => _capture.Height;
         public bool KeyRequested => _encoder.KeyRequested;
         public bool TryGrab(byte[] bgra, int timeoutMs, out bool pointerOnly) => _capture.TryGrab(bgra, timeoutMs, out pointerOnly);
-        public List<EncodedFrame> Encode(byte[] nv12) => _encoder.Encode(nv12);
+        public List<EncodedFrame> Encode(byte[] nv12)
+        {
+            try { return _encoder.Encode(nv12); }
+            // A hardware encoder that fails is given up on, so the next one made is software.
+            catch (Exception) when (_encoder.Hardware) { H264Encoder.Abandon(_encoder); _abandoned = true; throw; }
+        }
         public void RequestKeyFrame() => _encoder.RequestKeyFrame();
-        public void Dispose() { _encoder.Dispose(); _capture.Dispose(); }
+        public void Dispose() { if (!_abandoned) _encoder.Dispose(); _capture.Dispose(); }
     }
 }
 

@@ -532,6 +532,8 @@ namespace FileSyncClient
                 if (_planRefusal) AppLog.Info("plan", "This PC's location has a place again; it is online on the website");
                 _serverUnreachable = false;
                 _planRefusal = false;
+                // Signed in and connected: this PC offers itself as a remote-desktop host (once).
+                StartRemoteDesktop();
 
                 // the trust list always follows the website
                 int before = TrustedPhones.Count;

@@ -271,6 +271,7 @@ public class RemoteDesktopTests
 
         await manager.SignOutAsync();
         Assert.NotNull(site.Find("withdraw"));
+        for (int i = 0; i < 100 && site.Find("close") == null; i++) await Task.Delay(50);
         Assert.NotNull(site.Find("close"));
         Assert.Equal(0, manager.Sessions);
         Assert.True(peer.Disposed);

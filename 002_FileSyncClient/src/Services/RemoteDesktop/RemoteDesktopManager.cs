@@ -63,14 +63,17 @@ public sealed class RemoteDesktopManager : IDisposable
 
     private async Task RunAsync(CancellationToken ct)
     {
+        var failures = 0;
         while (!ct.IsCancellationRequested)
         {
             try
             {
                 if (_settings.IsLoggedIn) Poll(ct);
+                failures = 0;
             }
             catch (DeviceRemovedException) { }
-            catch (Exception ex) { AppLog.Warn("remote-desktop", "poll failed: " + ex.Message); }
+            // Only the first failure in a streak is logged.
+            catch (Exception ex) { if (failures++ == 0) AppLog.Warn("remote-desktop", "poll failed: " + ex.Message); }
             await Task.Delay(PollInterval, ct).ContinueWith(_ => { });
         }
     }
@@ -104,7 +107,7 @@ public sealed class RemoteDesktopManager : IDisposable
             var peer = _newPeer(ice);
             var answer = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
             peer.LocalDescription += (sdp, type) => { if (type == "answer") answer.TrySetResult(sdp); };
-            peer.LocalCandidate += (candidate, mid) => Safe(() => _site.Call(new { action = "candidate", sid, candidate, mid }));
+            peer.LocalCandidate += (candidate, mid) => Later(new { action = "candidate", sid, candidate, mid });
             var session = new HostSession(peer, new HostSessionOptions
             {
                 Security = new HostSecurity
@@ -120,7 +123,7 @@ public sealed class RemoteDesktopManager : IDisposable
             session.Closed += () =>
             {
                 lock (_sessions) _sessions.Remove(sid);
-                Safe(() => _site.Call(new { action = "close", sid }));
+                Later(new { action = "close", sid });
             };
             if (!session.Answer(offer.GetProperty("sdp").GetString() ?? "")) return;
             _site.Call(new { action = "answer", sid, sdp = await answer.Task.WaitAsync(TimeSpan.FromSeconds(10)) });
@@ -132,10 +135,12 @@ public sealed class RemoteDesktopManager : IDisposable
         }
     }
 
-    private static void Safe(Action call)
+    /// <summary>A best-effort call, off the caller's thread: Call waits for its reply, which must
+    /// never happen on the UI thread (Dispose and sign-out close sessions from there).</summary>
+    private void Later(object body) => Task.Run(() =>
     {
-        try { call(); } catch (Exception) { }
-    }
+        try { _site.Call(body); } catch (Exception) { }
+    });
 
     private void Stop()
     {
