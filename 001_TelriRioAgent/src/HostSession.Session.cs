@@ -111,7 +111,7 @@ public sealed class HostSession : IDisposable
     /// <summary>The viewer's side of the SRP exchange: {"type":"srp","a":…,"m1":…}, base64.</summary>
     private void OnControl(byte[] message)
     {
-        if (_srp == null || _allowed) return;
+        if (_srp == null || _allowed || _closed != 0) return;
         byte[]? m2 = null;
         try
         {
