@@ -89,7 +89,7 @@ public sealed record MessageVm
             HasGenericFile = !HasImage && !HasVideo;
             if (HasImage && m.File != null)
                 try { Image = FileSyncClient.UI.DriveIconCache.Decode(m.File, 360); }   // undecodable: placeholder
-                catch (Exception ex) { Log.Warn("WINDOWS", $"Chat image would not load: {ex.Message}"); Image = null; }
+                catch (Exception ex) { AppLog.Warn("WINDOWS", $"Chat image would not load: {ex.Message}"); Image = null; }
         }
         else
         {

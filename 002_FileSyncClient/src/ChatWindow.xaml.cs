@@ -128,7 +128,7 @@ public sealed partial class ChatWindow : Window
         // whole burst.
         if (_refreshQueued) return;                // a burst of activity redraws only once
         _refreshQueued = true;
-        DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () => { _refreshQueued = false; Refresh(); });
+        DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () => { _refreshQueued = false; Refresh(); });
     });
 
     private void Refresh()

@@ -690,6 +690,18 @@ public sealed partial class PhoneTransfersWindow : Window
         Clipboard.SetContent(package);
     }
 
+    /// <summary>"Open" on a row: a link in the browser, a file with its app. A file Windows would run is not started from here.</summary>
+    private async void Open_Click(object sender, RoutedEventArgs e)
+    {
+        var item = ReceivedOf(sender);
+        if (item?.Kind == "link") { LinkToastWindow.OpenWebLink(item.Text); return; }
+        var path = NearbyOf(sender)?.Paths.FirstOrDefault(File.Exists);
+        try { if (item != null) { path = _drive.Resolve(item.Path); } } catch (DriveException) { return; }
+        if (path == null || !File.Exists(path)) { return; }
+        if (Runnable.Contains(Path.GetExtension(path))) { await Tell("Not opened", "This file can run a program, so it is not opened from here. Use Show in folder if you trust it."); return; }
+        try { Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }); } catch (System.ComponentModel.Win32Exception) { }
+    }
+
     private void Folder_Click(object sender, RoutedEventArgs e)
     {
         var nearby = NearbyOf(sender);

@@ -51,7 +51,7 @@ public static class AppTheme
     public static void Init(string? mode) => Mode = Normalize(mode);
 
     /// <summary>A window asks for dark here, so it is asked as soon as it is built.</summary>
-    public static void Remember(Window window)
+    public static void Register(Window window)
     {
         // Weak references mean tracking never keeps a closed window alive.
         lock (_windows) _windows.Add(new WeakReference<Window>(window));
@@ -63,7 +63,7 @@ public static class AppTheme
     public static void SetMode(string? mode)
     {
         // Mode is set before the windows are gathered, so a window registered in between picks up
-        // the new mode in Remember.
+        // the new mode in Register.
         Mode = Normalize(mode);
         List<Window> open = [];
         lock (_windows)
