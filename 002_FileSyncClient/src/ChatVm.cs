@@ -29,7 +29,7 @@ public sealed record ConversationVm
         UserId = c.UserId;
         // Group previews carry the sender's name, and direct previews do not.
         Preview = c.Last == null ? "No messages yet" : ChatWindow.PreviewOf(c.Last, me, c.Type == "group");
-        Date = c.Last == null ? "" : ChatWindow.ShortTime(c.Last.At);
+        Date = c.Last == null ? "" : ChatWindow.ShortTime(c.Last.SentAt);
     }
 }
 
@@ -39,7 +39,7 @@ public sealed record ConversationVm
 /// </summary>
 public sealed record MessageVm
 {
-    public string Id { get; init; } = "";
+    public long Id { get; init; }
     public string Initial { get; init; } = "?";
     public string Who { get; init; } = "";          // sender name, for group chat
     public bool ShowWho { get; init; }
@@ -71,7 +71,7 @@ public sealed record MessageVm
         Body = m.Body ?? "";
         HasText = !string.IsNullOrEmpty(Body);
         Deleted = m.Deleted;
-        Time = ChatWindow.ShortTime(m.At);
+        Time = ChatWindow.ShortTime(m.SentAt);
         var theme = dark ? Microsoft.UI.Xaml.ElementTheme.Dark : Microsoft.UI.Xaml.ElementTheme.Light;
 
         // A message counts as a file only if it has a file path and one of the three file kinds.
@@ -81,7 +81,7 @@ public sealed record MessageVm
             HasFile = true;
             FileName = m.FileName ?? "File";
             // A missing size shows as "0 B".
-            Size = ChatWindow.Size(m.Size ?? 0);
+            Size = ChatWindow.Size(m.FileSize ?? 0);
             // One or the other, never both: an image preview and a generic file icon would let the
             // same file appear twice over.
             HasImage = m.Kind == "image";

@@ -304,7 +304,7 @@ public sealed partial class MainWindow : Window
         _sendWindow ??= new PhoneTransfersWindow(_toPhone, _fromPhone, _drive, PhonesForSending, _encryption, CurrentName,
             IsOwner ? null : CurrentUserId,
             onClosed: () => _sendWindow = null,
-            openSharedLinks: ShowSharedLinks,
+            onShowLinks: ShowSharedLinks,
             getNearby: () => _nearby);
 
         _sendWindow.ExpandSend(true);

@@ -291,7 +291,7 @@ public sealed partial class MainWindow
                 CurrentUserId,
                 () => _settings.ApiBaseUrl,
                 body => _api.ShareAsync(body),
-                onMade: ShowSharedLinks);
+                showLinks: ShowSharedLinks);
             _shareFolderWindows[key] = win;
             // The entry is removed on close, so sharing the same folder again opens a new dialog.
             win.Closed += (_, _) => _shareFolderWindows.Remove(key);

@@ -56,15 +56,15 @@ public sealed partial class PhoneTransfersWindow : Window
 
     public PhoneTransfersWindow(ToPhoneStore store, FromPhoneStore? received, DriveStore drive,
         Func<List<PhoneChoice>> phones, EncryptionManager encryption, string senderName, long? onlyUser,
-        Action closed, Action? openLinks = null, Func<NearbyService?>? nearby = null)
+        Action onClosed, Action? onShowLinks = null, Func<NearbyService?>? getNearby = null)
     {
         // Missing callbacks become no-ops, and a missing nearby getter returns null, so the rest
         // of the window can call them without checks.
-        _openLinks = openLinks ?? (() => { });
-        _nearbyGetter = nearby ?? (() => null);
+        _openLinks = onShowLinks ?? (() => { });
+        _nearbyGetter = getNearby ?? (() => null);
         _store = store; _received = received; _drive = drive; _phones = phones; _encryption = encryption;
         _sendService = new ToPhoneSender(store, encryption, senderName);
-        _onlyUser = onlyUser; _closed = closed;
+        _onlyUser = onlyUser; _closed = onClosed;
         InitializeComponent();
         AppTheme.Register(this);
         Title = "Transfers";
