@@ -60,7 +60,7 @@ public sealed record MessageVm
     public string Size { get; init; } = "";
     public Microsoft.UI.Xaml.Media.ImageSource? Image { get; init; }
 
-    public MessageVm(ChatMessage m, long me, bool group, bool dark = false)
+    public MessageVm(ChatMessage m, long me, bool group, bool dark = false, string? file = null)
     {
         Message = m;
         Id = m.Id;
@@ -87,9 +87,9 @@ public sealed record MessageVm
             HasImage = m.Kind == "image";
             HasVideo = m.Kind == "video";
             HasGenericFile = !HasImage && !HasVideo;
-            if (HasImage && m.File != null)
-                try { Image = FileSyncClient.UI.DriveIconCache.Decode(m.File, 360); }   // undecodable: placeholder
-                catch (Exception ex) { Log.Warn("WINDOWS", $"Chat image would not load: {ex.Message}"); Image = null; }
+            if (HasImage && file != null)
+                try { Image = FileSyncClient.UI.DriveIconCache.Decode(file, 360); }   // undecodable: placeholder
+                catch (Exception ex) { AppLog.Warn("WINDOWS", $"Chat image would not load: {ex.Message}"); Image = null; }
         }
         else
         {

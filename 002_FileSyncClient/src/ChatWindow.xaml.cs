@@ -128,7 +128,7 @@ public sealed partial class ChatWindow : Window
         // whole burst.
         if (_refreshQueued) return;                // a burst of activity redraws only once
         _refreshQueued = true;
-        DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () => { _refreshQueued = false; Refresh(); });
+        DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () => { _refreshQueued = false; Refresh(); });
     });
 
     private void Refresh()
@@ -168,9 +168,9 @@ public sealed partial class ChatWindow : Window
             : (convo.UserId is long other && _chat.IsOnline(other) ? "online" : "offline");
 
         // Newest page; everything is read back from the store, so the list cannot drift from it.
-        var messages = _chat.Store.Messages(_convo!, _me, limit: 200);
+        var messages = _chat.Store.Messages(_convo!, _me, before: null, limit: 200);
         _chat.Fetched(_me, messages);
-        MessageList.ItemsSource = messages.Select(m => new MessageVm(m, _me, group, Dark)).ToList();
+        MessageList.ItemsSource = messages.Select(m => new MessageVm(m, _me, group, Dark, ImageFile(m))).ToList();
         EmptyText.Text = messages.Count == 0 ? "No messages yet. Say hello!" : "";
         if (messages.Count > 0) MessageList.ScrollIntoView(MessageList.Items[MessageList.Items.Count - 1]);
         MarkSeen();
@@ -182,7 +182,7 @@ public sealed partial class ChatWindow : Window
         // When nothing is unread, no Seen call is made. Otherwise everything up to the newest
         // message is marked.
         if (_convo == null || !_active || _chat.Store.UnreadIn(_convo, _me) == 0) return;
-        var newest = _chat.Store.Messages(_convo, _me, limit: 1).FirstOrDefault();
+        var newest = _chat.Store.Messages(_convo, _me, before: null, limit: 1).FirstOrDefault();
         if (newest != null) _chat.Seen(_me, _convo, newest.Id);
     }
 
@@ -266,6 +266,16 @@ public sealed partial class ChatWindow : Window
         {
             EmptyText.Text = "Could not send the file: " + ex.Message;
         }
+    }
+
+    // The picture behind an image message, as a path the preview can read: a decrypted temporary
+    // copy when the file in the chat folder is encrypted.
+    private string? ImageFile(ChatMessage m)
+    {
+        if (m.Kind != "image" || _chat.Store.Attachment(m.Id, _me) is not { } info) return null;
+        var path = Path.Combine(_chat.ChatFolder, info.Path);
+        try { return FileCrypto.IsEncrypted(path) ? EncryptedFile.DecryptToTemp(path, _encryption.Resolver) : path; }
+        catch (Exception) { return null; }
     }
 
     private void MessageList_ItemClick(object sender, ItemClickEventArgs e)

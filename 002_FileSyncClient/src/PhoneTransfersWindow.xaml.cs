@@ -56,15 +56,15 @@ public sealed partial class PhoneTransfersWindow : Window
 
     public PhoneTransfersWindow(ToPhoneStore store, FromPhoneStore? received, DriveStore drive,
         Func<List<PhoneChoice>> phones, EncryptionManager encryption, string senderName, long? onlyUser,
-        Action closed, Action? openLinks = null, Func<NearbyService?>? nearby = null)
+        Action onClosed, Action? onShowLinks = null, Func<NearbyService?>? getNearby = null)
     {
         // Missing callbacks become no-ops, and a missing nearby getter returns null, so the rest
         // of the window can call them without checks.
-        _openLinks = openLinks ?? (() => { });
-        _nearbyGetter = nearby ?? (() => null);
+        _openLinks = onShowLinks ?? (() => { });
+        _nearbyGetter = getNearby ?? (() => null);
         _store = store; _received = received; _drive = drive; _phones = phones; _encryption = encryption;
         _sendService = new ToPhoneSender(store, encryption, senderName);
-        _onlyUser = onlyUser; _closed = closed;
+        _onlyUser = onlyUser; _closed = onClosed;
         InitializeComponent();
         AppTheme.Register(this);
         Title = "Transfers";
@@ -688,6 +688,18 @@ public sealed partial class PhoneTransfersWindow : Window
         var package = new DataPackage();
         package.SetText(item.Text ?? "");
         Clipboard.SetContent(package);
+    }
+
+    /// <summary>"Open" on a row: a link in the browser, a file with its app. A file Windows would run is not started from here.</summary>
+    private async void Open_Click(object sender, RoutedEventArgs e)
+    {
+        var item = ReceivedOf(sender);
+        if (item?.Kind == "link") { LinkToastWindow.OpenWebLink(item.Text); return; }
+        var path = NearbyOf(sender)?.Paths.FirstOrDefault(File.Exists);
+        try { if (item != null) { path = _drive.Resolve(item.Path); } } catch (DriveException) { return; }
+        if (path == null || !File.Exists(path)) { return; }
+        if (Runnable.Contains(Path.GetExtension(path))) { await Tell("Not opened", "This file can run a program, so it is not opened from here. Use Show in folder if you trust it."); return; }
+        try { Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }); } catch (System.ComponentModel.Win32Exception) { }
     }
 
     private void Folder_Click(object sender, RoutedEventArgs e)
