@@ -24,6 +24,23 @@ public sealed class Device
     public long? Synced { get; set; }
     public long? Total { get; set; }
     public JsonElement? Status { get; set; }
+    /// <summary>Offered as a remote-desktop host: set by its remote.php poll, cleared by withdraw.</summary>
+    public bool Hosting { get; set; }
+}
+
+/// <summary>A viewer's remote-desktop session with a PC (remote.php), as the website relays it.</summary>
+public sealed class RemoteSession
+{
+    public string Sid { get; init; } = "";
+    public long HostId { get; init; }
+    public string Offer { get; init; } = "";
+    public string? Who { get; init; }
+    public string? Fingerprint { get; init; }
+    /// <summary>Whether the host's poll has collected the offer.</summary>
+    public bool Delivered { get; set; }
+    public string? Answer { get; set; }
+    public List<(string Candidate, string Mid)> HostCandidates { get; } = new();
+    public bool Closed { get; set; }
 }
 
 /// <summary>A phone-QR sign-in started with link.php start.</summary>
@@ -64,6 +81,8 @@ public sealed class Account
     public Dictionary<string, LinkRequest> Links { get; } = new();
     /// <summary>Share links registered by the PCs (share.php register): id to expiry.</summary>
     public Dictionary<string, DateTime> Shares { get; } = new();
+    /// <summary>Remote-desktop sessions by sid.</summary>
+    public Dictionary<string, RemoteSession> Remote { get; } = new();
 
     private long _nextId = 100;
 

@@ -150,6 +150,8 @@ public static partial class Website
 
         Post(app, a, "replica.php", true, (b, me) => ReplicaCall(a, b, me!));
 
+        Post(app, a, "remote.php", true, (b, me) => RemoteCall(a, b, me!));
+
         // ---- remote access and share links: no phone ever offers a session here ----------------
 
         Post(app, a, "rtc.php", true, (b, _) => Str(b, "action") switch

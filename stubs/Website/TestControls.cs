@@ -1,7 +1,7 @@
 // TEST-ONLY controls of the website stand-in, under /test/. They stand in for what a phone or the
 // account's owner does on the website (a phone confirming a QR sign-in, a phone pairing with a code,
-// buying a plan, removing a device). The real website has no such endpoints; the program never
-// calls them, only tests do.
+// buying a plan, removing a device, a viewer asking a PC for its remote desktop). The real website
+// has no such endpoints; the program never calls them, only tests do.
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -57,6 +57,22 @@ public static partial class Website
             if (Long(b, "device_id") is not { } id || !a.Devices.TryGetValue(id, out var d)) return Err(404, "No such device.");
             d.Token = "";
             return Ok();
+        });
+
+        // A viewer offers a remote-desktop session to a PC: {host_id, sdp, who?, fingerprint?}. Gives {sid}.
+        Control("remote_offer", b =>
+        {
+            if (Long(b, "host_id") is not { } id || !a.Devices.ContainsKey(id)) return Err(404, "No such device.");
+            var s = new RemoteSession { Sid = Account.NewSecret(), HostId = id, Offer = Str(b, "sdp") ?? "", Who = Str(b, "who"), Fingerprint = Str(b, "fingerprint") };
+            a.Remote[s.Sid] = s;
+            return Ok(new { sid = s.Sid });
+        });
+
+        // The viewer reads what the PC sent back: {sid}. Gives {answer, candidates, closed, hosting}.
+        Control("remote_state", b =>
+        {
+            if (!a.Remote.TryGetValue(Str(b, "sid") ?? "", out var s)) return Err(404, "No such session.");
+            return Ok(new { answer = s.Answer, candidates = s.HostCandidates.Select(c => new { candidate = c.Candidate, mid = c.Mid }), closed = s.Closed, hosting = a.Devices[s.HostId].Hosting });
         });
     }
 }

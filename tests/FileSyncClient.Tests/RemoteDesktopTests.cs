@@ -1,8 +1,11 @@
+using System.Net.Http.Json;
+using System.Reflection;
 using System.Text.Json;
 using System.Threading.Channels;
 using FileSyncClient.Services;
 using FileSyncClient.Services.RemoteDesktop;
 using TelriRio.Agent;
+using WebsiteStandIn;
 using Xunit;
 
 namespace FileSyncClient.Tests;
@@ -230,49 +233,45 @@ public class RemoteDesktopTests
         session.Dispose();
     }
 
-    /// <summary>The website's remote.php, in memory: one viewer's offer on the first poll, and every call kept.</summary>
-    sealed class MemorySite : IRemoteSite
-    {
-        public readonly List<JsonElement> Calls = [];
-        int _polls;
-        public JsonElement Call(object body)
-        {
-            var b = JsonSerializer.SerializeToElement(body);
-            lock (Calls) Calls.Add(b);
-            var reply = b.GetProperty("action").GetString() == "poll" && _polls++ == 0
-                ? new { offers = new[] { new { sid = "s1", sdp = Offer, who = "Ann" } } }
-                : (object)new { };
-            return JsonSerializer.SerializeToElement(reply);
-        }
-        public JsonElement? Find(string action)
-        {
-            lock (Calls) return Calls.FirstOrDefault(c => c.GetProperty("action").GetString() == action) is { ValueKind: JsonValueKind.Object } c ? c : null;
-        }
-    }
-
     [Fact]
     public async Task Manager_AnswersAnOffer_SignOutWithdrawsTheHost()
     {
-        var site = new MemorySite();
+        // Against the website stand-in, signed in as ApiClientTests sign in; the peer stays in memory (the real one is native).
+        if (!OperatingSystem.IsWindows())
+            typeof(MachineId).GetField("_value", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, "pc|test-machine");
+        var account = new Account();
+        await using var web = await Website.StartAsync(0, account);
+        var url = Website.BaseUrl(web);
+        var settings = new AppSettings { ApiBaseUrl = url + "/", DeviceName = "PC-1" };
+        var api = new ApiClient(settings);
+        await api.LoginAsync(account.Email, account.Password);
+        using var http = new HttpClient();
+        async Task<JsonElement> Control(string name, object body) =>
+            await (await http.PostAsJsonAsync($"{url}/test/{name}", body)).EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>();
+
         var peer = new MemoryPeer();
         var dir = Path.Combine(Path.GetTempPath(), "rd-" + Guid.NewGuid().ToString("N"));
-        var settings = new AppSettings { DeviceId = 7, TokenProtected = "token" };
-        new RemoteDesktopManager(settings, site, new PinVault(dir), new Ui(), _ => peer).Dispose();
+        new RemoteDesktopManager(settings, new RemoteDesktopManager.Site(api), new PinVault(dir), new Ui(), _ => peer).Dispose();
 
-        var manager = new RemoteDesktopManager(settings, site, new PinVault(dir), new Ui(), _ => peer);
+        var manager = new RemoteDesktopManager(settings, new RemoteDesktopManager.Site(api), new PinVault(dir), new Ui(), _ => peer);
+        var sid = (await Control("remote_offer", new { host_id = settings.DeviceId, sdp = Offer, who = "Ann" })).GetProperty("sid").GetString();
         manager.Start();
-        for (int i = 0; i < 100 && site.Find("answer") == null; i++) await Task.Delay(50);
-        var answer = site.Find("answer")!.Value;
-        Assert.Equal("s1", answer.GetProperty("sid").GetString());
-        Assert.Equal(peer.AnswerSdp, answer.GetProperty("sdp").GetString());
+        async Task<JsonElement> State(Func<JsonElement, bool> until)
+        {
+            var state = await Control("remote_state", new { sid });
+            for (int i = 0; i < 100 && !until(state); i++) { await Task.Delay(50); state = await Control("remote_state", new { sid }); }
+            return state;
+        }
+        var answered = await State(s => s.GetProperty("answer").ValueKind == JsonValueKind.String && s.GetProperty("candidates").GetArrayLength() > 0);
+        Assert.Equal(peer.AnswerSdp, answered.GetProperty("answer").GetString());
         Assert.Equal(Offer, peer.RemoteSdp);
-        Assert.NotNull(site.Find("candidate"));
+        Assert.True(answered.GetProperty("hosting").GetBoolean());
         Assert.Equal(1, manager.Sessions);
 
         await manager.SignOutAsync();
-        Assert.NotNull(site.Find("withdraw"));
-        for (int i = 0; i < 100 && site.Find("close") == null; i++) await Task.Delay(50);
-        Assert.NotNull(site.Find("close"));
+        var closed = await State(s => s.GetProperty("closed").GetBoolean());
+        Assert.True(closed.GetProperty("closed").GetBoolean());
+        Assert.False(closed.GetProperty("hosting").GetBoolean());
         Assert.Equal(0, manager.Sessions);
         Assert.True(peer.Disposed);
     }

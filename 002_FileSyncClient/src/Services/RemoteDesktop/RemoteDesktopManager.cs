@@ -44,7 +44,7 @@ public sealed class RemoteDesktopManager : IDisposable
     }
 
     /// <summary>remote.php through ApiClient; Call waits for the reply.</summary>
-    private sealed class Site(ApiClient api) : IRemoteSite
+    internal sealed class Site(ApiClient api) : IRemoteSite
     {
         public JsonElement Call(object body) => api.RemoteAsync(body).GetAwaiter().GetResult();
     }
