@@ -54,3 +54,37 @@ public static class FileCrypto
 }
 
 public record ChatPerson(long UserId, string Name);
+
+// EncryptionManager.cs, ChatService.cs and chatstore.cs need issue 3's mends before they compile;
+// until then LocalServer compiles against these: nothing is encrypted, no key is ever here.
+public sealed class ChatStore
+{
+    public ChatStore(string dbFile, Func<DbKeyChoice>? dbKeys = null) { }
+}
+
+public sealed class ChatService(ChatStore store, Func<string> chatFolder)
+{
+    public ChatStore Store { get; } = store;
+    public string ChatFolder => chatFolder();
+}
+
+public sealed class EncryptionManager : IEncryptionKeys
+{
+    public EncryptionManager(string dataDir, Func<long> pcAccount = null) { }
+    public static TimeSpan PhoneUnlockTtl { get; set; } = TimeSpan.FromMinutes(20);
+    public byte[]? KeyForOwner(string ownerFolder) => null;
+    public bool EncryptNewFor(string ownerFolder) => false;
+    public long? UserIdForOwner(string ownerFolder) => TrustedPhones.UserOfFolder(ownerFolder);
+    public byte[]? KeyForUser(long? userId) => null;
+    public bool IsLocked(long userId) => false;
+    public bool DriveLocked() => false;
+    public bool IsEnabledFor(long userId) => false;
+    public bool HasKeyFor(long userId) => false;
+    public bool UsesPhoneUnlock(long userId) => false;
+    public string UnlockFromPhone(long userId, byte[] key) => "Encryption is not available.";
+    public bool IsOffline(long userId) => false;
+    public string SetOffline(long userId, bool on) => "Encryption is not available.";
+    public string OfflineProtection(long userId) => null;
+    public ConversionStatus StatusOf(long userId) => null;
+    public int PendingFor(long userId, PhotoStore store) => 0;
+}
