@@ -477,7 +477,7 @@ public sealed partial class LocalServer {
             return Results.Ok();
         });
         app.MapPut("/v1/photos/{hash}", async (HttpContext ctx, string hash,
-            string name, string taken, string album, string space, string encrypt, string locked) => {
+            string? name, string? taken, string? album, string? space, string? encrypt, string? locked) => {
             if (!PhotoStore.IsHash(hash)) return Results.Json(new { error = "Bad hash." }, statusCode: 400);
             if (!long.TryParse(ctx.Request.Headers["X-Total-Size"], out long total) || total <= 0)
                 return Results.Json(new { error = "X-Total-Size is required." }, statusCode: 400);
