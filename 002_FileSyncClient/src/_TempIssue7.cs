@@ -15,3 +15,11 @@ public sealed class NativePeer : TelriRio.Agent.IRtcPeer
     public void AddRemoteCandidate(string candidate, string mid) { }
     public void Dispose() { }
 }
+
+public static class NetBenchHost
+{
+    public static Task<object> PrepareAsync() => Task.FromResult<object>(new { });
+    public static object? Run(string id, string peer) => null;
+    public static object? RunFsu(string id, string peer) => null;
+    public static object? Result(string id) => null;
+}
