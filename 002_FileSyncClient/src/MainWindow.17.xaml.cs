@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using FileSyncClient.Services;
 using FileSyncClient.Services.Replica;
-using FileSyncClient.Services.Scan;
 using FileSyncClient.Services.Transfer;
 using FileSyncClient.Services.Versions;
 using FileSyncClient.Services.Watching;
@@ -150,9 +149,11 @@ public sealed partial class MainWindow
             // are over.
             using var ecdsa = ECDsa.Create();
             ecdsa.ImportPkcs8PrivateKey(_settings.PrivateKeyBytes, out _);
-            // the ZIP has to be SHA-256 hashed before it is sent, and this PC can be the
-            // newest installed app in the cluster; on the UI thread that reads as a hang
+            // the bundle has to be SHA-256 hashed before it is sent, and this PC can be the
+            // newest installed app in the cluster; on the UI thread that reads as a hang. The
+            // hash sent is the bundle's, and the bundle is the file sent.
             string bundle = await Task.Run(() => UpdateBundle.Build(installer, offered.ToString()));
+            string sha256 = await Task.Run(() => AppUpdate.HashOf(bundle));
             foreach (var server in peers)
             {
                 SayUpdateAll($"Updating {server.Name}…");
@@ -163,7 +164,7 @@ public sealed partial class MainWindow
                     // The local network is tried first; null means no LAN host answered, so the
                     // internet route follows.
                     using var local = await HttpReplicaPeer.FindAsync(_settings.DeviceId, ecdsa,
-                        server.PublicKey, server.LanHosts ?? new List<string>(), LocalServer.Port);
+                        server.PublicKey, server.LanHosts ?? new List<string>(), LocalServer.Port, default);
                     // most servers sit in another network: get there the way a replica would
                     PcRtcLink? net = null;
                     HttpReplicaPeer? stream = null;
@@ -198,7 +199,7 @@ public sealed partial class MainWindow
                         // Exactly one of the two is set here: the LAN peer, or the peer over the
                         // internet link.
                         HttpReplicaPeer peer = local ?? stream!;
-                        AppUpdateInfo info = await peer.AppInfoAsync();
+                        AppUpdateInfo info = await peer.AppInfoAsync(default);
                         if (!info.CanUpdate)
                         {
                             // "this replica has no sync folders" is the wrong thing to say about
@@ -220,7 +221,7 @@ public sealed partial class MainWindow
 
                         // a long upload looks the same as a dead one; the card carries how far it got
                         long lastShown = -1;
-                        string answer2 = await peer.PushUpdateAsync(installer, bundle, default,
+                        string answer2 = await peer.PushUpdateAsync(bundle, sha256, default,
                             (sent, total) =>
                             {
                                 // Progress is posted only when the whole percent grows, so the UI
@@ -318,5 +319,32 @@ public sealed partial class MainWindow
         // the whole status after the copies have restarted, not seconds after the push
         _ = Task.Delay(TimeSpan.FromSeconds(90)).ContinueWith(_ => DispatcherQueue.TryEnqueue(() =>
             _ = RefreshAsync()));
+    }
+
+    private static readonly HttpClient SignalingHttp = new() { Timeout = TimeSpan.FromSeconds(15) };
+
+    /// <summary>
+    /// One call to the website's signalling for a link to another PC: the body goes as JSON to
+    /// <c>{ApiBaseUrl}/{path}</c>, signed in as this PC, and the answer's JSON comes back. A
+    /// refusal throws ApiException with the website's message, as ApiClient's calls do.
+    /// </summary>
+    private async Task<System.Text.Json.JsonElement> SignalingCall(string path, object body)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Post, $"{_settings.ApiBaseUrl.TrimEnd('/')}/{path}")
+        {
+            Content = JsonContent.Create(body),
+        };
+        request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _settings.Token);
+        using var response = await SignalingHttp.SendAsync(request);
+        var text = await response.Content.ReadAsStringAsync();
+        System.Text.Json.JsonElement data;
+        try { data = System.Text.Json.JsonDocument.Parse(text).RootElement.Clone(); }
+        catch (System.Text.Json.JsonException)
+        {
+            throw new ApiException($"The server sent an unexpected reply (HTTP {(int)response.StatusCode}).");
+        }
+        if (!response.IsSuccessStatusCode)
+            throw new ApiException(data.TryGetProperty("error", out var err) ? err.GetString() ?? "Request failed." : "Request failed.");
+        return data;
     }
 }

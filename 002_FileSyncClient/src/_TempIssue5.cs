@@ -12,7 +12,10 @@ namespace FileSyncClient.Services
         public Task<JsonElement> ShareAsync(object body) => throw new NotImplementedException();
     }
 
-    public class ApiException : Exception { }
+    public class ApiException : Exception
+    {
+        public ApiException(string message, string? code = null, string? idToken = null) : base(message) { }
+    }
 
     public class DeviceRemovedException : Exception { }
 }

@@ -146,6 +146,65 @@ public static class AppUpdate
         }
     }
 
+    /// <summary>
+    /// Downloads the installer the site offers (release_latest.php names it in "url", beside its
+    /// "version") into the staging folder, reporting whole percents. Null when the site offers
+    /// none or it cannot be had.
+    /// </summary>
+    public static async Task<(string Path, Version Version)?> FetchLatestAsync(string apiBaseUrl, Action<int> progress)
+    {
+        var release = apiBaseUrl.TrimEnd('/') + "/api/release_latest.php?platform=windows";
+        string? part = null;
+        try
+        {
+            using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
+            Version? version;
+            string? url;
+            using (var doc = JsonDocument.Parse(await http.GetStringAsync(release)))
+            {
+                var root = doc.RootElement;
+                if (!root.TryGetProperty("available", out var avail) || !avail.GetBoolean()) return null;
+                if (!Version.TryParse(root.GetProperty("version").GetString(), out version)) return null;
+                url = root.GetProperty("url").GetString();
+            }
+            if (string.IsNullOrEmpty(url)) return null;
+
+            var dir = StagingFolder();
+            Directory.CreateDirectory(dir);
+            var file = Path.Combine(dir, $"FileSync-Setup-{version}.exe");
+            part = file + ".part";
+            // A "url" without a host is taken on the site's own address.
+            using (var response = await http.GetAsync(new Uri(new Uri(release), url), HttpCompletionOption.ResponseHeadersRead))
+            {
+                response.EnsureSuccessStatusCode();
+                var total = response.Content.Headers.ContentLength ?? 0;
+                await using var input = await response.Content.ReadAsStreamAsync();
+                await using var output = File.Create(part);
+                var buffer = new byte[81920];
+                long done = 0;
+                var shown = -1;
+                int read;
+                while ((read = await input.ReadAsync(buffer)) > 0)
+                {
+                    await output.WriteAsync(buffer.AsMemory(0, read));
+                    done += read;
+                    var percent = total > 0 ? (int)(done * 100 / total) : 0;
+                    if (percent != shown) { shown = percent; progress?.Invoke(percent); }
+                }
+            }
+            File.Move(part, file, overwrite: true);
+            return (file, version!);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or IOException or UnauthorizedAccessException
+                                        or OperationCanceledException or JsonException or UriFormatException
+                                        or KeyNotFoundException or InvalidOperationException)
+        {
+            AppLog.Warn("update", "Could not fetch the newest version from the website: " + ex.Message);
+            if (part is not null) TryDelete(part);
+            return null;
+        }
+    }
+
     public static string HashOf(string file)
     {
         using var stream = File.OpenRead(file);
