@@ -73,7 +73,7 @@ public sealed class PcRtcLink : IDisposable
         {
             peer = new NativePeer(ice);
         }
-        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException or BadImageFormatException or InvalidOperationException)
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException or BadImageFormatException or TypeInitializationException or InvalidOperationException)
         {
             log("WebRTC cannot run on this PC: " + ex.Message);
             await Close(signal, session);
