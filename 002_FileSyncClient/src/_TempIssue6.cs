@@ -15,6 +15,11 @@ namespace FileSyncClient.Services
         // FromPhoneRoutes (which holds FromPhoneItem, used by FromPhoneStore):
         public TempDriveScope Scope => throw new NotImplementedException();
         public string Resolve(string path) => throw new NotImplementedException();
+        public bool Available => throw new NotImplementedException();
+        public void CreateFolder(string rel) => throw new NotImplementedException();
+        public long FreeBytes() => throw new NotImplementedException();
+        public Task<DriveReceiveResult> ReceiveAsync(string rel, string hash, long offset, long total, Stream body, CancellationToken ct) => throw new NotImplementedException();
+        public void Delete(string rel) => throw new NotImplementedException();
     }
 
     public sealed class TempDriveScope
@@ -40,8 +45,8 @@ namespace FileSyncClient.Services
     public static class ActivityFeed
     {
         public static void Opened(long device, string who, string key, string name, long size) { }
-        public static void Report(string key, string who, string what, string detail, TimeSpan stale, string stopHint) { }
-        public static void Finish(string key, string outcome, string note = null) { }
+        public static void Report(string key, string who, string what, string detail = "", TimeSpan? stale = null, string stopHint = "") { }
+        public static void Finish(string key, string outcome, string note = "") { }
     }
 
     public static class ChatRoutes
