@@ -220,4 +220,27 @@ public static class FsuWire
         aead.Encrypt(nonce, plain, datagram.Slice(HeaderSize, plain.Length), tag, datagram[..HeaderSize]);
         return HeaderSize + plain.Length + TagSize;
     }
+
+    /// <summary>The reverse of <see cref="Seal"/>: reads the clear header, then decrypts and
+    /// authenticates the rest into <paramref name="plain"/>. False for anything that does not open.</summary>
+    public static bool Open(ChaCha20Poly1305 aead, byte direction, ReadOnlySpan<byte> datagram,
+        out byte type, out uint packetNumber, Span<byte> plain, out int plainLength)
+    {
+        type = 0; packetNumber = 0; plainLength = 0;
+        if (datagram.Length < HeaderSize + TagSize) return false;
+        int length = datagram.Length - HeaderSize - TagSize;
+        if (length > plain.Length) return false;
+        Span<byte> nonce = stackalloc byte[12];
+        Nonce(nonce, direction, BinaryPrimitives.ReadUInt32BigEndian(datagram[1..]));
+        try
+        {
+            aead.Decrypt(nonce, datagram.Slice(HeaderSize, length), datagram.Slice(HeaderSize + length, TagSize),
+                plain[..length], datagram[..HeaderSize]);
+        }
+        catch (CryptographicException) { return false; }
+        type = datagram[0];
+        packetNumber = BinaryPrimitives.ReadUInt32BigEndian(datagram[1..]);
+        plainLength = length;
+        return true;
+    }
 }
