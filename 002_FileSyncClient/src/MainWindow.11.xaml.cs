@@ -17,8 +17,6 @@ namespace FileSyncClient;
 
 public sealed partial class MainWindow : Window
 {
-    public record FolderItem(string Folder, string Info, string Kind);
-
     /// <summary>One entry in a drive listing.</summary>
     public record DriveItem(string Name, bool IsDir, string Detail)
     {

@@ -66,7 +66,7 @@ public sealed partial class MainWindow : Window
     }
 
     // Adds an extra photo folder, unless it overlaps one already in use.
-    private async void AddExtraFolder_Click(object sender, RoutedEventArgs e)
+    private async void AddHomeFolder_Click(object sender, RoutedEventArgs e)
     {
         string folder = await PickCheckedFolderAsync(FolderKind.Extra, null);
         if (folder == null)
@@ -106,7 +106,7 @@ public sealed partial class MainWindow : Window
 
     // Used when the folder picker cannot open: the user types the path,
     // which is checked and created before the dialog closes.
-    private async Task<string> TypeFolderPathAsync()
+    private async Task<string> AskForFolderPathAsync()
     {
         var box = new TextBox
         {

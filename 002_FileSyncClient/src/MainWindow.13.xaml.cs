@@ -10,7 +10,7 @@ public sealed partial class MainWindow : Window
     /// Returns true when the user may go on. Returns false only after signing them out. If the API
     /// fails, they are let through.
     /// </summary>
-    private async Task<bool> EnsurePolicyAcceptedAsync()
+    private async Task<bool> EnsureConsentAsync()
     {
         // Wait until the window content is laid out, so the dialog has a place to show.
         for (var i = 0; i < 50 && Content?.XamlRoot == null; i++)
@@ -76,7 +76,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private async void MergeFolderAsync(object sender)
+    private async void FolderMerge_Click(object sender, RoutedEventArgs e)
     {
         var (kind, path) = ParseKey(sender);
         var isBackup = kind == "backup";
@@ -116,7 +116,7 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>Split the chosen people's photos out of a folder into a new folder.</summary>
-    private async void SplitFolderAsync(object sender)
+    private async void FolderSplit_Click(object sender, RoutedEventArgs e)
     {
         var (kind, path) = ParseKey(sender);
         var isBackup = kind == "backup";

@@ -20,7 +20,7 @@ namespace FileSyncClient;
 
 public sealed partial class MainWindow : Window
 {
-    private async Task ConfirmAndMakeMainAsync(long copyId)
+    private async Task HandOverAsync(long copyId)
     {
         JsonElement? row = null;
         // With repeated ids the last match wins. A missing or non-array "copies" leaves row null,
@@ -183,7 +183,7 @@ public sealed partial class MainWindow : Window
             await _hotspot.StopAsync();
     }
 
-    private async Task Show(string title, string text)
+    private async Task InfoDialogAsync(string title, string text)
     {
         var dialog = new ContentDialog
         {
@@ -195,7 +195,7 @@ public sealed partial class MainWindow : Window
         await dialog.ShowAsync();
     }
 
-    private async Task MakeLinkQrAsync()
+    private async Task NewLinkCodeAsync()
     {
         // Each call bumps this counter. Any call that resumes after an await and finds it changed
         // has been superseded, so it must not touch the UI or keep its secret.

@@ -19,7 +19,7 @@ namespace FileSyncClient
 {
     public sealed partial class MainWindow : Window
     {
-        private async Task<bool> RestoreEarlierSetupAsync(List<FoundSetup> found, List<string> problems)
+        private async Task<bool> OfferSetupRestoreAsync(List<FoundSetup> found, List<string> problems)
         {
             // Serialise this PC's own setup so that saved setups identical to it can be dropped.
             // Offering to restore what is already in place would change nothing.
@@ -84,7 +84,7 @@ namespace FileSyncClient
             return true;
         }
 
-        private async void OpenChat()
+        private async void OpenChat_Click(object sender, RoutedEventArgs e)
         {
             // Only one chat window exists at a time. A second request brings it to the front.
             if (_chatWindow != null)

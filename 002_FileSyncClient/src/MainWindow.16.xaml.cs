@@ -23,7 +23,7 @@ public sealed partial class MainWindow : Window
     /// Shows a fresh pairing QR code and starts its countdown.
     /// The button stays disabled while the code is being fetched.
     /// </summary>
-    private async void RefreshQrCode()
+    private async void QrButton_Click(object sender, RoutedEventArgs e)
     {
         QrButton.IsEnabled = false;
         try
@@ -77,7 +77,7 @@ public sealed partial class MainWindow : Window
     }
 
     // Sends what is on the clipboard to the phone: text, a link, a picture or copied files.
-    private async Task SendClipboardToPhoneAsync()
+    private async Task SendClipboardAsync()
     {
         var clip = new List<BrowserItem>();
         var files = new List<string>();

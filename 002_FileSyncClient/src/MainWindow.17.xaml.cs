@@ -41,7 +41,7 @@ public sealed partial class MainWindow
     /// backup server in turn, and update this PC last. Returning before the confirmation changes
     /// nothing.
     /// </summary>
-    private async void OnUpdateAll(object sender, RoutedEventArgs e)
+    private async void UpdateAll_Click(object sender, RoutedEventArgs e)
     {
         if (_updatingAll || _checkingUpdates) return;
         UpdateAllBar.IsOpen = false;

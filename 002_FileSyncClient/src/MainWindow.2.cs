@@ -55,7 +55,7 @@ public sealed partial class MainWindow
         }
     }
 
-    private async Task EnsureRegisteredRoleKeptAsync()
+    private async Task AskOrAdoptRoleAsync()
     {
         // If this PC is already linked on the account, say so and offer to keep it.
         try
@@ -135,7 +135,7 @@ public sealed partial class MainWindow
         catch (FileSyncClient.Services.ApiException) { }
     }
 
-    private async Task MaybeOfferOthersMenuAsync()
+    private async Task AskOthersMenuOnceAsync()
     {
         // Asked once, the first time this PC signs in - about the right-click menu rather
         // than a pairing, because sending to another account is the higher-stakes thing:
@@ -183,7 +183,7 @@ public sealed partial class MainWindow
         }
     }
 
-    private async Task<string?> PromptForPasswordAsync(string message)
+    private async Task<string?> AskPasswordAsync(string message)
     {
         var box = new PasswordBox { Header = "Password", PasswordRevealMode = PasswordRevealMode.Peek };
         var dialog = new ContentDialog
@@ -204,7 +204,7 @@ public sealed partial class MainWindow
         return await dialog.ShowAsync() == ContentDialogResult.Primary ? box.Password : null;
     }
 
-    private async Task<(string password, bool keep)?> PromptForPasswordAndStayAsync(string title, string text, bool keep)
+    private async Task<(string password, bool keep)?> AskPasswordAsync(string title, string text, bool keep)
     {
         var password = new PasswordBox { PlaceholderText = "Password", MinWidth = 300 };
         var box = new CheckBox

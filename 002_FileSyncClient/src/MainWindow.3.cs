@@ -46,7 +46,7 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>Turns Offline Mode on or off after asking for confirmation.</summary>
-    async Task SetOfflineModeAsync(bool on)
+    async Task ChangeOfflineModeAsync(bool on)
     {
         if (on == _encryption.AnyOffline())
         {
@@ -118,7 +118,7 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>Warns when a backup drive is missing or is the drive it backs up.</summary>
-    async void ShowPlaceWarning()
+    async void DriveWarningBadge_Tapped(object sender, Microsoft.UI.Xaml.Input.TappedRoutedEventArgs e)
     {
         var missing = MissingDriveWarning();
         // A missing drive takes precedence. The same-drive check runs only when no drive is

@@ -164,7 +164,7 @@ namespace FileSyncClient
         private async void DriveNewFolder_Click(object sender, RoutedEventArgs e)
         {
             if (!DriveWritable()) return;
-            string? name = await AskNameAsync("New folder", "Folder name", "New folder", "Create");
+            string? name = await AskTextAsync("New folder", "Folder name", "New folder", "Create");
             if (name == null) return;
             try
             {
@@ -186,7 +186,7 @@ namespace FileSyncClient
             // The Tag holds the item's name within the current folder; it is joined to _drivePath
             // below.
             string oldRel = (string)((Microsoft.UI.Xaml.FrameworkElement)sender).Tag;
-            string? name = await AskNameAsync("Rename", "New name", oldRel, "Rename");
+            string? name = await AskTextAsync("Rename", "New name", oldRel, "Rename");
             // The comparison uses the raw typed text, before cleaning.
             if (name == null || name == oldRel) return;
             try
@@ -495,7 +495,7 @@ namespace FileSyncClient
             // answers.
             if (!_settings.SetupDone)
             {
-                await AskTrayClipboardAsync();
+                await MaybeOfferTrayClickAsync();
                 await AskOpenAutomaticallyAsync();
             }
             _settings.SetupDone = true;
@@ -627,42 +627,6 @@ namespace FileSyncClient
         }
 
         // Pairing -----------------------------------------------------------
-        private async void QrButton_Click(object sender, RoutedEventArgs e)
-        {
-            PairCodeResponse code;
-            try { code = await _api.PairAsync(); }
-            catch (DeviceRemovedException)
-            {
-                _settings.ClearLogin(keepReplicaLink: true); ShowLogin();
-                ShowLoginError("This PC was removed from your account. Sign in again to re-link it.");
-                return;
-            }
-            catch (ApiException ex)
-            { StatusText.Text = $"This PC: {_settings.DeviceName}  ·  Cannot show a code ({ex.Message})"; return; }
-
-            _qrExpires = code.ExpiresAt;
-            // Snapshot of the phones paired when the code is shown. Any id outside it seen later
-            // counts as the phone that scanned this code.
-            _phonesWhenQrShown = _pairedPhones.Select(p => p.Id).ToHashSet();
-            System.Drawing.Bitmap map;
-            try
-            {
-                map = new BitmapGenerator("PC pairing code " + code.Code, ToQrSize(code.CodeText));
-            }
-            catch (QrException ex)
-            { StatusText.Text = $"This PC: {_settings.DeviceName}  ·  Cannot show a code ({ex.Message})"; return; }
-
-            using (map)
-            {
-                QrImage.Source = BitmapBridge.ToBitmapSource(map);
-            }
-
-            QrBox.Visibility = Visibility.Visible;
-            UpdateCountdown();
-            _countdown.Start();
-            AppLog.Info("pairing", $"Showed a pairing code (it expires at {code.ExpiresAt:u})");
-        }
-
         // A phone scanned the code: it joined us on the server
         private void HideQrIfPhoneJoined()
         {

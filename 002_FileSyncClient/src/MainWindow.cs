@@ -541,7 +541,7 @@ public sealed partial class MainWindow : Window
             if (path == null) return null;
             var clashes = SameDriveClashes(path, kind, exclude);
             if (clashes.Count == 0) return path;
-            var choice = await WarnSameDriveAsync(path, clashes);
+            var choice = await ConfirmSameDriveAsync(clashes, path);
             if (choice == DriveChoice.Accept) return path;
             if (choice == DriveChoice.ChooseAgain) continue;
             return null;
