@@ -56,7 +56,7 @@ public sealed partial class MainWindow : Window
 
             // They declined the current notices: sign them out.
             AppLog.Warn("login", "The Privacy Policy and Terms of Service were declined; signing out");
-            _settings.ClearLogin(showReason: true);
+            _settings.ClearLogin();
             ShowLogin();
             ShowLoginError("You need to accept the Privacy Policy and Terms of Service to use "
                          + "WELVALIO-FileSync. You have been signed out.");
@@ -65,7 +65,7 @@ public sealed partial class MainWindow : Window
         catch (DeviceRemovedException)
         {
             // A removed device ends the session without the consent message.
-            _settings.ClearLogin(showReason: true);
+            _settings.ClearLogin();
             ShowLogin();
             return false;
         }
@@ -160,7 +160,7 @@ public sealed partial class MainWindow : Window
         // The set holds null when unfiled photos were ticked, so ownerSet.Contains(null) matches
         // them.
         var ownerSet = chosen.Select(o => o == "" ? null : o).ToHashSet();
-        var dest = await PickCheckedFolderAsync(isBackup ? FolderKind.BackupRemote : FolderKind.MoveUp);
+        var dest = await PickCheckedFolderAsync(isBackup ? FolderKind.Backup : FolderKind.Extra);
         if (dest == null || !CheckNewFolder(dest)) return;
         await RunFolderOperationAsync($"Moving {chosen.Count} person(s)' photos to {dest}…",
             (store, progress) => store.MoveFromPath(path, dest, ownerSet.Contains, progress),

@@ -159,7 +159,7 @@ namespace FileSyncClient
         /// the picked folder itself is checked. Returns null when the user cancels or keeps the
         /// current folder.
         /// </summary>
-        private async Task<string?> PickFolderAsync(Func<string, string>? target)
+        private async Task<string?> PickFolderAsync(Func<string, string>? target = null)
         {
             string? picked;
             while (true)

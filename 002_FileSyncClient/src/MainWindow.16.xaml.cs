@@ -85,7 +85,7 @@ public sealed partial class MainWindow : Window
         {
             var content = Clipboard.GetContent();
             var formats = content.AvailableFormats;
-            if (formats.Contains(StandardDataFormats.Text) || formats.Contains(StandardDataFormats.UnicodeText))
+            if (formats.Contains(StandardDataFormats.Text))
             {
                 var t = (await content.GetTextAsync())?.Trim();
                 if (!string.IsNullOrEmpty(t))

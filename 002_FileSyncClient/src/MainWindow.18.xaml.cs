@@ -323,7 +323,7 @@ namespace FileSyncClient
             _closeTimer = DispatcherQueue.CreateTimer();
             _closeTimer.IsRepeating = false;
             _closeTimer.Tick += (_, _) => Hide();
-            ToastChrome.Show(this, Root, Width, Height, cornerRadius: 16);
+            ToastChrome.Show(this, Root, Width, Height, margin: 16);
         }
 
         internal void Set(string file, double fraction, string status)

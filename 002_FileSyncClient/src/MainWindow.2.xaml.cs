@@ -484,7 +484,7 @@ public sealed partial class MainWindow : Window
             // and the account that comes back must be this profile's.
             if (profile.IsOwner)
                 await _api.VerifyOwnerPasswordAsync(password);
-            else if ((await _api.CheckLoginAsync(profile.Email, password)).UserId != profile.UserId)
+            else if ((await _api.CheckLoginAsync(profile.Email, password)).userId != profile.UserId)
                 throw new ApiException("That is not this profile's account.");
         }
         catch (DeviceRemovedException) { ShowLogin(); return; }

@@ -472,7 +472,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private void SayUpdateAll(string message, InfoBarSeverity severity)
+    private void SayUpdateAll(string message, InfoBarSeverity severity = InfoBarSeverity.Informational)
     {
         UpdateAllBar.Message = message; UpdateAllBar.Severity = severity; UpdateAllBar.IsOpen = true;
     }

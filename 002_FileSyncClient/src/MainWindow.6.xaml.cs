@@ -28,7 +28,6 @@ using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage.Pickers;
 using Windows.UI;
 using WinRT.Interop;
-using WinForms = System.Windows.Forms;
 
 namespace FileSyncClient;
 
@@ -300,12 +299,12 @@ public sealed partial class MainWindow : Window
         if (_browserPending.Count > 0 && phones.Count == 0
             && DropBrowserItems("No phone is paired with WELVALIO-FileSync yet. Pair one in the WELVALIO-FileSync app on your phone."))
             if (_sendPending.Count == 0) return;
-        // An open window is reused; onClosed clears the field so the next send creates a new one.
+        // An open window is reused; closed clears the field so the next send creates a new one.
         _sendWindow ??= new PhoneTransfersWindow(_toPhone, _fromPhone, _drive, PhonesForSending, _encryption, CurrentName,
             IsOwner ? null : CurrentUserId,
-            onClosed: () => _sendWindow = null,
-            openSharedLinks: ShowSharedLinks,
-            getNearby: () => _nearby);
+            closed: () => _sendWindow = null,
+            openLinks: ShowSharedLinks,
+            nearby: () => _nearby);
 
         _sendWindow.ExpandSend(true);
         _sendWindow.AddFiles(_sendPending);
@@ -388,7 +387,7 @@ public sealed partial class MainWindow : Window
                 foreach (var path in files)
                 {
                     tracker.StartFile(Path.GetFileName(path), FilePath(path));
-                    var problem = sender.Stage(path, phone, onCopied: tracker.Copied, onSecuring: tracker.Securing);
+                    var problem = sender.Stage(path, phone, copied: tracker.Copied, securing: tracker.Securing);
                     // The first item that succeeds names the result when only one was sent.
                     if (problem == null) { sent++; what ??= Path.GetFileName(path); }
                     else problems.Add(problem);
@@ -401,7 +400,7 @@ public sealed partial class MainWindow : Window
                         {
                             tracker.StartFile(item.Name ?? Path.GetFileName(item.FilePath), FilePath(item.FilePath));
                             var problem = sender.Stage(item.FilePath, phone, item.Name,
-                                onCopied: tracker.Copied, onSecuring: tracker.Securing);
+                                copied: tracker.Copied, securing: tracker.Securing);
                             if (problem == null) { sent++; what ??= item.Label; }
                             else problems.Add(problem);
                         }

@@ -57,7 +57,7 @@ public sealed partial class MainWindow
                 ShowWindow);
             return;
         }
-        // One transfers window is shared with ShowFromPhone. onClosed clears the field, so the
+        // One transfers window is shared with ShowFromPhone. closed clears the field, so the
         // next call builds a fresh window instead of reusing a closed one. The owner passes null
         // for the user id, and other profiles pass their own id.
         _sendWindow ??= new PhoneTransfersWindow(
@@ -68,9 +68,9 @@ public sealed partial class MainWindow
             _encryption,
             CurrentName,
             IsOwner ? null : CurrentUserId,
-            onClosed: () => _sendWindow = null,
-            onShowLinks: ShowSharedLinks,
-            getNearby: () => _nearby);
+            closed: () => _sendWindow = null,
+            openLinks: ShowSharedLinks,
+            nearby: () => _nearby);
         _sendWindow.AddFiles(paths);
         _sendWindow.ShowNearbyTab();
         WindowFocus.BringToFront(_sendWindow);
@@ -246,9 +246,9 @@ public sealed partial class MainWindow
                 _encryption,
                 CurrentName,
                 IsOwner ? null : CurrentUserId,
-                onClosed: () => _sendWindow = null,
-                onShowLinks: ShowSharedLinks,
-                getNearby: () => _nearby);
+                closed: () => _sendWindow = null,
+                openLinks: ShowSharedLinks,
+                nearby: () => _nearby);
             WindowFocus.BringToFront(_sendWindow);
         });
     }
@@ -291,7 +291,7 @@ public sealed partial class MainWindow
                 CurrentUserId,
                 () => _settings.ApiBaseUrl,
                 body => _api.ShareAsync(body),
-                onMade: ShowSharedLinks);
+                showLinks: ShowSharedLinks);
             _shareFolderWindows[key] = win;
             // The entry is removed on close, so sharing the same folder again opens a new dialog.
             win.Closed += (_, _) => _shareFolderWindows.Remove(key);

@@ -389,7 +389,7 @@ namespace FileSyncClient
         // Setup: validate the folders, save and start syncing ---------------
         // Every folder this PC keeps on disk, by kind: the photo folders, the
         // backup folders and the Drive.
-        private List<(string, string)> ConfiguredFolders()
+        private List<(string What, string Path)> ConfiguredFolders()
         {
             var all = new List<(string, string)> { ("the main photos folder", _settings.PhotosFolder) };
             all.AddRange(_settings.ExtraPhotoFolders.Select(f => ("a photo folder", f)));
@@ -463,7 +463,7 @@ namespace FileSyncClient
             _settings.OpenAutomaticallyKnown = true;
             bool yes = result == Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary;
             _settings.OpenAutomaticallyEnabled = yes;
-            StartupRegistration.SetEnabled(yes); // written to the registry right away
+            AutoStart.Set(yes); // written to the registry right away
         }
 
         private async void SetupContinue_Click(object sender, RoutedEventArgs e)
@@ -571,7 +571,7 @@ namespace FileSyncClient
             catch (DeviceRemovedException)
             {
                 AppLog.Warn("login", "This PC was removed from the account on the website; signing out");
-                _settings.ClearLogin(keepReplicaLink: true); ShowLogin();
+                _settings.ClearLogin(); ShowLogin();
                 ShowLoginError("This PC was removed from your account. Sign in again to re-link it.");
             }
             catch (ApiException ex) when (ex.Code == "offline")
@@ -623,7 +623,7 @@ namespace FileSyncClient
                 catch (Exception) { }
             }
 
-            _settings.ClearLogin(keepReplicaLink: true); ShowLogin();
+            _settings.ClearLogin(); ShowLogin();
         }
 
         // Pairing -----------------------------------------------------------

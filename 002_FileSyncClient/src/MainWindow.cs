@@ -542,7 +542,7 @@ public sealed partial class MainWindow : Window
             var clashes = SameDriveClashes(path, kind, exclude);
             if (clashes.Count == 0) return path;
             var choice = await ConfirmSameDriveAsync(clashes, path);
-            if (choice == DriveChoice.Accept) return path;
+            if (choice == DriveChoice.UseAnyway) return path;
             if (choice == DriveChoice.ChooseAgain) continue;
             return null;
         }

@@ -11,6 +11,7 @@ using FileSyncClient.Services.RemoteDesktop;
 using FileSyncClient.Services.Relays;
 using FileSyncClient.Services.Replica;
 using FileSyncClient.Services.ToPhone;
+using FileSyncClient.Services.Watching;
 using Microsoft.UI.Xaml;
 
 namespace FileSyncClient;
@@ -94,7 +95,7 @@ public sealed partial class MainWindow : Window
     private int _securing;
     private bool _serverUnreachable;    // the local server was last seen off
     private bool _planRefusal;          // the last server call came back as a "plan does not allow" refusal
-    private readonly PlanState _plan = new();   // the profile's plan, for the account badge
+    private readonly PlanState _plan;   // the profile's plan, for the account badge
     private bool _planChecking;         // an Upgrade link is being worked out — dim it for the moment
     private LibraryService _library;    // built once we're connected
     /// <summary>

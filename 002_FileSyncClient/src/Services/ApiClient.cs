@@ -333,6 +333,17 @@ namespace FileSyncClient.Services
         /// <summary>Tuning calls (tuning.php).</summary>
         public Task<JsonElement> TuningAsync(object body) => PostAsync("tuning.php", body, authorized: true);
 
+        /// <summary>The account's devices the website sees on this PC's hotspot (hotspot.php): the
+        /// address each called from, the LAN addresses it reports, and whether it was already authorized.</summary>
+        public async Task<List<(string Ip, List<string> Addresses, bool AlreadyAuthorized)>> HotspotClientsAsync()
+        {
+            var reply = await PostAsync("hotspot.php", new { action = "clients" }, authorized: true);
+            return reply.GetProperty("clients").EnumerateArray().Select(c => (
+                c.GetProperty("ip").GetString() ?? "",
+                c.GetProperty("addresses").EnumerateArray().Select(a => a.GetString() ?? "").ToList(),
+                c.TryGetProperty("already_authorized", out var ok) && ok.GetBoolean())).ToList();
+        }
+
         private async Task<JsonElement> PostAsync(string file, object body, bool authorized, bool allowOffline = false)
         {
             // Checked before the request is built. The "offline" code lets callers tell this apart

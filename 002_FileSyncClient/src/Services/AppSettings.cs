@@ -313,6 +313,15 @@ public class AppSettings
     /// <summary>Click tray = send clipboard; Shift+click = Open tray (new_plan_RIGHT.md Part 11.2).</summary>
     public bool TrayClickSendsClipboard { get; set; } = true;
 
+    /// <summary>The setup questions on the tray clipboard and on starting with Windows: asked, and the answer.</summary>
+    public bool ClipboardSharingKnown { get; set; }
+    public bool ClipboardSharingEnabled { get; set; }
+    public bool OpenAutomaticallyKnown { get; set; }
+    public bool OpenAutomaticallyEnabled { get; set; }
+
+    /// <summary>The port phones reach this PC's local server on (LocalServer.Port).</summary>
+    public int WebPort { get; set; } = 47800;
+
     /// <summary>Stop sending to another client's phone while one of their transfers is running.</summary>
     public bool LockPhoneTransfers { get; set; } = true;
 

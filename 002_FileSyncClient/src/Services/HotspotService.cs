@@ -101,6 +101,9 @@ public sealed class HotspotService
         }
     }
 
+    /// <summary>Starts the hotspot; null once it is on, otherwise why it is not.</summary>
+    public async Task<string?> TryStartAsync() => (await StartAsync()).Error;
+
     public async Task StopAsync()
     {
         try

@@ -207,6 +207,25 @@ public static class SetupVault
         return Sorted(found);
     }
 
+    /// Every place this account's setup may be kept: its shared folder on this PC, the top levels of
+    /// every drive, and this PC's settings backups from a finished setup. Each is found at its own root,
+    /// so restoring it moves no paths.
+    public static List<FoundSetup> Scan(IReadOnlyCollection<long> accounts, Func<long?, byte[]?> accountKey, long userId, Action<string, string>? onProblem = null)
+    {
+        var found = new List<FoundSetup>();
+        var (shared, problem) = Read(SharedDirFor(userId), accountKey);
+        if (shared is not null && accounts.Contains(shared.UserId)) found.Add(new FoundSetup(shared.Root, shared));
+        else if (problem is not null) onProblem?.Invoke(SharedDirFor(userId), problem);
+        foreach (var drive in DriveInfo.GetDrives().Where(d => d.IsReady && d.DriveType is DriveType.Fixed or DriveType.Removable))
+            found.AddRange(Scan(drive.RootDirectory.FullName, 3, accounts, accountKey, onProblem));
+        foreach (var file in SettingsBackups.List(AppSettings.SettingsFilePath))
+            if (FromSettingsBackup(file.FullName, userId) is { } backup) found.Add(backup);
+        return Sorted(found);
+    }
+
+    /// Whether a saved setup's settings are the same as these (JSON text of settings from Build).
+    public static bool SameSetup(JsonObject settings, string json) => JsonNode.DeepEquals(settings, JsonNode.Parse(json));
+
     private static readonly string[] SkipNames = { "$RECYCLE.BIN", "System Volume Information", "Windows",
         "Program Files", "Program Files (x86)", "ProgramData", "AppData", "node_modules", "$WinREAgent", "Recovery" };
 

@@ -1,0 +1,6 @@
+// Namespaces the first-commit files import that hold nothing they use.
+namespace FileSyncClient.Core { }
+namespace FileSyncClient.Services.Discovery { }
+namespace FileSyncClient.Services.Scan { }
+namespace FileSyncClient.Services.Transfer { }
+namespace FileSyncClient.Services.Versions { }
