@@ -198,7 +198,7 @@ public sealed partial class MainWindow
                         // Exactly one of the two is set here: the LAN peer, or the peer over the
                         // internet link.
                         HttpReplicaPeer peer = local ?? stream!;
-                        AppUpdateInfo info = await peer.AppInfoAsync();
+                        AppUpdateInfo info = await peer.AppInfoAsync(default);
                         if (!info.CanUpdate)
                         {
                             // "this replica has no sync folders" is the wrong thing to say about

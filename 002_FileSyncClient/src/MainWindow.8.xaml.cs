@@ -389,7 +389,7 @@ namespace FileSyncClient
         // Setup: validate the folders, save and start syncing ---------------
         // Every folder this PC keeps on disk, by kind: the photo folders, the
         // backup folders and the Drive.
-        private List<(string What, string Path)> ConfiguredFolders()
+        private List<(string, string)> ConfiguredFolders()
         {
             var all = new List<(string, string)> { ("the main photos folder", _settings.PhotosFolder) };
             all.AddRange(_settings.ExtraPhotoFolders.Select(f => ("a photo folder", f)));

@@ -460,7 +460,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private List<(string What, string Path)> FoldersOnMissingDrives() =>
         ConfiguredFolders().Append(("the chat folder", _settings.ChatFolder))
-            .Concat(_settings.SpaceFolders().Select(f => ("a person's own folder", f)))
+            .Concat<(string What, string Path)>(_settings.SpaceFolders().Select(f => ("a person's own folder", f)))
             .Where(f => !string.IsNullOrWhiteSpace(f.Path) && !DriveConnected(f.Path))
             .DistinctBy(f => f.Path, StringComparer.OrdinalIgnoreCase).ToList();
 
