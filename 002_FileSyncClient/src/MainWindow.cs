@@ -460,7 +460,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private List<(string What, string Path)> FoldersOnMissingDrives() =>
         ConfiguredFolders().Append(("the chat folder", _settings.ChatFolder))
-            .Concat(_settings.SpaceFolders().Select(f => ("a person's own folder", f)))
+            .Concat<(string What, string Path)>(_settings.SpaceFolders().Select(f => ("a person's own folder", f)))
             .Where(f => !string.IsNullOrWhiteSpace(f.Path) && !DriveConnected(f.Path))
             .DistinctBy(f => f.Path, StringComparer.OrdinalIgnoreCase).ToList();
 
@@ -541,8 +541,8 @@ public sealed partial class MainWindow : Window
             if (path == null) return null;
             var clashes = SameDriveClashes(path, kind, exclude);
             if (clashes.Count == 0) return path;
-            var choice = await WarnSameDriveAsync(path, clashes);
-            if (choice == DriveChoice.Accept) return path;
+            var choice = await ConfirmSameDriveAsync(clashes, path);
+            if (choice == DriveChoice.UseAnyway) return path;
             if (choice == DriveChoice.ChooseAgain) continue;
             return null;
         }
