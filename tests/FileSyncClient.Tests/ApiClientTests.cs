@@ -10,6 +10,7 @@ using Xunit;
 namespace FileSyncClient.Tests;
 
 /// <summary>ApiClient against the website stand-in (stubs/Website) on 127.0.0.1.</summary>
+[Collection("Network")]
 public sealed class ApiClientTests : IAsyncLifetime
 {
     readonly Account _account = new();
@@ -80,17 +81,21 @@ public sealed class ApiClientTests : IAsyncLifetime
         var (_, api) = await SignedInPc();
         var (code, expiresIn) = await api.CreatePairingCodeAsync();
         Assert.True(expiresIn > 0);
-        var phone = await Control("pair_phone", new { code, name = "Pixel", public_key = "cGhvbmUta2V5" });
+        string key = Convert.ToBase64String(System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256).ExportSubjectPublicKeyInfo());
+        var phone = await Control("pair_phone", new { code, name = "Pixel", public_key = key });
         long phoneId = phone.GetProperty("phone_id").GetInt64();
 
         var devices = await api.HeartbeatAsync();
         var paired = Assert.Single(devices);
-        Assert.Equal((phoneId, "Pixel", "android", "cGhvbmUta2V5"), (paired.Id, paired.Name, paired.Type, paired.PublicKey));
+        Assert.Equal((phoneId, "Pixel", "android", key), (paired.Id, paired.Name, paired.Type, paired.PublicKey));
         Assert.Equal(_account.UserId, paired.UserId);
         // As MainWindow does after each heartbeat: the list is kept for the next start, key and all.
         PairedPhonesCache.Init(Path.Combine(Path.GetTempPath(), "apiclient-tests-" + Guid.NewGuid().ToString("N")));
         PairedPhonesCache.Save(devices);
-        Assert.Equal("cGhvbmUta2V5", Assert.Single(PairedPhonesCache.Load()!).PublicKey);
+        Assert.Equal(key, Assert.Single(PairedPhonesCache.Load()!).PublicKey);
+        TrustedPhones.Init(Path.Combine(Path.GetTempPath(), "apiclient-tests-" + Guid.NewGuid().ToString("N")), "");
+        TrustedPhones.Update(devices);
+        Assert.NotNull(TrustedPhones.Get(phoneId));
         Assert.True(await api.IsPhonePairedAsync(phoneId));
 
         await api.UnpairPhoneAsync(phoneId);
