@@ -58,6 +58,9 @@ public sealed class LinkRequest
     public Device? Device { get; set; }
 }
 
+/// <summary>A device of the account that called the website from a PC's hotspot, as hotspot.php lists it.</summary>
+public sealed record HotspotClient(long PcId, string Ip, List<string> Addresses, bool AlreadyAuthorized);
+
 public sealed class Account
 {
     public readonly object Lock = new();
@@ -83,6 +86,10 @@ public sealed class Account
     public Dictionary<string, DateTime> Shares { get; } = new();
     /// <summary>Remote-desktop sessions by sid.</summary>
     public Dictionary<string, RemoteSession> Remote { get; } = new();
+    /// <summary>The Windows release the site offers (release_latest.php): none unless a test publishes one.</summary>
+    public (string Version, byte[] Bytes)? Release { get; set; }
+    /// <summary>The account's devices seen on a PC's hotspot (hotspot.php clients): none unless a test adds one.</summary>
+    public List<HotspotClient> HotspotClients { get; } = new();
 
     private long _nextId = 100;
 

@@ -1,6 +1,7 @@
 // Stand-in for the website's API endpoints ({ApiBaseUrl}/api/*.php): sign-in, phone pairing, the
-// heartbeat, the plan, duplicate PCs, keys, remote-access signalling, share links and the release
-// check. Only the endpoints and actions the program calls, answered in the shapes it reads.
+// heartbeat, the plan, duplicate PCs, keys, remote-access signalling, share links, the hotspot's
+// clients and the release check. Only the endpoints and actions the program calls, answered in the
+// shapes it reads.
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -182,9 +183,31 @@ public static partial class Website
             }
         });
 
+        // ---- the PC's hotspot: the account's devices that called the website through it ----------
+
+        Post(app, a, "hotspot.php", true, (b, me) => Str(b, "action") == "clients"
+            ? Ok(new { clients = a.HotspotClients.Where(c => c.PcId == me!.Id)
+                .Select(c => new { ip = c.Ip, addresses = c.Addresses, already_authorized = c.AlreadyAuthorized }).ToList() })
+            : BadAction());
+
         // ---- updates: AppUpdate asks with a plain GET ------------------------------------------
 
-        app.MapGet("/api/release_latest.php", () => Ok(new { available = false }));
+        // The release a test published, named by a url without a host (taken on the site's own address).
+        app.MapGet("/api/release_latest.php", () =>
+        {
+            lock (a.Lock)
+                return a.Release is { } r
+                    ? Ok(new { available = true, version = r.Version, url = $"/downloads/FileSync-Setup-{r.Version}.exe" })
+                    : Ok(new { available = false });
+        });
+
+        app.MapGet("/downloads/FileSync-Setup-{version}.exe", (string version) =>
+        {
+            lock (a.Lock)
+                return a.Release is { } r && r.Version == version
+                    ? Results.Bytes(r.Bytes, "application/octet-stream")
+                    : Err(404, "No such release.");
+        });
     }
 
     static bool RightPassword(Account a, string? email, string? password) =>

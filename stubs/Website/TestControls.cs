@@ -1,6 +1,7 @@
 // TEST-ONLY controls of the website stand-in, under /test/. They stand in for what a phone or the
 // account's owner does on the website (a phone confirming a QR sign-in, a phone pairing with a code,
-// buying a plan, removing a device, a viewer asking a PC for its remote desktop). The real website
+// buying a plan, removing a device, a viewer asking a PC for its remote desktop, publishing a
+// release, a device calling the website through a PC's hotspot). The real website
 // has no such endpoints; the program never calls them, only tests do.
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
@@ -73,6 +74,23 @@ public static partial class Website
         {
             if (!a.Remote.TryGetValue(Str(b, "sid") ?? "", out var s)) return Err(404, "No such session.");
             return Ok(new { answer = s.Answer, candidates = s.HostCandidates.Select(c => new { candidate = c.Candidate, mid = c.Mid }), closed = s.Closed, hosting = a.Devices[s.HostId].Hosting });
+        });
+
+        // The owner publishes a Windows release on the website: {version, bytes_b64}.
+        Control("publish_release", b =>
+        {
+            if (Str(b, "version") is not { Length: > 0 } version) return Err(400, "No version.");
+            a.Release = (version, Convert.FromBase64String(Str(b, "bytes_b64") ?? ""));
+            return Ok();
+        });
+
+        // A device of the account calls the website through a PC's hotspot: {pc_id, ip, addresses, already_authorized}.
+        Control("hotspot_client", b =>
+        {
+            var addresses = b.TryGetProperty("addresses", out var list) && list.ValueKind == JsonValueKind.Array
+                ? list.EnumerateArray().Select(x => x.GetString() ?? "").ToList() : new List<string>();
+            a.HotspotClients.Add(new HotspotClient(Long(b, "pc_id") ?? 0, Str(b, "ip") ?? "", addresses, True(b, "already_authorized")));
+            return Ok();
         });
     }
 }

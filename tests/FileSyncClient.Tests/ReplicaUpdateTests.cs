@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -12,6 +13,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using WebsiteStandIn;
 using Xunit;
 
 namespace FileSyncClient.Tests;
@@ -20,7 +22,8 @@ namespace FileSyncClient.Tests;
 /// "Update all" as MainWindow.17 does it, from the main PC to a copy on 127.0.0.1: the copy is a
 /// small HTTPS app with the copy's own certificate that checks the main PC's signature the way
 /// LocalServer does and maps /v1/replica/app and /v1/replica/update the way ReplicaRoutes does
-/// (LocalServer and ReplicaRoutes come into the build with issues 4 and 6).
+/// (LocalServer and ReplicaRoutes come into the build with issues 4 and 6). Also the fetch of the
+/// newest installer from the website (its stand-in, stubs/Website), which "Update all" pushes.
 /// </summary>
 public class ReplicaUpdateTests
 {
@@ -130,5 +133,27 @@ public class ReplicaUpdateTests
             peer.PushUpdateAsync(notInstaller, AppUpdate.HashOf(notInstaller), default));
         Assert.Equal("That file is not a FileSync installer.", refused.Message);
         Assert.False(File.Exists(Path.Combine(root, "staging", "FileSync-Setup.exe.part")));
+    }
+
+    [Fact]
+    public async Task FetchLatest_downloads_the_release_the_website_names_and_gives_null_without_one()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "replica-fetch-" + Guid.NewGuid().ToString("N"));
+        AppUpdate.StagingFolder = () => Path.Combine(root, "staging");
+        await using var site = await Website.StartAsync(0);
+        var url = Website.BaseUrl(site);
+
+        Assert.Null(await AppUpdate.FetchLatestAsync(url, _ => { }));
+
+        var bytes = RandomNumberGenerator.GetBytes(300_000);
+        using var http = new HttpClient();
+        (await http.PostAsJsonAsync(url + "/test/publish_release",
+            new { version = "1.2.3.4", bytes_b64 = Convert.ToBase64String(bytes) })).EnsureSuccessStatusCode();
+        var shown = -1;
+        var latest = await AppUpdate.FetchLatestAsync(url, p => shown = p);
+        Assert.NotNull(latest);
+        Assert.Equal(new Version(1, 2, 3, 4), latest.Value.Version);
+        Assert.Equal(bytes, File.ReadAllBytes(latest.Value.Path));
+        Assert.Equal(100, shown);
     }
 }
