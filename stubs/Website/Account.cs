@@ -86,6 +86,8 @@ public sealed class Account
     public Dictionary<string, DateTime> Shares { get; } = new();
     /// <summary>Remote-desktop sessions by sid.</summary>
     public Dictionary<string, RemoteSession> Remote { get; } = new();
+    /// <summary>Invitations from one PC of the account to another (PcLink.cs), by session id.</summary>
+    public Dictionary<long, PcLinkSession> PcLinks { get; } = new();
     /// <summary>The Windows release the site offers (release_latest.php): none unless a test publishes one.</summary>
     public (string Version, byte[] Bytes)? Release { get; set; }
     /// <summary>The account's devices seen on a PC's hotspot (hotspot.php clients): none unless a test adds one.</summary>

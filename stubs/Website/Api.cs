@@ -1,7 +1,7 @@
 // Stand-in for the website's API endpoints ({ApiBaseUrl}/api/*.php): sign-in, phone pairing, the
-// heartbeat, the plan, duplicate PCs, keys, remote-access signalling, share links, the hotspot's
-// clients and the release check. Only the endpoints and actions the program calls, answered in the
-// shapes it reads.
+// heartbeat, the plan, duplicate PCs, keys, remote-access signalling, the link between two PCs,
+// share links, the hotspot's clients and the release check. Only the endpoints and actions the
+// program calls, answered in the shapes it reads.
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -153,16 +153,13 @@ public static partial class Website
 
         Post(app, a, "remote.php", true, (b, me) => RemoteCall(a, b, me!));
 
-        // ---- remote access and share links: no phone ever offers a session here ----------------
+        // ---- remote access and share links: no phone ever offers a session here; another PC of ----
+        // ---- the account does (PcLink.cs) ------------------------------------------------------
 
-        Post(app, a, "rtc.php", true, (b, _) => Str(b, "action") switch
-        {
-            "poll" => Ok(new { sessions = Array.Empty<object>(), http_jobs = Array.Empty<object>(), guests = Array.Empty<object>(),
-                               relays = Array.Empty<object>(), ice_servers = Array.Empty<object>() }),
-            "candidates" => Ok(new { candidates = Array.Empty<object>() }),
-            "answer" or "candidate" or "close" or "http_result" => Ok(),
-            _ => BadAction(),
-        });
+        Post(app, a, "rtc.php", true, (b, me) => RtcCall(a, b, me!));
+
+        Post(app, a, "cloud/servers/{id}/invite", true, (b, me, ctx) =>
+            PcLinkCall(a, long.TryParse(ctx.Request.RouteValues["id"]?.ToString(), out var id) ? id : 0, b, me!));
 
         Post(app, a, "tuning.php", true, (_, _) => Ok(new { version = "stand-in-1", refresh_hours = 24, values = new { } }));
 

@@ -74,6 +74,9 @@ public static partial class Website
     /// program reads as "this device was removed"). Handlers run under the account's lock.
     /// </summary>
     static void Post(WebApplication app, Account account, string file, bool signedIn, Func<JsonElement, Device?, IResult> handler) =>
+        Post(app, account, file, signedIn, (b, me, _) => handler(b, me));
+
+    static void Post(WebApplication app, Account account, string file, bool signedIn, Func<JsonElement, Device?, HttpContext, IResult> handler) =>
         app.MapPost("/api/" + file, async (HttpContext ctx) =>
         {
             var body = await Body(ctx);
@@ -87,7 +90,7 @@ public static partial class Website
                     if (me == null) return Err(401, "This device is not signed in to the account.");
                     me.LastSeenUtc = DateTime.UtcNow;
                 }
-                return handler(body, me);
+                return handler(body, me, ctx);
             }
         });
 }

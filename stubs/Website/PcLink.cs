@@ -1,0 +1,102 @@
+// Stand-in for the website's signalling between two PCs of the account: the calling PC's side at
+// {ApiBaseUrl}/api/cloud/servers/{id}/invite (MainWindow.17's SignalingCall, for PcRtcLink), and the
+// other PC's side in rtc.php, where its RtcHost takes the offer as it takes a phone's. Only the
+// signalling is carried: the offer, the signed answer and the candidates of each side. No phone
+// ever offers a session here, so rtc.php's other lists stay empty.
+using System.Text.Json;
+using Microsoft.AspNetCore.Http;
+
+namespace WebsiteStandIn;
+
+/// <summary>One PC's invitation to another PC of the account.</summary>
+public sealed class PcLinkSession
+{
+    public long Id { get; init; }
+    public long CallerId { get; init; }
+    public long ServerId { get; init; }
+    public string? Offer { get; set; }
+    public string? OfferSig { get; set; }
+    /// <summary>Whether the other PC's rtc.php poll has collected the offer.</summary>
+    public bool Delivered { get; set; }
+    public string? Answer { get; set; }
+    public string? AnswerSig { get; set; }
+    public List<string> CallerCandidates { get; } = new();
+    public List<string> ServerCandidates { get; } = new();
+    public bool Closed { get; set; }
+}
+
+public static partial class Website
+{
+    /// <summary>Candidates with ids from 1, those after the id asked for.</summary>
+    static object Since(List<string> list, long after) =>
+        list.Select((c, i) => new { id = (long)i + 1, candidate = c }).Where(c => c.id > after).ToList();
+
+    /// <summary>The calling PC: invite, offer, candidate, candidates (with the answer once there), close.</summary>
+    static IResult PcLinkCall(Account a, long serverId, JsonElement b, Device me)
+    {
+        if (Str(b, "action") == "invite")
+        {
+            if (!a.Devices.TryGetValue(serverId, out var server) || server.Type != "windows" || server.Id == me.Id)
+                return Err(404, "No such PC on the account.");
+            var link = new PcLinkSession { Id = a.PcLinks.Count + 1, CallerId = me.Id, ServerId = serverId };
+            a.PcLinks[link.Id] = link;
+            return Ok(new { session = link.Id, ice_servers = Array.Empty<object>() });
+        }
+        if (!a.PcLinks.TryGetValue(Long(b, "session") ?? 0, out var s) || s.CallerId != me.Id || s.ServerId != serverId)
+            return Err(404, "No such session.");
+        switch (Str(b, "action"))
+        {
+            case "offer":
+                s.Offer = Str(b, "sdp");
+                s.OfferSig = Str(b, "sig");
+                return Ok();
+            case "candidate":
+                s.CallerCandidates.Add(Str(b, "candidate") ?? "");
+                return Ok();
+            case "candidates":
+                return Ok(new
+                {
+                    candidates = Since(s.ServerCandidates, Long(b, "after") ?? 0),
+                    answer = s.Answer == null ? null : new { sdp = s.Answer, sig = s.AnswerSig },
+                });
+            case "close":
+                s.Closed = true;
+                return Ok();
+            default: return BadAction();
+        }
+    }
+
+    /// <summary>rtc.php for the PC invited: the offers made to it, and its answer and candidates back.</summary>
+    static IResult RtcCall(Account a, JsonElement b, Device me)
+    {
+        PcLinkSession? Mine() =>
+            a.PcLinks.TryGetValue(Long(b, "session") ?? 0, out var s) && s.ServerId == me.Id ? s : null;
+
+        switch (Str(b, "action"))
+        {
+            case "poll":
+                var offers = a.PcLinks.Values.Where(s => s.ServerId == me.Id && s.Offer != null && !s.Delivered && !s.Closed).ToList();
+                foreach (var s in offers) s.Delivered = true;
+                return Ok(new
+                {
+                    sessions = offers.Select(s => new { session = s.Id, phone_id = s.CallerId, sdp = s.Offer, sig = s.OfferSig }).ToList(),
+                    http_jobs = Array.Empty<object>(), guests = Array.Empty<object>(),
+                    relays = Array.Empty<object>(), ice_servers = Array.Empty<object>(),
+                });
+            case "answer":
+                if (Mine() is { } answered) { answered.Answer = Str(b, "sdp"); answered.AnswerSig = Str(b, "sig"); }
+                return Ok();
+            case "candidate":
+                Mine()?.ServerCandidates.Add(Str(b, "candidate") ?? "");
+                return Ok();
+            case "candidates":
+                return Ok(new { candidates = Mine() is { } s1 ? Since(s1.CallerCandidates, Long(b, "after") ?? 0) : new List<object>() });
+            case "close":
+                if (Mine() is { } closed) closed.Closed = true;
+                return Ok();
+            case "http_result":
+                return Ok();
+            default: return BadAction();
+        }
+    }
+}
