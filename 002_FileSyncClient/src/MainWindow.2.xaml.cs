@@ -71,7 +71,7 @@ public sealed partial class MainWindow : Window
                 ActivityFeed.Finish(device, "stopped", "Went offline");
             else if (State("state") == "copying" && copied is { } done && total is { } all && done < all)
                 ActivityFeed.Report(device, name, "Copying from this PC",
-                    $"{done:N0} of {all:N0} files", TimeSpan.FromMinutes(5), def: "stopped");
+                    $"{done:N0} of {all:N0} files", TimeSpan.FromMinutes(5), stopHint: "stopped");
             else if (State("state") == "problem")
                 ActivityFeed.Finish(device, "problem", State("note"));
             else

@@ -6,9 +6,6 @@ using Microsoft.Win32;
 
 namespace FileSyncClient.Services;
 
-/// <summary>One thing in the inbox. A real file already has its path.</summary>
-public sealed record BrowserItem(string Kind, string? Url, string? Text, string? FilePath, string? Name);
-
 /// <summary>Things the browser extension has put aside to send to the phone, one folder per item.</summary>
 public static class BrowserInbox
 {
@@ -69,6 +66,35 @@ public static class BrowserInbox
         if (!string.Equals(Path.GetDirectoryName(path), Path.GetFullPath(holder), StringComparison.OrdinalIgnoreCase))
             throw new ArgumentException("The name must be a plain file name.", nameof(name));
         return path;
+    }
+
+    /// <summary>
+    /// What the extension's host has put aside since the last look, each once. An item's folder
+    /// holds item.json (kind, text, title, name) and, for a file, the file under that name; the
+    /// folder stays until Done. The app's own clip- folders are handed along directly, not taken here.
+    /// </summary>
+    public static List<BrowserItem> Take()
+    {
+        var items = new List<BrowserItem>();
+        if (!Directory.Exists(Dir)) return items;
+        foreach (var dir in Directory.GetDirectories(Dir).Order(StringComparer.Ordinal))
+        {
+            var json = Path.Combine(dir, "item.json");
+            if (Path.GetFileName(dir).StartsWith("clip-") || !File.Exists(json)) continue;
+            try
+            {
+                var item = JsonSerializer.Deserialize<BrowserItem>(File.ReadAllText(json), new JsonSerializerOptions(JsonSerializerDefaults.Web));
+                File.Delete(json);
+                if (item is null) continue;
+                items.Add(item.Kind == "file" && item.Name is { } name ? item with { FilePath = PathIn(dir, name) } : item);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or ArgumentException)
+            {
+                AppLog.Warn("browser", $"Could not read an item from the browser: {ex.Message}");
+            }
+        }
+        Sweep();
+        return items;
     }
 
     public static void Done(BrowserItem item)

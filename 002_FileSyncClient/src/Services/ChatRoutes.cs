@@ -272,7 +272,7 @@ public static class ChatRoutes
          if (file is null) return Fail(404, "File not found.");
 
          string root = Path.GetFullPath(chat.ChatFolder);
-         string path = Path.GetFullPath(Path.Combine(root, file.Value.Relative));
+         string path = Path.GetFullPath(Path.Combine(root, file.Value.Path));
          // The stored value was written by this server, but a query that misbehaves must
          // never turn into serving something outside the folder.
          if (!path.StartsWith(root.TrimEnd('\\') + '\\', StringComparison.OrdinalIgnoreCase)
@@ -294,7 +294,7 @@ public static class ChatRoutes
             }
             ContentTypes.TryGetContentType(path, out string? type);
             string contentType = type ?? "application/octet-stream";
-            string? fileName = file.Value.Name;
+            string? fileName = file.Value.FileName;
             return Results.File(EncryptedFile.Open(path, encryption.Resolver), contentType,
                fileName, enableRangeProcessing: true);
          }

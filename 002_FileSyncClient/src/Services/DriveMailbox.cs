@@ -6,7 +6,7 @@ namespace FileSyncClient.Services;
 /// <summary>
 /// Received is a long, so byte counts beyond int range fit.
 /// </summary>
-public record DriveReceiveResult(ReceiveStatus Status, long Received, string Name);
+public record DriveReceiveResult(ReceiveStatus Status, long Received, string Name = "");
 
 public sealed class DriveException : Exception
 {

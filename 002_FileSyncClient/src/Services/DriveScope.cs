@@ -126,6 +126,9 @@ public sealed class DriveScope(DriveStore drive)
             || s.Length <= 2 && s[0].Equals(SharedWithMe, StringComparison.OrdinalIgnoreCase);
     }
 
+    /// <summary>A view as the log names it: whose Drive, then the path in it.</summary>
+    public string Label(string owner, string virt) => string.Join('/', [owner, .. Segs(virt)]);
+
     /// <summary>The physical path for a view. Throws <see cref="DriveException"/> when there is none to give  -  a grant that was revoked.</summary>
     public string Physical(long userId, string name, string virt) => this.MapPath(userId, name, virt, write: false);
 

@@ -744,6 +744,21 @@ public sealed partial class DriveStore(Func<string> rootFolder)
         }
     }
 
+    /// Erases what has been in the Bin longer than BinDays; looked at no more than once an hour.
+    private void PurgeExpired()
+    {
+        if (DateTime.UtcNow - _lastPurge < TimeSpan.FromHours(1)) return;
+        _lastPurge = DateTime.UtcNow;
+        lock (BinLock)
+        {
+            var bin = ReadBin();
+            var expired = bin.Where(r => r.DeletedUtc < DateTime.UtcNow.AddDays(-BinDays)).ToList();
+            if (expired.Count == 0) return;
+            foreach (var rec in expired) { Erase(rec); bin.Remove(rec); }
+            WriteBin(bin);
+        }
+    }
+
     /// Items in the Bin, newest first. Items older than BinDays are purged for good.
     public List<BinEntry> Bin()
     {

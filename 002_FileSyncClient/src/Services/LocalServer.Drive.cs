@@ -75,19 +75,16 @@ partial class LocalServer {
                 long.TryParse(ctx.Request.Headers["X-Offset"], out long offset);
                 if (total - offset > drive.FreeBytes())
                     return Failed("Not enough free space on the PC.", 507);
-                // The option rides with the first piece, so a file the user asked to be encrypted
-                // is in place before there is any plain part of it for a backup to pick up .
-                string locked = ctx.Request.Query["locked"] == "1" ? scope.Locked(owner) : null;
-                var result = await drive.ReceiveAsync(full, hash, offset, total, ctx.Request.Body, ctx.RequestAborted,
-                    ctx.Request.Query["encrypt"] == "1", locked);
+                // DriveStore takes no encrypt or locked option: a new file is protected by its TransformIncoming.
+                var result = await drive.ReceiveAsync(full, hash, offset, total, ctx.Request.Body, ctx.RequestAborted);
                 ctx.Response.Headers["X-Received"] = result.Received.ToString();
                 AppLog.Info("drive", $"Upload from device {ctx.Items["device"]}: {result.Status} - {scope.Label(owner, path)}");
                 return result.Status switch {
-                    DriveReceive.ReceiveStatus.Complete => Results.Json(new { result = "stored" }, statusCode: 201),
-                    DriveReceive.ReceiveStatus.AlreadyHave => Results.Json(new { result = "already_have" }),
-                    DriveReceive.ReceiveStatus.OffsetMismatch => Results.Json(new { error = "Wrong offset.", received = result.Received }, statusCode: 409),
-                    DriveReceive.ReceiveStatus.Partial => Results.Json(new { result = "partial", received = result.Received }, statusCode: 202),
-                    DriveReceive.ReceiveStatus.Locked => drive.DriveLocked()
+                    ReceiveStatus.Complete => Results.Json(new { result = "stored" }, statusCode: 201),
+                    ReceiveStatus.AlreadyHave => Results.Json(new { result = "already_have" }),
+                    ReceiveStatus.OffsetMismatch => Results.Json(new { error = "Wrong offset.", received = result.Received }, statusCode: 409),
+                    ReceiveStatus.Partial => Results.Json(new { result = "partial", received = result.Received }, statusCode: 202),
+                    ReceiveStatus.Locked => encryption.DriveLocked()
                         ? Results.Json(new { error = "The Drive cannot be unlocked here. Encrypt or unlock it on the phone that started it.", code = "pc_locked" }, statusCode: 423)
                         : Failed("Your phone lost access to this encryption password, so nothing stored locked was accepted. Sign out and back in with your username and password.", 423),
                     _ => Results.Json(new { error = "Hash mismatch. Upload it again from the start." }, statusCode: 422)

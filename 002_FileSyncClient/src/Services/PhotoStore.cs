@@ -476,6 +476,13 @@ public sealed class PhotoStore
     public (long Count, long LastSeq) ReplicaSummary() =>
         Query("SELECT COUNT(*), COALESCE(MAX(seq), 0) FROM photos", r => (r.GetInt64(0), r.GetInt64(1)))[0];
 
+    /// <summary>Every photo after a change number, locked ones too, for the duplicate PC.</summary>
+    public List<Replica.ReplicaPhoto> ReplicaPhotos(long afterSeq, int limit, Func<string, bool> fromPeer) =>
+        Query($"SELECT {Columns} FROM photos WHERE seq > $after ORDER BY seq LIMIT $l", ReadIndexed,
+            ("$after", afterSeq), ("$l", Math.Clamp(limit, 1, 1000)))
+        .Select(i => new Replica.ReplicaPhoto(i.Seq, i.Hash, i.Name, i.Taken, i.Size, i.Type, i.Owner,
+            i.Space ? i.Album : null, i.Locked, i.Enc, fromPeer(i.Hash))).ToList();
+
     public DateTime IndexChangedUtc() { lock (_gate) return _changed; }
 
     /// <summary>The photos stored under a library root, with paths relative to it, and which of

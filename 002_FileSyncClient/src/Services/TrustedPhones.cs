@@ -165,6 +165,10 @@ public static class TrustedPhones
         }
     }
 
+    public static Dictionary<long, string> PhoneFolders() { lock (_lock) return new(_saved.Folders); }
+
+    public static Dictionary<string, long> FolderOwners() { lock (_lock) return new(_saved.Owners); }
+
     /// <summary>A duplicate PC files each phone's photos in the same folders as the main PC.</summary>
     public static void AdoptFolders(Dictionary<long, string>? phoneFolders)
     {

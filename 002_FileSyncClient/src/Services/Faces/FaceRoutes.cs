@@ -52,14 +52,14 @@ public static class FaceRoutes
         {
             var s = faces.Settings(user);
             var t = faces.Totals(user);
-            var (total, left) = scanner.Progress(user);
+            var (done, total) = scanner.Progress(user);
             return Task.FromResult(Results.Json(new
             {
                 enabled = s.Enabled,
                 ask_level = s.AskLevel,
                 rev = s.Rev,
                 scanning = s.Enabled && scanner.IsScanning(user),
-                photos_total = total, photos_left = left,
+                photos_total = total, photos_left = total - done,
                 people = t.People, questions = t.Questions, faces = t.Faces,
             }));
         }));

@@ -97,13 +97,13 @@ public static class OcrRoutes
                 return Results.Json(new { error = "Unknown phone." }, statusCode: 400);
             try
             {
-                var (total, left) = scanner.Progress();
+                var (done, total) = scanner.Progress();
                 var (all, summarised) = ocr.Counts();
                 return Results.Json(new
                 {
                     scanning = scanner.IsScanning,
                     photos_total = total,
-                    photos_left = left,
+                    photos_left = total - done,
                     read = all,
                     with_text = summarised,
                 });
