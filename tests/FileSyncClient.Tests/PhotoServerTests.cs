@@ -55,11 +55,17 @@ public sealed class PhotoServerTests : IAsyncLifetime
         try { Directory.Delete(_root, true); } catch (IOException) { }
     }
 
-    static string Sha(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
+    internal static string Sha(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
+
+    Task<HttpResponseMessage> Send(long device, ECDsa key, HttpMethod method, string target, byte[]? body = null,
+        string? contentHash = null, Action<HttpRequestMessage>? headers = null) =>
+        Signed(_http, device, key, method, target, body, contentHash, headers);
 
     // Signs METHOD\nRawTarget\nX-Time\nbodyhash, where a PUT's body hash is its X-Content-Sha256.
-    Task<HttpResponseMessage> Send(long device, ECDsa key, HttpMethod method, string target, byte[]? body = null,
-        string? contentHash = null, Action<HttpRequestMessage>? headers = null)
+    // The other server tests sign their phones' requests with it too.
+    internal static Task<HttpResponseMessage> Signed(HttpClient http, long device, ECDsa key, HttpMethod method, string target,
+        byte[]? body = null, string? contentHash = null, Action<HttpRequestMessage>? headers = null,
+        HttpCompletionOption completion = HttpCompletionOption.ResponseContentRead)
     {
         var req = new HttpRequestMessage(method, target);
         long time = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
@@ -72,7 +78,7 @@ public sealed class PhotoServerTests : IAsyncLifetime
         req.Headers.Add("X-Sig", Convert.ToBase64String(
             key.SignData(Encoding.UTF8.GetBytes($"{method.Method}\n{target}\n{time}\n{bodyHash}"), HashAlgorithmName.SHA256)));
         headers?.Invoke(req);
-        return _http.SendAsync(req);
+        return http.SendAsync(req, completion);
     }
 
     Task<HttpResponseMessage> AnnaSends(HttpMethod method, string target, byte[]? body = null) =>

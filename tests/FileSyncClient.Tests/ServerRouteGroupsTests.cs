@@ -1,0 +1,241 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using FileSyncClient.Services;
+using FileSyncClient.Services.Apps;
+using FileSyncClient.Services.Plan;
+using FileSyncClient.Services.ToPhone;
+using Xunit;
+
+namespace FileSyncClient.Tests;
+
+/// <summary>
+/// The chat, to-phone, apps and Drive route groups of LocalServer on 127.0.0.1, with the stores
+/// MainWindow gives it, and phones signing as PhotoServerTests signs them.
+/// </summary>
+[Collection("Network")]
+public sealed class ServerRouteGroupsTests : IAsyncLifetime
+{
+    const long Anna = 101, Ben = 202;
+    readonly string _root = Path.Combine(Path.GetTempPath(), "routegroups-" + Guid.NewGuid().ToString("N"));
+    readonly ECDsa _annaKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+    readonly ECDsa _benKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+    readonly LocalServer _server = new();
+    readonly HttpClient _http = new(new HttpClientHandler
+    {
+        ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator,
+    }) { BaseAddress = new Uri($"https://127.0.0.1:{LocalServer.Port}") };
+    readonly PlanState _plan = new(null);
+    EncryptionManager _encryption = null!;
+    ChatService _chat = null!;
+    ToPhoneStore _toPhone = null!;
+
+    public async Task InitializeAsync()
+    {
+        string data = Path.Combine(_root, "data");
+        var settings = new AppSettings { PhotosFolder = Path.Combine(_root, "Photos"), DeviceName = "Test PC" };
+        settings.EnsureKeyPair();
+        TrustedPhones.Init(data, settings.PhotosFolder);
+        TrustedPhones.Update([
+            new PairedDevice { Id = Anna, Name = "Pixel", Type = "android", UserId = 7, UserName = "Anna",
+                PublicKey = Convert.ToBase64String(_annaKey.ExportSubjectPublicKeyInfo()) },
+            new PairedDevice { Id = Ben, Name = "Galaxy", Type = "android", UserId = 8, UserName = "Ben",
+                PublicKey = Convert.ToBase64String(_benKey.ExportSubjectPublicKeyInfo()) },
+        ]);
+        var store = new PhotoStore(settings.AllPhotoFolders, settings.BackupFolders, data,
+            settings.GetOrCreateSpace, settings.SpaceFolders);
+        _encryption = new EncryptionManager(data);
+        store.Keys = _encryption;
+        _chat = new ChatService(new ChatStore(Path.Combine(data, "chat.db")), () => Path.Combine(_root, "Chat"));
+        _chat.Store.RememberPeople(TrustedPhones.People());
+        _toPhone = new ToPhoneStore(Path.Combine(data, "to-phone.db"), Path.Combine(_root, "Staged"));
+        await _server.StartAsync(settings, store, new DriveStore(() => Path.Combine(_root, "Drive")), _chat,
+            _encryption, () => Task.CompletedTask, toPhone: _toPhone, plan: _plan,
+            apps: new AppGrantStore(Path.Combine(data, "apps.json")));
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _server.StopAsync();
+        _http.Dispose();
+        try { Directory.Delete(_root, true); } catch (IOException) { }
+    }
+
+    Task<HttpResponseMessage> Anna_(HttpMethod method, string target, object? body = null) =>
+        PhotoServerTests.Signed(_http, Anna, _annaKey, method, target, body is null ? null : JsonSerializer.SerializeToUtf8Bytes(body));
+
+    static async Task<JsonElement> Body(HttpResponseMessage r) => await r.Content.ReadFromJsonAsync<JsonElement>();
+
+    [Fact]
+    public async Task ChatMessagesAreSentListedSeenAndStreamedLive()
+    {
+        string convo = ChatStore.DirectId(7, 8);
+        using var stream = await PhotoServerTests.Signed(_http, Ben, _benKey, HttpMethod.Get, "/v1/chat/stream",
+            completion: HttpCompletionOption.ResponseHeadersRead);
+        Assert.Equal("text/event-stream", stream.Content.Headers.ContentType?.MediaType);
+        using var reader = new StreamReader(await stream.Content.ReadAsStreamAsync());
+        Assert.Equal("event: hello", await reader.ReadLineAsync());
+
+        var sent = await Anna_(HttpMethod.Post, "/v1/chat/send", new { convo, client_id = "c1", body = "Dinner at 7?" });
+        Assert.Equal(HttpStatusCode.Created, sent.StatusCode);
+        long id = (await Body(sent)).GetProperty("id").GetInt64();
+
+        // Ben's open stream gets the message without asking.
+        var live = new StringBuilder();
+        using (var limit = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
+            while (!live.ToString().Contains("Dinner at 7?"))
+                live.AppendLine(await reader.ReadLineAsync(limit.Token));
+
+        var listed = await Body(await PhotoServerTests.Signed(_http, Ben, _benKey, HttpMethod.Get, $"/v1/chat/messages?convo={convo}"));
+        Assert.Equal(id, listed.GetProperty("messages").EnumerateArray().Single().GetProperty("id").GetInt64());
+        var seen = await PhotoServerTests.Signed(_http, Ben, _benKey, HttpMethod.Post, "/v1/chat/seen",
+            JsonSerializer.SerializeToUtf8Bytes(new { convo, up_to = id }));
+        Assert.Equal(0, (await Body(seen)).GetProperty("unread").GetInt32());
+        Assert.Equal("seen", _chat.Store.Get(id, 7)!.Status);
+
+        // Someone who is not in the chat cannot post in it or read it.
+        Assert.Equal(HttpStatusCode.Forbidden, (await Anna_(HttpMethod.Post, "/v1/chat/send",
+            new { convo = ChatStore.DirectId(8, 9), client_id = "c2", body = "hi" })).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await Anna_(HttpMethod.Get, $"/v1/chat/messages?convo={ChatStore.DirectId(8, 9)}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task AFileStagedForThePhoneIsWaitingDownloadsAndIsAcknowledged()
+    {
+        string file = Path.Combine(_root, "notes.txt");
+        Directory.CreateDirectory(_root);
+        byte[] bytes = RandomNumberGenerator.GetBytes(70_000);
+        File.WriteAllBytes(file, bytes);
+        var phone = new PhoneChoice(Anna, "Pixel", "Anna", 7, true, "lan", true, true);
+        Assert.Null(new ToPhoneSender(_toPhone, _encryption, "Test PC").Stage(file, phone));
+
+        var pending = (await Body(await Anna_(HttpMethod.Get, "/v1/to-phone/pending"))).GetProperty("items");
+        var item = pending.EnumerateArray().Single();
+        Assert.Equal(("notes.txt", 70_000L), (item.GetProperty("name").GetString(), item.GetProperty("size").GetInt64()));
+        long id = item.GetProperty("id").GetInt64();
+        var waited = (await Body(await Anna_(HttpMethod.Get, "/v1/to-phone/wait?seconds=1"))).GetProperty("items");
+        Assert.Equal(id, waited.EnumerateArray().Single().GetProperty("id").GetInt64());
+        // Ben's phone has nothing waiting.
+        Assert.Equal(0, (await Body(await PhotoServerTests.Signed(_http, Ben, _benKey, HttpMethod.Get, "/v1/to-phone/pending")))
+            .GetProperty("items").GetArrayLength());
+
+        var download = await Anna_(HttpMethod.Get, $"/v1/to-phone/file?id={id}");
+        if (OperatingSystem.IsWindows())
+        {
+            Assert.Equal(bytes, await download.Content.ReadAsByteArrayAsync());
+            // The rest of the file from an offset, as a resumed download asks for it.
+            var rest = await PhotoServerTests.Signed(_http, Anna, _annaKey, HttpMethod.Get, $"/v1/to-phone/file?id={id}",
+                headers: r => r.Headers.Range = new(60_000, null));
+            Assert.Equal(HttpStatusCode.PartialContent, rest.StatusCode);
+            Assert.Equal(bytes[60_000..], await rest.Content.ReadAsByteArrayAsync());
+        }
+        else
+        {
+            // Windows path rules stay: ToPhoneStore.FullPath wants a "\" after the staging folder.
+            Assert.Equal(HttpStatusCode.NotFound, download.StatusCode);
+        }
+
+        // Another phone cannot finish Anna's item; Anna's ack clears it.
+        Assert.Equal(HttpStatusCode.NotFound, (await PhotoServerTests.Signed(_http, Ben, _benKey, HttpMethod.Post, "/v1/to-phone/ack",
+            JsonSerializer.SerializeToUtf8Bytes(new { id, result = "saved" }))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await Anna_(HttpMethod.Post, "/v1/to-phone/ack", new { id, result = "saved" })).StatusCode);
+        Assert.Equal(0, (await Body(await Anna_(HttpMethod.Get, "/v1/to-phone/pending"))).GetProperty("items").GetArrayLength());
+    }
+
+    // A service signs "1\nMETHOD\ntarget\ntime\nnonce\nbodyhash" with its own key, as AppAuth checks.
+    Task<HttpResponseMessage> Service(ECDsa key, string keyId, string target, string nonce)
+    {
+        var req = new HttpRequestMessage(HttpMethod.Get, target);
+        long time = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        req.Headers.Add("X-FS-Version", "1");
+        req.Headers.Add("X-Key", keyId);
+        req.Headers.Add("X-Time", time.ToString());
+        req.Headers.Add("X-Nonce", nonce);
+        req.Headers.Add("X-Sig", Convert.ToBase64String(key.SignData(
+            Encoding.UTF8.GetBytes($"1\nGET\n{target}\n{time}\n{nonce}\n{PhotoServerTests.Sha([])}"), HashAlgorithmName.SHA256)));
+        return _http.SendAsync(req);
+    }
+
+    [Fact]
+    public async Task AServiceAsksThePhoneAllowsItAndTheServiceSignsItsRequests()
+    {
+        using var serviceKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var asked = await _http.PostAsync("/v1/app-ask", new ByteArrayContent(JsonSerializer.SerializeToUtf8Bytes(new
+        {
+            public_key = Convert.ToBase64String(serviceKey.ExportSubjectPublicKeyInfo()), name = "Backup tool", domain = "backup.example",
+        })) { Headers = { ContentType = new("application/json") } });
+        Assert.Equal(HttpStatusCode.Created, asked.StatusCode);
+        var ask = await Body(asked);
+        string id = ask.GetProperty("id").GetString()!, code = ask.GetProperty("code").GetString()!;
+        Assert.Equal("pending", (await Body(await _http.GetAsync($"/v1/app-ask/{id}"))).GetProperty("state").GetString());
+
+        var waiting = (await Body(await Anna_(HttpMethod.Get, "/v1/app-requests"))).EnumerateArray().Single();
+        Assert.Equal("Backup tool", waiting.GetProperty("name").GetString());
+        // The answer also prepares the service's Drive folder, which the Windows path check refuses
+        // on Linux; the grant is made before that, and the service sees it below.
+        await Anna_(HttpMethod.Post, "/v1/app-requests/answer", new { code, allow = true, quota_mb = 250 });
+        var allowed = await Body(await _http.GetAsync($"/v1/app-ask/{id}"));
+        Assert.Equal("allowed", allowed.GetProperty("state").GetString());
+        string keyId = allowed.GetProperty("key_id").GetString()!;
+
+        var info = await Body(await Service(serviceKey, keyId, "/v1/app/info", "nonce-0000000000001"));
+        Assert.Equal(("Backup tool", keyId, false), (info.GetProperty("name").GetString(), info.GetProperty("key_id").GetString(),
+            info.GetProperty("locked").GetBoolean()));
+        var space = await Service(serviceKey, keyId, "/v1/app/space", "nonce-0000000000002");
+        if (OperatingSystem.IsWindows())
+            Assert.Equal(250L * 1024 * 1024, (await Body(space)).GetProperty("quota").GetInt64());
+        else
+            Assert.Equal(HttpStatusCode.BadRequest, space.StatusCode);   // the Drive's backslash rule
+
+        // The same nonce again is a replay; another key cannot sign for this one.
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Service(serviceKey, keyId, "/v1/app/info", "nonce-0000000000001")).StatusCode);
+        using var stranger = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await Service(stranger, keyId, "/v1/app/info", "nonce-0000000000003")).StatusCode);
+    }
+
+    [Fact]
+    public async Task ThePhoneListsTheTopOfItsDriveAndMakesAFolderThere()
+    {
+        var made = await Anna_(HttpMethod.Post, "/v1/drive/folder?path=Trips");
+        var top = await Anna_(HttpMethod.Get, "/v1/drive?path=");
+        if (OperatingSystem.IsWindows())
+        {
+            Assert.Equal(HttpStatusCode.OK, made.StatusCode);
+            var names = (await Body(top)).EnumerateArray().Select(e => e.GetProperty("name").GetString()).ToList();
+            Assert.Equal(["Shared", "Trips"], names);
+        }
+        else
+        {
+            // Windows path rules stay: below the Drive folder, Resolve wants a "\" after it.
+            Assert.Equal(HttpStatusCode.BadRequest, made.StatusCode);
+            Assert.Equal("That path is outside the Drive.", (await Body(top)).GetProperty("error").GetString());
+        }
+        // Only a paired phone has a Drive.
+        using var stranger = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await PhotoServerTests.Signed(_http, 999, stranger, HttpMethod.Get, "/v1/drive?path=")).StatusCode);
+    }
+
+    [Fact]
+    public async Task APlanWithoutDriveOrChatRefusesTheirWritesButNotTheirReads()
+    {
+        _plan.Update(JsonDocument.Parse("""{"phones":[{"id":101,"user_id":7,"features":{"drive":0,"chat":0}}]}""").RootElement);
+        string convo = ChatStore.DirectId(7, 8);
+
+        var send = await Anna_(HttpMethod.Post, "/v1/chat/send", new { convo, client_id = "p1", body = "hi" });
+        Assert.Equal(HttpStatusCode.Forbidden, send.StatusCode);
+        var refused = await Body(send);
+        Assert.Equal(("plan_locked", "chat"), (refused.GetProperty("code").GetString(), refused.GetProperty("feature").GetString()));
+        var folder = await Anna_(HttpMethod.Post, "/v1/drive/folder?path=Trips");
+        Assert.Equal(HttpStatusCode.Forbidden, folder.StatusCode);
+        Assert.Equal("plan_locked", (await Body(folder)).GetProperty("code").GetString());
+        Assert.Empty(_chat.Store.Messages(convo, 7));
+
+        Assert.Equal(HttpStatusCode.OK, (await Anna_(HttpMethod.Get, $"/v1/chat/messages?convo={convo}")).StatusCode);
+        Assert.NotEqual(HttpStatusCode.Forbidden, (await Anna_(HttpMethod.Get, "/v1/drive?path=")).StatusCode);
+        // Ben's plan is the owner's: none, so everything is open to him.
+        Assert.Equal(HttpStatusCode.Created, (await PhotoServerTests.Signed(_http, Ben, _benKey, HttpMethod.Post, "/v1/chat/send",
+            JsonSerializer.SerializeToUtf8Bytes(new { convo, client_id = "p2", body = "hi" }))).StatusCode);
+    }
+}
