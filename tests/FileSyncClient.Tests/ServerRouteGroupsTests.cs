@@ -6,6 +6,7 @@ using System.Text.Json;
 using FileSyncClient.Services;
 using FileSyncClient.Services.Apps;
 using FileSyncClient.Services.Plan;
+using FileSyncClient.Services.Replica;
 using FileSyncClient.Services.ToPhone;
 using Xunit;
 
@@ -31,11 +32,12 @@ public sealed class ServerRouteGroupsTests : IAsyncLifetime
     EncryptionManager _encryption = null!;
     ChatService _chat = null!;
     ToPhoneStore _toPhone = null!;
+    AppSettings _settings = null!;
 
     public async Task InitializeAsync()
     {
         string data = Path.Combine(_root, "data");
-        var settings = new AppSettings { PhotosFolder = Path.Combine(_root, "Photos"), DeviceName = "Test PC" };
+        var settings = _settings = new AppSettings { PhotosFolder = Path.Combine(_root, "Photos"), DeviceName = "Test PC" };
         settings.EnsureKeyPair();
         TrustedPhones.Init(data, settings.PhotosFolder);
         TrustedPhones.Update([
@@ -51,9 +53,11 @@ public sealed class ServerRouteGroupsTests : IAsyncLifetime
         _chat = new ChatService(new ChatStore(Path.Combine(data, "chat.db")), () => Path.Combine(_root, "Chat"));
         _chat.Store.RememberPeople(TrustedPhones.People());
         _toPhone = new ToPhoneStore(Path.Combine(data, "to-phone.db"), Path.Combine(_root, "Staged"));
-        await _server.StartAsync(settings, store, new DriveStore(() => Path.Combine(_root, "Drive")), _chat,
-            _encryption, () => Task.CompletedTask, toPhone: _toPhone, plan: _plan,
-            apps: new AppGrantStore(Path.Combine(data, "apps.json")));
+        var drive = new DriveStore(() => Path.Combine(_root, "Drive"));
+        var shares = new ShareStore(Path.Combine(data, "shares.json"));
+        await _server.StartAsync(settings, store, drive, _chat, _encryption, () => Task.CompletedTask, toPhone: _toPhone,
+            replica: new ReplicaProvider(settings, store, drive, shares, null, new ReplicaState(Path.Combine(data, "replica.json")), _encryption),
+            plan: _plan, apps: new AppGrantStore(Path.Combine(data, "apps.json")));
     }
 
     public async Task DisposeAsync()
@@ -237,5 +241,42 @@ public sealed class ServerRouteGroupsTests : IAsyncLifetime
         // Ben's plan is the owner's: none, so everything is open to him.
         Assert.Equal(HttpStatusCode.Created, (await PhotoServerTests.Signed(_http, Ben, _benKey, HttpMethod.Post, "/v1/chat/send",
             JsonSerializer.SerializeToUtf8Bytes(new { convo, client_id = "p2", body = "hi" }))).StatusCode);
+    }
+
+    [Fact]
+    public async Task TheOtherPcOfThePairReadsThisPcsLibraryAndAPhoneCannot()
+    {
+        byte[] photo = RandomNumberGenerator.GetBytes(3000);
+        string hash = PhotoServerTests.Sha(photo);
+        Assert.Equal(HttpStatusCode.Created, (await PhotoServerTests.Signed(_http, Anna, _annaKey, HttpMethod.Put,
+            $"/v1/photos/{hash}?name=beach.jpg&taken=2024-07-01T10:00:00Z", photo, hash,
+            r => r.Headers.Add("X-Total-Size", photo.Length.ToString()))).StatusCode);
+        using var copyKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        TrustedPhones.UpdatePeers([new ReplicaPeerInfo { Id = 303, Name = "Copy PC", Role = "copy",
+            PublicKey = Convert.ToBase64String(copyKey.ExportSubjectPublicKeyInfo()) }]);
+
+        // The copy finds this PC by address and trusts it by the key it was paired with.
+        using var peer = await HttpReplicaPeer.FindAsync(303, copyKey, _settings.PublicKey, ["127.0.0.1"], LocalServer.Port, default);
+        Assert.NotNull(peer);
+        var info = await peer.InfoAsync(default);
+        Assert.Equal(("Test PC", 1L), (info.Name, info.Photos));
+        var page = await peer.PhotosAsync(null, 10, default);
+        var listed = Assert.Single(page.Items);
+        Assert.Equal((hash, 3000L, "beach.jpg", false), (listed.Hash, listed.Size, listed.Name, listed.FromPeer));
+        Assert.True(page.Done);
+        Assert.Empty((await peer.PhotosAsync(page.Next, 10, default)).Items);
+
+        // A photo is fetched whole or from where an earlier fetch stopped.
+        using (var rest = await peer.OpenPhotoAsync(hash, 1000, default))
+        using (var copy = new MemoryStream())
+        {
+            await rest!.CopyToAsync(copy);
+            Assert.Equal(photo[1000..], copy.ToArray());
+        }
+        Assert.Null(await peer.OpenPhotoAsync(PhotoServerTests.Sha([1, 2]), 0, default));
+        Assert.Null(await peer.FacesAsync(7, default));
+
+        // A phone of the account is not the other PC.
+        Assert.Equal(HttpStatusCode.Forbidden, (await Anna_(HttpMethod.Get, "/v1/replica/info")).StatusCode);
     }
 }

@@ -7,8 +7,8 @@ namespace FileSyncClient.Services.Replica;
 /// HttpReplicaPeer reads: over the photos, the Drive, the share links and the named faces.
 /// FromPeer marks what this PC itself got from the other PC (ReplicaState), so it is not copied back.
 /// </summary>
-public sealed class ReplicaProvider(AppSettings settings, PhotoStore photos, DriveStore drive, ShareStore shares,
-    FaceStore faces, ReplicaState state, EncryptionManager encryption)
+public sealed class ReplicaProvider(AppSettings settings, PhotoStore photos, DriveStore drive, ShareStore? shares,
+    FaceStore? faces, ReplicaState state, EncryptionManager encryption)
 {
     public ReplicaInfo Info()
     {
