@@ -141,6 +141,18 @@ public sealed class ServerRouteGroupsTests : IAsyncLifetime
             Assert.Equal(HttpStatusCode.NotFound, download.StatusCode);
         }
 
+        // The phone pauses; the PC asks it to carry on, through the commands it polls; it does.
+        Assert.Equal(HttpStatusCode.OK, (await Anna_(HttpMethod.Post, "/v1/to-phone/state", new { id, state = "paused" })).StatusCode);
+        var paused = TransferProgress.Active().Single(t => t.Key == $"to:{id}");
+        Assert.Equal(("paused", "phone", TransferKind.ToPhone), (paused.State, paused.StateBy, paused.Kind));
+        TransferProgress.RequestCommand($"to:{id}", "resume");
+        var command = (await Body(await Anna_(HttpMethod.Get, "/v1/to-phone/pending"))).GetProperty("commands").EnumerateArray().Single();
+        Assert.Equal(($"to:{id}", "resume"), (command.GetProperty("key").GetString(), command.GetProperty("cmd").GetString()));
+        await Anna_(HttpMethod.Post, "/v1/to-phone/state", new { id, state = "resumed" });
+        var resumed = TransferProgress.Active().Single(t => t.Key == $"to:{id}");
+        Assert.Equal(("", "pc", ""), (resumed.State, resumed.StateBy, resumed.Command));
+        Assert.Equal(HttpStatusCode.BadRequest, (await Anna_(HttpMethod.Post, "/v1/to-phone/state", new { id, state = "stopped" })).StatusCode);
+
         // Another phone cannot finish Anna's item; Anna's ack clears it.
         Assert.Equal(HttpStatusCode.NotFound, (await PhotoServerTests.Signed(_http, Ben, _benKey, HttpMethod.Post, "/v1/to-phone/ack",
             JsonSerializer.SerializeToUtf8Bytes(new { id, result = "saved" }))).StatusCode);
