@@ -164,6 +164,6 @@ public sealed partial class MainWindow : Window
         if (dest == null || !CheckNewFolder(dest)) return;
         await RunFolderOperationAsync($"Moving {chosen.Count} person(s)' photos to {dest}…",
             (store, progress) => store.MoveFromPath(path, dest, ownerSet.Contains, progress),
-            () => SaveFolderMoveupdateList(dest));
+            () => SaveFolderMoveupdateList(dest, isBackup));
     }
 }

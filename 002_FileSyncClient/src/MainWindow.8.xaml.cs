@@ -512,13 +512,13 @@ namespace FileSyncClient
             UpdateTierBadge();
             RefreshDriveWarning();
             // Started without awaiting, so a slow import or sync does not delay the heartbeat.
-            _ = Task.Run(_autoCopyUpload.Import); // new backup folders come in
+            _ = Task.Run(() => _library?.Tick()); // new backup folders come in
 
-            _ = Task.Run(PushMissingProfileAsync);
+            _ = Task.Run(() => ProfileStore.EnsureOwner(_settings));
             // The store is copied into a local so the background sync keeps the store of this
             // moment, even if setup later sets _store to null.
-            StorageAnalysis? photos = _store;
-            if (photos != null) _ = Task.Run(() => _google.SyncAsync(photos));
+            PhotoStore? photos = _store;
+            if (photos != null) _ = Task.Run(photos.SyncBackups);
             if (_store != null) StartWatchers();
             try
             {
