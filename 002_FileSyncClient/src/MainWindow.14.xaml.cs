@@ -167,7 +167,7 @@ public sealed partial class MainWindow : Window
             // Without a pick, the start result replaces the status text, and null keeps the
             // default message. With a pick, the client list is shown first and the start result
             // follows afterwards.
-            if (!pick) status.Text = (await _hotspot.TryStartAsync() ?? "Switching on the hotspot…")!;
+            if (!pick) await new HotspotInvitation(this, dialog, progress, status, image, qrBox, names, clients).StartHotspotAsync();
             clients!.Start();
             _ = ShowHotspotClientListAsync(_duplicateEchoAddress, names,
                 titleFor: addr => ClientTitle(addr, pick));

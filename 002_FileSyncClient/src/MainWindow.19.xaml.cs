@@ -39,7 +39,7 @@ public sealed partial class MainWindow : Window
 
     /// <summary>Share links, loaded once and kept sealed with this Windows user's DPAPI.</summary>
     private ShareStore Shares => _shareStore ??= new ShareStore(
-        Path.Combine(DataDir(), "shares.json"), s => ShareSecrets.Seal(s) ?? s, s => ShareSecrets.Unseal(s) ?? s);
+        Path.Combine(DataDir(), "shares.json"), ShareSecrets.Seal, ShareSecrets.Unseal);
 
     // ---- The engine -----------------------------------------------------------------------------
 
@@ -52,57 +52,37 @@ public sealed partial class MainWindow : Window
     {
         if (_engineStarted) return;
         _engineStarted = true;
-        Closed += Window_Closed;
+        WatchdogControl.Apply(_settings.WakeHelper);
         _ = StartServerAsync();
         _heartbeat.Start();
         _ = RefreshAsync();
         StartRemoteAccess();
         StartNearby();
         // The remote desktop host starts after the first heartbeat that reaches the website (RefreshAsync).
-        _incoming = new IncomingProgressWatcher(DispatcherQueue, TransferKind.FromPhone,
+        // The progress pop-ups keep watching once made, through sign-outs.
+        _incoming ??= new IncomingProgressWatcher(DispatcherQueue, TransferKind.FromPhone,
             () => PhoneTransfersLocked, u => IsOwner || u == CurrentUserId, ShowFromPhone);
-        _outgoing = new IncomingProgressWatcher(DispatcherQueue, TransferKind.ToPhone,
+        _outgoing ??= new IncomingProgressWatcher(DispatcherQueue, TransferKind.ToPhone,
             () => PhoneTransfersLocked, u => IsOwner || u == CurrentUserId, () => OpenSendToPhone(Array.Empty<string>()));
     }
 
     /// <summary>
-    /// Builds the photo store and the stores and scanners around it, and starts the local server
-    /// with them. While the photo index is locked, the locked server answers until a key comes.
+    /// Builds the photo store (after a folder change sets it to null) and the stores and scanners
+    /// around it, and starts the local server with them; a running server is left as it is. While
+    /// the photo index is locked, the locked server answers until a key comes.
     /// </summary>
     private async Task StartServerAsync()
     {
-        if (_serverStarting || _store != null) return;
+        if (_serverStarting) return;
         _serverStarting = true;
         try
         {
             string dataDir = DataDir();
-            if (PhotoStore.IndexIsLocked(dataDir, _encryption.DbKeys()))
-            {
-                await WaitForIndexKeyAsync(dataDir);
-                if (_quitting) return;
-            }
-            var store = NewStore();
-            _faces ??= new FaceStore(Path.Combine(dataDir, "faces.db"), () => _encryption.DbKeys());
-            _ocr ??= new OcrStore(Path.Combine(dataDir, "ocr.db"), () => _encryption.DbKeys());
-            _fromPhone ??= new FromPhoneStore(Path.Combine(dataDir, "fromphone.db"), () => _encryption.DbKeys());
-            _toPhone ??= new ToPhoneStore(Path.Combine(dataDir, "tophone.db"), Path.Combine(dataDir, "tophone"), () => _encryption.DbKeys());
-            _apps ??= new AppGrantStore(Path.Combine(dataDir, "apps.json"));
-            // The scanners work on one photo store; a new store gets new scanners.
-            _faceScanner?.Dispose();
-            _ocrScanner?.Dispose();
-            _faceScanner = new FaceScanner(store, _faces, _encryption.IsLocked, u => _plan.AllowsUser(u, PlanState.Faces));
-            _ocrScanner = new OcrScanner(store, _ocr, _encryption.IsLocked);
-            _store = store;
-            _library = new LibraryService(_settings, store, _encryption, dataDir, LibraryAccounts);
-            _libraryTimer?.Dispose();
-            _libraryTimer = new System.Threading.Timer(_ => _library?.Tick(), null, TimeSpan.FromSeconds(10), TimeSpan.FromMinutes(1));
-            await _server.StartAsync(_settings, store, _drive, _chat, _encryption, EncryptionSyncNow,
+            if (_store == null) await NewStoresAsync(dataDir);
+            if (_store == null) return;
+            await _server.StartAsync(_settings, _store, _drive, _chat, _encryption, EncryptionSyncNow,
                 Shares, body => _api.ShareAsync(body), _faces, _faceScanner, _fromPhone, _toPhone,
                 plan: _plan, apps: _apps, ocr: _ocr, ocrScanner: _ocrScanner);
-            _faceScanner.Start();
-            _ocrScanner.Start();
-            _fromPhone.Added -= OnFromPhone;
-            _fromPhone.Added += OnFromPhone;
             StartWatchers();
             _readyText = "Ready";
             ServerText.Text = _readyText;
@@ -113,6 +93,44 @@ public sealed partial class MainWindow : Window
             AppLog.Warn("server", "The local server could not start: " + ex.Message, ex);
         }
         finally { _serverStarting = false; }
+    }
+
+    /// <summary>A photo store on the current folders, with new scanners, library and watchers over it.</summary>
+    private async Task NewStoresAsync(string dataDir)
+    {
+        if (PhotoStore.IndexIsLocked(dataDir, _encryption.DbKeys()))
+        {
+            await WaitForIndexKeyAsync(dataDir);
+            if (_quitting) return;
+        }
+        var store = NewStore();
+        _faces ??= new FaceStore(Path.Combine(dataDir, "faces.db"), () => _encryption.DbKeys());
+        _ocr ??= new OcrStore(Path.Combine(dataDir, "ocr.db"), () => _encryption.DbKeys());
+        _fromPhone ??= new FromPhoneStore(Path.Combine(dataDir, "fromphone.db"), () => _encryption.DbKeys());
+        _toPhone ??= new ToPhoneStore(Path.Combine(dataDir, "tophone.db"), Path.Combine(dataDir, "tophone"), () => _encryption.DbKeys());
+        _apps ??= new AppGrantStore(Path.Combine(dataDir, "apps.json"));
+        _fromPhone.Added -= OnFromPhone;
+        _fromPhone.Added += OnFromPhone;
+        // The scanners work on one photo store; a new store gets new scanners.
+        _faceScanner?.Dispose();
+        _ocrScanner?.Dispose();
+        _faceScanner = new FaceScanner(store, _faces, _encryption.IsLocked, u => _plan.AllowsUser(u, PlanState.Faces));
+        _ocrScanner = new OcrScanner(store, _ocr, _encryption.IsLocked);
+        _faceScanner.Start();
+        _ocrScanner.Start();
+        _store = store;
+        _library = new LibraryService(_settings, store, _encryption, dataDir, LibraryAccounts);
+        // A library found on another drive is taken in: say so, and show its folders.
+        _library.Changed += () => DispatcherQueue.TryEnqueue(() =>
+        {
+            if (_library?.LastNotice is { } notice) _tray.ShowHint(notice, ShowWindow);
+            RefreshSetupLists();
+            RefreshStorageCard();
+        });
+        _libraryTimer?.Dispose();
+        _libraryTimer = new System.Threading.Timer(_ => _library?.Tick(), null, TimeSpan.FromSeconds(10), TimeSpan.FromMinutes(1));
+        // The watchers follow the folders of the new store.
+        StopWatchers();
     }
 
     /// <summary>Asks the website (and through it the phones) for the encryption keys now.</summary>
@@ -126,11 +144,12 @@ public sealed partial class MainWindow : Window
     private void StartWatchers()
     {
         if (_photoWatcher == null && Directory.Exists(_settings.PhotosFolder))
-            _photoWatcher = new FolderWatcher(_settings.PhotosFolder, () => DispatcherQueue.TryEnqueue(RefreshStorageCard));
+            _photoWatcher = new FolderWatcher(_settings.PhotosFolder, RefreshStorageCardSoon);
         if (_driveWatcher == null && Directory.Exists(_settings.DriveFolder))
             _driveWatcher = new FolderWatcher(_settings.DriveFolder, () => DispatcherQueue.TryEnqueue(() =>
             {
                 if (DrivePanel.Visibility == Visibility.Visible) RefreshDrive();
+                RefreshStorageCard();
             }));
     }
 
@@ -161,11 +180,10 @@ public sealed partial class MainWindow : Window
         ProfilePanel.Visibility = Visibility.Collapsed;
         MainArea.Visibility = Visibility.Visible;
         HomePanel.Visibility = Visibility.Visible;
-        WatchdogControl.Apply(true);
+        ApplyProfileToUi();
         if (_engineStarted) _ = StartServerAsync();
         else StartEngine();
         ApplyRoleToHome();
-        RefreshSetupLists();
         RefreshDriveWarning();
         RefreshStorageCard();
         if (_wifiStale) { RefreshWifi(); CheckFirewall(); }
@@ -436,8 +454,7 @@ public sealed partial class MainWindow : Window
     private sealed partial class HotspotInvitation(MainWindow owner, ContentDialog dialog, ProgressRing progress,
         TextBlock status, Image image, Border qrBox, TextBlock names, Microsoft.UI.Dispatching.DispatcherQueueTimer clients)
     {
+        /// <summary>The client count when the hotspot came on.</summary>
         private int baseline;
-        /// <summary>The client count when the hotspot came on; a higher one means the phone joined.</summary>
-        internal int Baseline => baseline;
     }
 }

@@ -167,6 +167,7 @@ public sealed partial class MainWindow : Window
         }));
         AppWindow.SetIcon(_tray.IconPath);
         AppWindow.Closing += OnAppWindowClosing;
+        Closed += Window_Closed;
         SingleInstance.ListenForShow(() => DispatcherQueue.TryEnqueue(ShowWindow));
         SingleInstance.ListenForSend(() => DispatcherQueue.TryEnqueue(ScheduleSendQueue));
         Activated += (_, e) =>
