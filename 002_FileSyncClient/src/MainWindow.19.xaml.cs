@@ -191,10 +191,11 @@ public sealed partial class MainWindow : Window
         RefreshBackupActivity();
     }
 
-    /// <summary>The paired phones, on Home and in Settings, each as a PhoneCard.</summary>
+    /// <summary>The paired phones, on Home and in Settings, each as a PhoneCard: all of them for the
+    /// owner, a person's own phones for another profile.</summary>
     private void ShowPhones()
     {
-        var cards = _pairedPhones.Select(p =>
+        var cards = _pairedPhones.Where(p => IsOwner || p.UserId == CurrentUserId).Select(p =>
         {
             var last = PhoneActivity.LastBackup(p.Id);
             string backup = last is { } t ? "Last backup " + PhoneActivity.Ago(t) : "No backup yet";
@@ -208,6 +209,7 @@ public sealed partial class MainWindow : Window
         }).ToList();
         PhonesList.ItemsSource = cards;
         SettingsPhonesList.ItemsSource = cards;
+        SettingsPhonesEmpty.Visibility = cards.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
     /// <summary>What is running now: phone backups and the encryption of stored files.</summary>
@@ -261,7 +263,7 @@ public sealed partial class MainWindow : Window
     private async Task<bool?> AskWebsiteIfPaired(long phoneId)
     {
         try { return await _api.IsPhonePairedAsync(phoneId); }
-        catch (ApiException) { return null; }
+        catch (Exception ex) when (ex is ApiException or DeviceRemovedException) { return null; }
     }
 
     /// <summary>
@@ -353,14 +355,17 @@ public sealed partial class MainWindow : Window
             var result = await GoogleSignInFlow.RunAsync(_googleClientId, default, null, ShowCopyLink);
             LoginError.ActionButton = null;
             LoginError.Message = "Signing in…";
-            try { await _api.GoogleLoginAsync(result.Code, result.RedirectUri, result.Verifier); }
+            bool hasPassword;
+            try { hasPassword = await _api.GoogleLoginAsync(result.Code, result.RedirectUri, result.Verifier); }
             catch (ApiException ex) when (ex.Code == "link_required" && !string.IsNullOrEmpty(ex.IdToken))
             {
                 string? password = await AskPasswordAsync(ex.Message);
                 if (password == null) { LoginError.IsOpen = false; StartLinkSignIn(); return; }
-                await _api.GoogleLoginAsync(null, null, null, ex.IdToken, password);
+                hasPassword = await _api.GoogleLoginAsync(null, null, null, ex.IdToken, password);
             }
             LoginError.IsOpen = false;
+            // An account made with Google has no password yet; the phone and some actions ask for one.
+            if (!hasPassword) await PromptForNewPasswordAsync();
             _settings.KeepSignedIn = KeepSignedInBox.IsChecked == true;
             _settings.Save();
             AppLog.Info("login", $"Signed in with Google (device {_settings.DeviceId})");
