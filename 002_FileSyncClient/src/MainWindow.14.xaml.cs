@@ -151,7 +151,7 @@ public sealed partial class MainWindow : Window
                 _duplicateEchoAddress = addrs.FirstOrDefault();
 
             if (addrs.Count > 0)
-                await _api.HeartbeatAsync();
+                await RefreshAsync();
 
             names.Text = addrs.Count > 0
                 ? "This PC is on its hotspot at " + string.Join(" and ", addrs) + "."
