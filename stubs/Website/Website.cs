@@ -1,4 +1,4 @@
-// Stand-in for the WELVALIO-FileSync website that the program talks to at {ApiBaseUrl}/api/*.php
+// Stand-in for the program's website that the program talks to at {ApiBaseUrl}/api/*.php
 // (through Services/ApiClient.cs and AppUpdate's release check). It can't be had here, so this is a
 // plain ASP.NET Core app on 127.0.0.1 with one in-memory account: only the endpoints and actions the
 // program calls, answered from the requests in the shapes the program reads. Sign-in with Google is
