@@ -1,20 +1,16 @@
 using System.Buffers.Binary;
-using System.Net;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Channels;
 using FileSyncClient.Services;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Logging;
 using Xunit;
 
 namespace FileSyncClient.Tests;
 
-public class RtcTunnelTests
+/// <summary>RtcTunnel carrying a phone's signed requests to LocalServer on 127.0.0.1, as RtcHost opens it.</summary>
+[Collection("Network")]
+public sealed class RtcTunnelTests : PhoneServer
 {
     static byte[] Frame(byte type, int id, byte[] payload)
     {
@@ -28,36 +24,34 @@ public class RtcTunnelTests
     [Fact]
     public async Task CarriesRequestAndWindowedAnswerToTheLocalServer()
     {
-        using var rsa = RSA.Create(2048);
-        using var cert = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        // A photo bigger than one window, backed up before.
         var big = RandomNumberGenerator.GetBytes(RtcTunnel.WindowSize + 300_000);
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.Logging.ClearProviders();
-        builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, 0, o => o.UseHttps(cert)));
-        await using var app = builder.Build();
-        app.MapPost("/v1/upload", async (HttpContext ctx) =>
-        {
-            var copy = new MemoryStream();
-            await ctx.Request.Body.CopyToAsync(copy);
-            return Results.Text($"{ctx.Request.Headers["X-Sig"]} {copy.Length} {Convert.ToHexString(SHA256.HashData(copy.ToArray()))}");
-        });
-        app.MapGet("/v1/big", () => Results.Bytes(big, "application/octet-stream"));
-        await app.StartAsync();
+        string bigHash = await BackUp(big);
 
         // The phone's end of the data channel.
         var fromPc = Channel.CreateUnbounded<byte[]>();
-        using var tunnel = new RtcTunnel((frame, _) => { fromPc.Writer.TryWrite(frame); return Task.CompletedTask; }, app.Urls.First());
+        using var tunnel = new RtcTunnel((frame, _) => { fromPc.Writer.TryWrite(frame); return Task.CompletedTask; }, $"https://127.0.0.1:{LocalServer.Port}");
         async Task<byte[]> Next() => await fromPc.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10));
-        byte[] Head(string method, string target, bool body) => JsonSerializer.SerializeToUtf8Bytes(new
+        // Signed as the phone signs: METHOD\nRawTarget\nX-Time\nbodyhash, a PUT's body hash being its X-Content-Sha256.
+        byte[] Head(string method, string target, string bodyHash, Dictionary<string, string>? more = null)
         {
-            method, target, body,
-            headers = new Dictionary<string, string> { ["X-Sig"] = "signed", ["Content-Length"] = "40000" },
-        });
+            long time = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            var headers = new Dictionary<string, string>(more ?? new())
+            {
+                ["X-Device"] = Anna.ToString(), ["X-Time"] = time.ToString(),
+                ["X-Sig"] = Convert.ToBase64String(_annaKey.SignData(
+                    Encoding.UTF8.GetBytes($"{method}\n{target}\n{time}\n{bodyHash}"), HashAlgorithmName.SHA256)),
+            };
+            return JsonSerializer.SerializeToUtf8Bytes(new { method, target, body = more is not null, headers });
+        }
 
         // Upload: the body goes only after the tunnel opens a window.
         var upload = RandomNumberGenerator.GetBytes(40_000);
-        tunnel.OnMessage(Frame(1, 3, Head("POST", "/v1/upload", true)));
+        string hash = Sha(upload);
+        tunnel.OnMessage(Frame(1, 3, Head("PUT", $"/v1/photos/{hash}?name=beach.jpg", hash, new()
+        {
+            ["X-Content-Sha256"] = hash, ["X-Total-Size"] = "40000", ["Content-Length"] = "40000",
+        })));
         var win = await Next();
         Assert.Equal((8, RtcTunnel.WindowSize), (win[0], (int)BinaryPrimitives.ReadUInt32BigEndian(win.AsSpan(5))));
         tunnel.OnMessage(Frame(2, 3, upload[..25_000]));
@@ -65,13 +59,12 @@ public class RtcTunnelTests
         tunnel.OnMessage(Frame(3, 3, []));
         var head = await Next();
         Assert.Equal(4, head[0]);
-        Assert.Equal(200, JsonDocument.Parse(head.AsMemory(5)).RootElement.GetProperty("status").GetInt32());
-        var text = new StringBuilder();
-        for (byte[] f; (f = await Next())[0] == 5;) text.Append(Encoding.UTF8.GetString(f, 5, f.Length - 5));
-        Assert.Equal($"signed 40000 {Convert.ToHexString(SHA256.HashData(upload))}", text.ToString());
+        Assert.Equal(201, JsonDocument.Parse(head.AsMemory(5)).RootElement.GetProperty("status").GetInt32());
+        while ((await Next())[0] == 5) { }
+        Assert.Equal(upload, File.ReadAllBytes(_store.PathOf(hash)!));
 
         // Download past one window: it stalls at the window until the phone opens more.
-        tunnel.OnMessage(Frame(1, 4, Head("GET", "/v1/big", false)));
+        tunnel.OnMessage(Frame(1, 4, Head("GET", $"/v1/photos/{bigHash}", Sha([]))));
         Assert.Equal(4, (await Next())[0]);
         var got = new MemoryStream();
         while (got.Length < RtcTunnel.WindowSize) { var f = await Next(); Assert.Equal(5, f[0]); got.Write(f, 5, f.Length - 5); }
@@ -83,9 +76,8 @@ public class RtcTunnelTests
         Assert.Equal(big, got.ToArray());
 
         // A target that is not a path on the local server answers 502.
-        tunnel.OnMessage(Frame(1, 5, Head("GET", "@example.org/", false)));
+        tunnel.OnMessage(Frame(1, 5, Head("GET", "@example.org/", Sha([]))));
         var bad = await Next();
         Assert.Equal(502, JsonDocument.Parse(bad.AsMemory(5)).RootElement.GetProperty("status").GetInt32());
-        await app.StopAsync();
     }
 }
