@@ -1,7 +1,9 @@
 using System.Net;
 using System.Security.Cryptography;
+using System.Text;
 using FileSyncClient.Services;
 using FileSyncClient.Services.Replica;
+using FileSyncClient.Services.Versions;
 using WebsiteStandIn;
 using Xunit;
 
@@ -11,6 +13,7 @@ namespace FileSyncClient.Tests;
 /// A copy PC pulling from its main PC: the main PC's LocalServer on 127.0.0.1 with the replica
 /// provider MainWindow.19 gives it, and the copy's own stores in another folder, kept in step by
 /// ReplicaService as MainWindow.5 builds it, over HttpReplicaPeer pinned to the main PC's key.
+/// The same server, as a copy's, also takes "Update all" as MainWindow.17 pushes it.
 /// </summary>
 [Collection("Network")]
 public sealed class ReplicaPullTests : PhoneServer
@@ -94,5 +97,68 @@ public sealed class ReplicaPullTests : PhoneServer
         Assert.False(store.Has(hash));
         // A paired phone is not the other PC either.
         Assert.Equal(HttpStatusCode.Forbidden, (await AnnaSends(HttpMethod.Get, "/v1/replica/photos")).StatusCode);
+    }
+
+    [Fact]
+    public async Task UpdateAll_pushes_the_bundle_to_a_copy_and_refuses_damage_and_non_installers()
+    {
+        // This LocalServer is the copy's; it runs 0.1 from the folder Setup installed into; Setup
+        // itself is not started here.
+        var launched = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        AppUpdate.CurrentProvider = () => new Version(0, 1);
+        AppUpdate.InstalledDirProvider = () => AppContext.BaseDirectory;
+        AppUpdate.StagingFolder = () => Path.Combine(_root, "staging");
+        AppUpdate.Launcher = (setup, dir) => launched.TrySetResult(setup);
+
+        // An installer as the release script makes one: a PE program with a version, the marker,
+        // and over a megabyte.
+        var installer = Path.Combine(_root, "FileSync-Setup.exe");
+        File.Copy(typeof(AppUpdate).Assembly.Location, installer);
+        using (var f = new FileStream(installer, FileMode.Append))
+        {
+            f.Write("FSINSTL1"u8);
+            f.Write(new byte[1_100_000]);
+        }
+        var offered = AppUpdate.VersionOf(installer)!;
+        Assert.True(AppUpdate.LooksLikeInstaller(installer));
+
+        // The main PC, known to the copy as its main peer.
+        using var mainKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var main = Main(Convert.ToBase64String(mainKey.ExportSubjectPublicKeyInfo()));
+        TrustedPhones.UpdatePeers([main]);
+
+        // Another PC's key pinned: the copy's certificate is refused, so no host is found.
+        using (var other = ECDsa.Create(ECCurve.NamedCurves.nistP256))
+            Assert.Null(await HttpReplicaPeer.FindAsync(main.Id, mainKey,
+                Convert.ToBase64String(other.ExportSubjectPublicKeyInfo()), ["127.0.0.1"], LocalServer.Port, default));
+
+        var bundle = UpdateBundle.Build(installer, offered.ToString());
+        var sha256 = AppUpdate.HashOf(bundle);
+        using var peer = await HttpReplicaPeer.FindAsync(main.Id, mainKey, _settings.PublicKey, ["127.0.0.1"], LocalServer.Port, default);
+        Assert.NotNull(peer);
+        var info = await peer.AppInfoAsync(default);
+        Assert.True(info.CanUpdate, info.Reason);
+        Assert.Equal("0.1", info.Version);
+
+        long lastSent = 0, total = 0;
+        var answer = await peer.PushUpdateAsync(bundle, sha256, default, (sent, of) => { lastSent = sent; total = of; });
+        Assert.Equal($"Updating to {offered}. FileSync restarts by itself.", answer);
+        Assert.Equal(new FileInfo(bundle).Length, total);
+        Assert.Equal(total, lastSent);
+        var staged = await launched.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(sha256, AppUpdate.HashOf(staged));
+
+        // A hash that is not the file's: 400, and nothing is staged from it.
+        var damaged = await Assert.ThrowsAsync<HttpRequestException>(() =>
+            peer.PushUpdateAsync(bundle, new string('0', 64), default));
+        Assert.Equal("The file arrived damaged. Try again.", damaged.Message);
+
+        // Intact, but not an installer (no "MZ" start): 400.
+        var notInstaller = Path.Combine(_root, "notes.exe");
+        File.WriteAllBytes(notInstaller, Encoding.ASCII.GetBytes("PK FSINSTL1").Concat(new byte[1_100_000]).ToArray());
+        var refused = await Assert.ThrowsAsync<HttpRequestException>(() =>
+            peer.PushUpdateAsync(notInstaller, AppUpdate.HashOf(notInstaller), default));
+        Assert.Equal("That file is not a FileSync installer.", refused.Message);
+        Assert.False(File.Exists(Path.Combine(_root, "staging", "FileSync-Setup.exe.part")));
     }
 }
