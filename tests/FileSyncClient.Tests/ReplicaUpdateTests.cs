@@ -10,6 +10,7 @@ namespace FileSyncClient.Tests;
 /// The fetch of the newest installer from the website (its stand-in, stubs/Website), which
 /// "Update all" pushes to the copies (that push is in ReplicaPullTests, on the copy's LocalServer).
 /// </summary>
+[Collection("Network")]
 public class ReplicaUpdateTests
 {
     [Fact]
