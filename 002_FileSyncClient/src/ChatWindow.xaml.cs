@@ -168,7 +168,7 @@ public sealed partial class ChatWindow : Window
             : (convo.UserId is long other && _chat.IsOnline(other) ? "online" : "offline");
 
         // Newest page; everything is read back from the store, so the list cannot drift from it.
-        var messages = _chat.Store.Messages(_convo!, _me, before: null, limit: 200);
+        var messages = _chat.Store.Messages(_convo!, _me, limit: 200);
         _chat.Fetched(_me, messages);
         MessageList.ItemsSource = messages.Select(m => new MessageVm(m, _me, group, Dark, ImageFile(m))).ToList();
         EmptyText.Text = messages.Count == 0 ? "No messages yet. Say hello!" : "";
@@ -182,7 +182,7 @@ public sealed partial class ChatWindow : Window
         // When nothing is unread, no Seen call is made. Otherwise everything up to the newest
         // message is marked.
         if (_convo == null || !_active || _chat.Store.UnreadIn(_convo, _me) == 0) return;
-        var newest = _chat.Store.Messages(_convo, _me, before: null, limit: 1).FirstOrDefault();
+        var newest = _chat.Store.Messages(_convo, _me, limit: 1).FirstOrDefault();
         if (newest != null) _chat.Seen(_me, _convo, newest.Id);
     }
 
