@@ -1,10 +1,5 @@
-using System.Net.Http.Json;
-using System.Reflection;
-using System.Text.Json;
 using FileSyncClient.Services;
 using FileSyncClient.Services.Plan;
-using Microsoft.AspNetCore.Builder;
-using WebsiteStandIn;
 using Xunit;
 
 namespace FileSyncClient.Tests;
@@ -13,82 +8,51 @@ namespace FileSyncClient.Tests;
 [Collection("Network")]
 public sealed class ApiClientTests : IAsyncLifetime
 {
-    readonly Account _account = new();
-    WebApplication _site = null!;
-    string _url = "";
+    Site _site = null!;
 
-    public async Task InitializeAsync()
-    {
-        // The registry is Windows-only: on Linux the machine id MachineId would read is given instead.
-        if (!OperatingSystem.IsWindows())
-            typeof(MachineId).GetField("_value", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, "pc|test-machine");
-        _site = await Website.StartAsync(0, _account);
-        _url = Website.BaseUrl(_site);
-    }
+    public async Task InitializeAsync() => _site = await Site.StartAsync();
 
     public async Task DisposeAsync() => await _site.DisposeAsync();
-
-    (AppSettings Settings, ApiClient Api) Pc(string name = "PC-1")
-    {
-        var settings = new AppSettings { ApiBaseUrl = _url + "/", DeviceName = name };
-        return (settings, new ApiClient(settings));
-    }
-
-    async Task<(AppSettings Settings, ApiClient Api)> SignedInPc(string name = "PC-1")
-    {
-        var pc = Pc(name);
-        await pc.Api.LoginAsync(_account.Email, _account.Password);
-        return pc;
-    }
-
-    /// <summary>A test-only control on the stand-in: what a phone or the owner does on the website.</summary>
-    async Task<JsonElement> Control(string name, object body)
-    {
-        using var http = new HttpClient();
-        var response = await http.PostAsJsonAsync($"{_url}/test/{name}", body);
-        response.EnsureSuccessStatusCode();
-        return await response.Content.ReadFromJsonAsync<JsonElement>();
-    }
 
     [Fact]
     public async Task SignIn_WithPassword_AndWithPhoneQrLink()
     {
-        var (settings, api) = await SignedInPc();
+        var (settings, api) = await _site.SignedInPc();
         Assert.True(settings.IsLoggedIn);
-        Assert.Equal(_account.Devices[settings.DeviceId].Token, settings.Token);
-        Assert.Equal((_account.UserId, "Owner"), (settings.UserId, settings.UserName));
+        Assert.Equal(_site.Account.Devices[settings.DeviceId].Token, settings.Token);
+        Assert.Equal((_site.Account.UserId, "Owner"), (settings.UserId, settings.UserName));
 
-        var wrong = await Assert.ThrowsAsync<ApiException>(() => Pc().Api.LoginAsync(_account.Email, "nope"));
+        var wrong = await Assert.ThrowsAsync<ApiException>(() => _site.Pc().Api.LoginAsync(_site.Account.Email, "nope"));
         Assert.Equal("wrong_password", wrong.Code);
         // Signed in, a wrong password is still a refusal, not a removed device.
         Assert.Equal("wrong_password", (await Assert.ThrowsAsync<ApiException>(() => api.VerifyOwnerPasswordAsync("nope"))).Code);
         Assert.Equal("google_unavailable", (await Assert.ThrowsAsync<ApiException>(() => api.GoogleLoginAsync("c", "r", "v"))).Code);
 
-        var (linked, linkApi) = Pc("PC-2");
+        var (linked, linkApi) = _site.Pc("PC-2");
         var (code, secret, _) = await linkApi.LinkStartAsync();
         Assert.Equal("pending", (await linkApi.LinkPollAsync(secret)).state);
         Assert.False(linked.IsLoggedIn);
-        await Control("link_confirm", new { code });
+        await _site.Control("link_confirm", new { code });
         Assert.Equal("approved", (await linkApi.LinkPollAsync(secret)).state);
         Assert.True(linked.IsLoggedIn);
         Assert.NotEqual(settings.DeviceId, linked.DeviceId);
-        Assert.Equal(_account.Devices[linked.DeviceId].Token, linked.Token);
+        Assert.Equal(_site.Account.Devices[linked.DeviceId].Token, linked.Token);
     }
 
     [Fact]
     public async Task PairPhone_HeartbeatListsIt()
     {
-        var (_, api) = await SignedInPc();
+        var (_, api) = await _site.SignedInPc();
         var (code, expiresIn) = await api.CreatePairingCodeAsync();
         Assert.True(expiresIn > 0);
         string key = Convert.ToBase64String(System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256).ExportSubjectPublicKeyInfo());
-        var phone = await Control("pair_phone", new { code, name = "Pixel", public_key = key });
+        var phone = await _site.Control("pair_phone", new { code, name = "Pixel", public_key = key });
         long phoneId = phone.GetProperty("phone_id").GetInt64();
 
         var devices = await api.HeartbeatAsync();
         var paired = Assert.Single(devices);
         Assert.Equal((phoneId, "Pixel", "android", key), (paired.Id, paired.Name, paired.Type, paired.PublicKey));
-        Assert.Equal(_account.UserId, paired.UserId);
+        Assert.Equal(_site.Account.UserId, paired.UserId);
         // As MainWindow does after each heartbeat: the list is kept for the next start, key and all.
         PairedPhonesCache.Init(Path.Combine(Path.GetTempPath(), "apiclient-tests-" + Guid.NewGuid().ToString("N")));
         PairedPhonesCache.Save(devices);
@@ -106,7 +70,7 @@ public sealed class ApiClientTests : IAsyncLifetime
     [Fact]
     public async Task Heartbeat_ReadsPlanServerTimeAndPeers()
     {
-        var (_, main) = await SignedInPc("Main");
+        var (_, main) = await _site.SignedInPc("Main");
         // The PC's clock is three hours slow; the website's time corrects it.
         var plan = new PlanState(null, () => DateTime.UtcNow.AddHours(-3));
         main.Plan = plan;
@@ -116,12 +80,12 @@ public sealed class ApiClientTests : IAsyncLifetime
         Assert.InRange(plan.TrustedNow(), DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddMinutes(1));
 
         // The free plan has no duplicate PC: the website refuses the claim.
-        var (copySettings, copy) = await SignedInPc("Copy");
+        var (copySettings, copy) = await _site.SignedInPc("Copy");
         var first = await main.ReplicaAsync(new { action = "create_code" });
         var refused = await Assert.ThrowsAsync<ApiException>(() => copy.ReplicaAsync(new { action = "claim", code = first.GetProperty("code").GetString() }));
         Assert.Equal("upgrade_required", refused.Code);
 
-        await Control("set_plan", new { tier = "Plus", features = new { duplicates = 1 } });
+        await _site.Control("set_plan", new { tier = "Plus", features = new { duplicates = 1 } });
         await main.PlanAsync();
         Assert.True(plan.Allows(PlanState.Chat));
         var code = (await main.ReplicaAsync(new { action = "create_code" })).GetProperty("code").GetString();
@@ -139,9 +103,9 @@ public sealed class ApiClientTests : IAsyncLifetime
     [Fact]
     public async Task RevokedToken_IsDeviceRemoved()
     {
-        var (settings, api) = await SignedInPc();
+        var (settings, api) = await _site.SignedInPc();
         await api.HeartbeatAsync();
-        await Control("revoke_token", new { device_id = settings.DeviceId });
+        await _site.Control("revoke_token", new { device_id = settings.DeviceId });
         await Assert.ThrowsAsync<DeviceRemovedException>(() => api.HeartbeatAsync());
         await Assert.ThrowsAsync<DeviceRemovedException>(() => api.PlanAsync());
     }
@@ -149,16 +113,16 @@ public sealed class ApiClientTests : IAsyncLifetime
     [Fact]
     public async Task OfflineMode_RefusesEveryCallButPlan_BeforeSending()
     {
-        var (settings, api) = await SignedInPc();
-        var me = _account.Devices[settings.DeviceId];
+        var (settings, api) = await _site.SignedInPc();
+        var me = _site.Account.Devices[settings.DeviceId];
         me.LastSeenUtc = null;
-        int devices = _account.Devices.Count;
+        int devices = _site.Account.Devices.Count;
         api.IsOffline = () => true;
         var calls = new Func<Task>[]
         {
-            () => api.LoginAsync(_account.Email, _account.Password), () => api.AuthOptionsAsync(),
+            () => api.LoginAsync(_site.Account.Email, _site.Account.Password), () => api.AuthOptionsAsync(),
             () => api.GoogleLoginAsync("c", "r", "v"), () => api.LinkStartAsync(), () => api.LinkPollAsync("s"),
-            () => api.CheckLoginAsync(_account.Email, _account.Password), () => api.VerifyOwnerPasswordAsync("x"),
+            () => api.CheckLoginAsync(_site.Account.Email, _site.Account.Password), () => api.VerifyOwnerPasswordAsync("x"),
             () => api.SetPasswordAsync("x"), () => api.HeartbeatAsync(), () => api.CreatePairingCodeAsync(),
             () => api.RenameDeviceAsync(1, "x"), () => api.UnpairPhoneAsync(1), () => api.IsPhonePairedAsync(1),
             () => api.ConsentAsync(new { action = "status" }), () => api.KeysAsync(new { action = "pc_state" }),
@@ -168,7 +132,7 @@ public sealed class ApiClientTests : IAsyncLifetime
         foreach (var call in calls)
             Assert.Equal("offline", (await Assert.ThrowsAsync<ApiException>(call)).Code);
         // Nothing reached the website: no device signed in, and this one was never seen.
-        Assert.Equal(devices, _account.Devices.Count);
+        Assert.Equal(devices, _site.Account.Devices.Count);
         Assert.Null(me.LastSeenUtc);
 
         api.Plan = new PlanState(null);

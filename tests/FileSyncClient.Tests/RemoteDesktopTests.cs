@@ -1,15 +1,14 @@
-using System.Net.Http.Json;
-using System.Reflection;
 using System.Text.Json;
 using System.Threading.Channels;
 using FileSyncClient.Services;
 using FileSyncClient.Services.RemoteDesktop;
 using TelriRio.Agent;
-using WebsiteStandIn;
 using Xunit;
 
 namespace FileSyncClient.Tests;
 
+// The manager test signs in to the website stand-in (MachineId, the settings file): same collection as the others that do.
+[Collection("Network")]
 public class RemoteDesktopTests
 {
     const string Offer = "v=0\r\na=fingerprint:sha-256 CC:DD\r\n";
@@ -237,29 +236,20 @@ public class RemoteDesktopTests
     public async Task Manager_AnswersAnOffer_SignOutWithdrawsTheHost()
     {
         // Against the website stand-in, signed in as ApiClientTests sign in; the peer stays in memory (the real one is native).
-        if (!OperatingSystem.IsWindows())
-            typeof(MachineId).GetField("_value", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, "pc|test-machine");
-        var account = new Account();
-        await using var web = await Website.StartAsync(0, account);
-        var url = Website.BaseUrl(web);
-        var settings = new AppSettings { ApiBaseUrl = url + "/", DeviceName = "PC-1" };
-        var api = new ApiClient(settings);
-        await api.LoginAsync(account.Email, account.Password);
-        using var http = new HttpClient();
-        async Task<JsonElement> Control(string name, object body) =>
-            await (await http.PostAsJsonAsync($"{url}/test/{name}", body)).EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>();
+        await using var site = await Site.StartAsync();
+        var (settings, api) = await site.SignedInPc();
 
         var peer = new MemoryPeer();
         var dir = Path.Combine(Path.GetTempPath(), "rd-" + Guid.NewGuid().ToString("N"));
         new RemoteDesktopManager(settings, new RemoteDesktopManager.Site(api), new PinVault(dir), new Ui(), _ => peer).Dispose();
 
         var manager = new RemoteDesktopManager(settings, new RemoteDesktopManager.Site(api), new PinVault(dir), new Ui(), _ => peer);
-        var sid = (await Control("remote_offer", new { host_id = settings.DeviceId, sdp = Offer, who = "Ann" })).GetProperty("sid").GetString();
+        var sid = (await site.Control("remote_offer", new { host_id = settings.DeviceId, sdp = Offer, who = "Ann" })).GetProperty("sid").GetString();
         manager.Start();
         async Task<JsonElement> State(Func<JsonElement, bool> until)
         {
-            var state = await Control("remote_state", new { sid });
-            for (int i = 0; i < 100 && !until(state); i++) { await Task.Delay(50); state = await Control("remote_state", new { sid }); }
+            var state = await site.Control("remote_state", new { sid });
+            for (int i = 0; i < 100 && !until(state); i++) { await Task.Delay(50); state = await site.Control("remote_state", new { sid }); }
             return state;
         }
         var answered = await State(s => s.GetProperty("answer").ValueKind == JsonValueKind.String && s.GetProperty("candidates").GetArrayLength() > 0);

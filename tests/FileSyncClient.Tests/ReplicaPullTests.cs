@@ -4,7 +4,6 @@ using System.Text;
 using FileSyncClient.Services;
 using FileSyncClient.Services.Replica;
 using FileSyncClient.Services.Versions;
-using WebsiteStandIn;
 using Xunit;
 
 namespace FileSyncClient.Tests;
@@ -52,8 +51,8 @@ public sealed class ReplicaPullTests : PhoneServer
     [Fact]
     public async Task ACopyPullsFromTheMainPcAndBinsWhatTheMainPcDeleted()
     {
-        await using var site = await Website.StartAsync(0);
-        var (copy, store, settings) = Copy(Website.BaseUrl(site));
+        await using var site = await Site.StartAsync();
+        var (copy, store, settings) = Copy(site.Url);
         TrustedPhones.UpdatePeers([new ReplicaPeerInfo { Id = CopyId, Name = "Copy PC", Role = "copy", PublicKey = settings.PublicKey }]);
         string kept = await BackUp(RandomNumberGenerator.GetBytes(5000));
         string gone = await BackUp(RandomNumberGenerator.GetBytes(6000));
@@ -79,8 +78,8 @@ public sealed class ReplicaPullTests : PhoneServer
     [Fact]
     public async Task AWrongPinOrANonPeerIsRefused()
     {
-        await using var site = await Website.StartAsync(0);
-        var (copy, store, settings) = Copy(Website.BaseUrl(site));
+        await using var site = await Site.StartAsync();
+        var (copy, store, settings) = Copy(site.Url);
         string hash = await BackUp(RandomNumberGenerator.GetBytes(3000));
         const string unreachable = "Main PC cannot be reached on this network. It is tried again every minute.";
 

@@ -1,7 +1,5 @@
-using System.Net.Http.Json;
 using System.Security.Cryptography;
 using FileSyncClient.Services.Replica;
-using WebsiteStandIn;
 using Xunit;
 
 namespace FileSyncClient.Tests;
@@ -18,15 +16,13 @@ public class ReplicaUpdateTests
     {
         var root = Path.Combine(Path.GetTempPath(), "replica-fetch-" + Guid.NewGuid().ToString("N"));
         AppUpdate.StagingFolder = () => Path.Combine(root, "staging");
-        await using var site = await Website.StartAsync(0);
-        var url = Website.BaseUrl(site);
+        await using var site = await Site.StartAsync();
+        var url = site.Url;
 
         Assert.Null(await AppUpdate.FetchLatestAsync(url, _ => { }));
 
         var bytes = RandomNumberGenerator.GetBytes(300_000);
-        using var http = new HttpClient();
-        (await http.PostAsJsonAsync(url + "/test/publish_release",
-            new { version = "1.2.3.4", bytes_b64 = Convert.ToBase64String(bytes) })).EnsureSuccessStatusCode();
+        await site.Control("publish_release", new { version = "1.2.3.4", bytes_b64 = Convert.ToBase64String(bytes) });
         var shown = -1;
         var latest = await AppUpdate.FetchLatestAsync(url, p => shown = p);
         Assert.NotNull(latest);

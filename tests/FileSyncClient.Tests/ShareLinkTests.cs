@@ -1,11 +1,8 @@
 using System.Buffers.Binary;
 using System.Net;
-using System.Reflection;
 using System.Text.Json;
 using System.Threading.Channels;
 using FileSyncClient.Services;
-using Microsoft.AspNetCore.Builder;
-using WebsiteStandIn;
 using Xunit;
 
 namespace FileSyncClient.Tests;
@@ -18,8 +15,7 @@ namespace FileSyncClient.Tests;
 [Collection("Network")]
 public sealed class ShareLinkTests : PhoneServer, IAsyncLifetime
 {
-    readonly Account _account = new();
-    WebApplication _site = null!;
+    Site _site = null!;
     ShareStore _shares = null!;
 
     // A JPEG with an Exif segment, which a link that strips location leaves out.
@@ -28,12 +24,8 @@ public sealed class ShareLinkTests : PhoneServer, IAsyncLifetime
 
     protected override async Task StartServer(DriveStore drive, ChatService chat)
     {
-        // The registry is Windows-only: on Linux the machine id MachineId would read is given instead.
-        if (!OperatingSystem.IsWindows())
-            typeof(MachineId).GetField("_value", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, "pc|test-machine");
-        _site = await Website.StartAsync(0, _account);
-        var api = new ApiClient(new AppSettings { ApiBaseUrl = Website.BaseUrl(_site) + "/", DeviceName = "Test PC" });
-        await api.LoginAsync(_account.Email, _account.Password);
+        _site = await Site.StartAsync();
+        var (_, api) = await _site.SignedInPc("Test PC");
         _shares = new ShareStore(Path.Combine(Data, "shares.json"));
         await _server.StartAsync(_settings, _store, drive, chat, _encryption, () => Task.CompletedTask,
             _shares, body => api.ShareAsync(body), plan: new Services.Plan.PlanState(null));
@@ -56,7 +48,7 @@ public sealed class ShareLinkTests : PhoneServer, IAsyncLifetime
         Assert.Equal((1, 0), (link.GetProperty("count").GetInt32(), link.GetProperty("waiting").GetInt32()));
         Assert.Equal(ShareAccess.Granted, _shares.Authenticate(id, link.GetProperty("token").GetString()!, null, out var record));
         Assert.Equal(hash, Assert.Single(record!.Items).Hash);
-        lock (_account.Lock) Assert.True(_account.Shares.ContainsKey(id));
+        lock (_site.Account.Lock) Assert.True(_site.Account.Shares.ContainsKey(id));
 
         var listed = Assert.Single((await Body(await AnnaSends(HttpMethod.Get, "/v1/shares"))).GetProperty("links").EnumerateArray());
         Assert.Equal((id, true, hash), (listed.GetProperty("id").GetString(), listed.GetProperty("mine").GetBoolean(),
@@ -69,7 +61,7 @@ public sealed class ShareLinkTests : PhoneServer, IAsyncLifetime
 
         Assert.True((await Body(await AnnaSends(HttpMethod.Delete, $"/v1/shares/{id}"))).GetProperty("removed").GetBoolean());
         Assert.Null(_shares.Get(id));
-        lock (_account.Lock) Assert.False(_account.Shares.ContainsKey(id));
+        lock (_site.Account.Lock) Assert.False(_site.Account.Shares.ContainsKey(id));
         Assert.Equal(0, (await Body(await AnnaSends(HttpMethod.Get, "/v1/shares"))).GetProperty("links").GetArrayLength());
     }
 
