@@ -3,6 +3,8 @@ using Xunit;
 
 namespace FileSyncClient.Tests;
 
+// CollectionStore is static, and PhoneRoutesTests points it at its own folder: same collection.
+[Collection("Network")]
 public class CollectionStoreTests
 {
     [Fact]
