@@ -53,7 +53,8 @@ public class NearbyTests
         Device alice = Make("Alice", 47811, 47813), bob = Make("Bob", 47813, 47811);
         await alice.Service.StartAsync();
         await bob.Service.StartAsync();
-        for (int i = 0; i < 100 && alice.Service.Peers.Count == 0; i++) await Task.Delay(50);
+        // Bob's first announcement normally does it; if it is lost, Alice's next round (30 s idle) asks again.
+        for (int i = 0; i < 800 && alice.Service.Peers.Count == 0; i++) await Task.Delay(50);
         return (alice, bob, Assert.Single(alice.Service.Peers));
     }
 

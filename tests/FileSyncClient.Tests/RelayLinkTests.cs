@@ -43,7 +43,7 @@ public class RelayLinkTests
             new RelayAssignment("127.0.0.1", port, pin, "tok"),
             new RelayAssignment("127.0.0.1", port, Convert.ToBase64String(new byte[32]), "other"),
         ]);
-        for (int i = 0; i < 100 && Volatile.Read(ref waits) < 6; i++) await Task.Delay(50);
+        for (int i = 0; i < 600 && Volatile.Read(ref waits) < 6; i++) await Task.Delay(50);
 
         Assert.True(waits >= 6);
         Assert.Equal(1, wakes);

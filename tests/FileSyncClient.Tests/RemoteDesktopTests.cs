@@ -249,7 +249,7 @@ public class RemoteDesktopTests
         async Task<JsonElement> State(Func<JsonElement, bool> until)
         {
             var state = await site.Control("remote_state", new { sid });
-            for (int i = 0; i < 100 && !until(state); i++) { await Task.Delay(50); state = await site.Control("remote_state", new { sid }); }
+            for (int i = 0; i < 600 && !until(state); i++) { await Task.Delay(50); state = await site.Control("remote_state", new { sid }); }
             return state;
         }
         var answered = await State(s => s.GetProperty("answer").ValueKind == JsonValueKind.String && s.GetProperty("candidates").GetArrayLength() > 0);

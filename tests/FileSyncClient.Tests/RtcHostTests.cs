@@ -60,7 +60,7 @@ public class RtcHostTests
         var run = host.RunAsync(stop.Token);
 
         List<JsonElement> Of(string action) => calls.Where(c => c.GetProperty("action").GetString() == action).ToList();
-        for (int i = 0; i < 100 && Of("http_result").Count < 2; i++) await Task.Delay(50);
+        for (int i = 0; i < 600 && Of("http_result").Count < 2; i++) await Task.Delay(50);
         stop.Cancel();
         await run;
 

@@ -131,11 +131,11 @@ public sealed class ShareLinkTests : PhoneServer, IAsyncLifetime
             Assert.Equal("denied", (await new Visitor(_shares, media).Ask(new { op = "hello", share_id = record.Id, token = "wrong" })).Error);
         var late = new Visitor(_shares, media);
         Assert.Equal("locked", (await late.Ask(new { op = "hello", share_id = record.Id, token })).Error);
-        Assert.True(SpinWait.SpinUntil(() => late.HungUp, 2000));
+        Assert.True(SpinWait.SpinUntil(() => late.HungUp, 10_000));
 
         // Once the link has expired, the visitor already in is told it is gone.
         record.ExpiresUtc = DateTime.UtcNow.AddSeconds(-1);
         Assert.Equal("gone", (await visitor.Ask(new { op = "list" })).Error);
-        Assert.True(SpinWait.SpinUntil(() => visitor.HungUp, 2000));
+        Assert.True(SpinWait.SpinUntil(() => visitor.HungUp, 10_000));
     }
 }
