@@ -34,9 +34,6 @@ public sealed class ServerRouteGroupsTests : PhoneServer
             plan: _plan, apps: new AppGrantStore(Path.Combine(Data, "apps.json")));
     }
 
-    Task<HttpResponseMessage> Anna_(HttpMethod method, string target, object? body = null) =>
-        Send(Anna, _annaKey, method, target, body is null ? null : JsonSerializer.SerializeToUtf8Bytes(body));
-
 
     [Fact]
     public async Task ChatMessagesAreSentListedSeenAndStreamedLive()
@@ -48,7 +45,7 @@ public sealed class ServerRouteGroupsTests : PhoneServer
         using var reader = new StreamReader(await stream.Content.ReadAsStreamAsync());
         Assert.Equal("event: hello", await reader.ReadLineAsync());
 
-        var sent = await Anna_(HttpMethod.Post, "/v1/chat/send", new { convo, client_id = "c1", body = "Dinner at 7?" });
+        var sent = await AnnaSends(HttpMethod.Post, "/v1/chat/send", Json(new { convo, client_id = "c1", body = "Dinner at 7?" }));
         Assert.Equal(HttpStatusCode.Created, sent.StatusCode);
         long id = (await Body(sent)).GetProperty("id").GetInt64();
 
@@ -61,14 +58,14 @@ public sealed class ServerRouteGroupsTests : PhoneServer
         var listed = await Body(await Send(Ben, _benKey, HttpMethod.Get, $"/v1/chat/messages?convo={convo}"));
         Assert.Equal(id, listed.GetProperty("messages").EnumerateArray().Single().GetProperty("id").GetInt64());
         var seen = await Send(Ben, _benKey, HttpMethod.Post, "/v1/chat/seen",
-            JsonSerializer.SerializeToUtf8Bytes(new { convo, up_to = id }));
+            Json(new { convo, up_to = id }));
         Assert.Equal(0, (await Body(seen)).GetProperty("unread").GetInt32());
         Assert.Equal("seen", _chat.Store.Get(id, 7)!.Status);
 
         // Someone who is not in the chat cannot post in it or read it.
-        Assert.Equal(HttpStatusCode.Forbidden, (await Anna_(HttpMethod.Post, "/v1/chat/send",
-            new { convo = ChatStore.DirectId(8, 9), client_id = "c2", body = "hi" })).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await Anna_(HttpMethod.Get, $"/v1/chat/messages?convo={ChatStore.DirectId(8, 9)}")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await AnnaSends(HttpMethod.Post, "/v1/chat/send",
+            Json(new { convo = ChatStore.DirectId(8, 9), client_id = "c2", body = "hi" }))).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await AnnaSends(HttpMethod.Get, $"/v1/chat/messages?convo={ChatStore.DirectId(8, 9)}")).StatusCode);
     }
 
     [Fact]
@@ -81,17 +78,17 @@ public sealed class ServerRouteGroupsTests : PhoneServer
         var phone = new PhoneChoice(Anna, "Pixel", "Anna", 7, true, "lan", true, true);
         Assert.Null(new ToPhoneSender(_toPhone, _encryption, "Test PC").Stage(file, phone));
 
-        var pending = (await Body(await Anna_(HttpMethod.Get, "/v1/to-phone/pending"))).GetProperty("items");
+        var pending = (await Body(await AnnaSends(HttpMethod.Get, "/v1/to-phone/pending"))).GetProperty("items");
         var item = pending.EnumerateArray().Single();
         Assert.Equal(("notes.txt", 70_000L), (item.GetProperty("name").GetString(), item.GetProperty("size").GetInt64()));
         long id = item.GetProperty("id").GetInt64();
-        var waited = (await Body(await Anna_(HttpMethod.Get, "/v1/to-phone/wait?seconds=1"))).GetProperty("items");
+        var waited = (await Body(await AnnaSends(HttpMethod.Get, "/v1/to-phone/wait?seconds=1"))).GetProperty("items");
         Assert.Equal(id, waited.EnumerateArray().Single().GetProperty("id").GetInt64());
         // Ben's phone has nothing waiting.
         Assert.Equal(0, (await Body(await Send(Ben, _benKey, HttpMethod.Get, "/v1/to-phone/pending")))
             .GetProperty("items").GetArrayLength());
 
-        var download = await Anna_(HttpMethod.Get, $"/v1/to-phone/file?id={id}");
+        var download = await AnnaSends(HttpMethod.Get, $"/v1/to-phone/file?id={id}");
         if (OperatingSystem.IsWindows())
         {
             Assert.Equal(bytes, await download.Content.ReadAsByteArrayAsync());
@@ -108,22 +105,22 @@ public sealed class ServerRouteGroupsTests : PhoneServer
         }
 
         // The phone pauses; the PC asks it to carry on, through the commands it polls; it does.
-        Assert.Equal(HttpStatusCode.OK, (await Anna_(HttpMethod.Post, "/v1/to-phone/state", new { id, state = "paused" })).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await AnnaSends(HttpMethod.Post, "/v1/to-phone/state", Json(new { id, state = "paused" }))).StatusCode);
         var paused = TransferProgress.Active().Single(t => t.Key == $"to:{id}");
         Assert.Equal(("paused", "phone", TransferKind.ToPhone), (paused.State, paused.StateBy, paused.Kind));
         TransferProgress.RequestCommand($"to:{id}", "resume");
-        var command = (await Body(await Anna_(HttpMethod.Get, "/v1/to-phone/pending"))).GetProperty("commands").EnumerateArray().Single();
+        var command = (await Body(await AnnaSends(HttpMethod.Get, "/v1/to-phone/pending"))).GetProperty("commands").EnumerateArray().Single();
         Assert.Equal(($"to:{id}", "resume"), (command.GetProperty("key").GetString(), command.GetProperty("cmd").GetString()));
-        await Anna_(HttpMethod.Post, "/v1/to-phone/state", new { id, state = "resumed" });
+        await AnnaSends(HttpMethod.Post, "/v1/to-phone/state", Json(new { id, state = "resumed" }));
         var resumed = TransferProgress.Active().Single(t => t.Key == $"to:{id}");
         Assert.Equal(("", "pc", ""), (resumed.State, resumed.StateBy, resumed.Command));
-        Assert.Equal(HttpStatusCode.BadRequest, (await Anna_(HttpMethod.Post, "/v1/to-phone/state", new { id, state = "stopped" })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await AnnaSends(HttpMethod.Post, "/v1/to-phone/state", Json(new { id, state = "stopped" }))).StatusCode);
 
         // Another phone cannot finish Anna's item; Anna's ack clears it.
         Assert.Equal(HttpStatusCode.NotFound, (await Send(Ben, _benKey, HttpMethod.Post, "/v1/to-phone/ack",
-            JsonSerializer.SerializeToUtf8Bytes(new { id, result = "saved" }))).StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await Anna_(HttpMethod.Post, "/v1/to-phone/ack", new { id, result = "saved" })).StatusCode);
-        Assert.Equal(0, (await Body(await Anna_(HttpMethod.Get, "/v1/to-phone/pending"))).GetProperty("items").GetArrayLength());
+            Json(new { id, result = "saved" }))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await AnnaSends(HttpMethod.Post, "/v1/to-phone/ack", Json(new { id, result = "saved" }))).StatusCode);
+        Assert.Equal(0, (await Body(await AnnaSends(HttpMethod.Get, "/v1/to-phone/pending"))).GetProperty("items").GetArrayLength());
     }
 
     // A service signs "1\nMETHOD\ntarget\ntime\nnonce\nbodyhash" with its own key, as AppAuth checks.
@@ -144,7 +141,7 @@ public sealed class ServerRouteGroupsTests : PhoneServer
     public async Task AServiceAsksThePhoneAllowsItAndTheServiceSignsItsRequests()
     {
         using var serviceKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var asked = await _http.PostAsync("/v1/app-ask", new ByteArrayContent(JsonSerializer.SerializeToUtf8Bytes(new
+        var asked = await _http.PostAsync("/v1/app-ask", new ByteArrayContent(Json(new
         {
             public_key = Convert.ToBase64String(serviceKey.ExportSubjectPublicKeyInfo()), name = "Backup tool", domain = "backup.example",
         })) { Headers = { ContentType = new("application/json") } });
@@ -153,11 +150,11 @@ public sealed class ServerRouteGroupsTests : PhoneServer
         string id = ask.GetProperty("id").GetString()!, code = ask.GetProperty("code").GetString()!;
         Assert.Equal("pending", (await Body(await _http.GetAsync($"/v1/app-ask/{id}"))).GetProperty("state").GetString());
 
-        var waiting = (await Body(await Anna_(HttpMethod.Get, "/v1/app-requests"))).EnumerateArray().Single();
+        var waiting = (await Body(await AnnaSends(HttpMethod.Get, "/v1/app-requests"))).EnumerateArray().Single();
         Assert.Equal("Backup tool", waiting.GetProperty("name").GetString());
         // The answer also prepares the service's Drive folder, which the Windows path check refuses
         // on Linux; the grant is made before that, and the service sees it below.
-        await Anna_(HttpMethod.Post, "/v1/app-requests/answer", new { code, allow = true, quota_mb = 250 });
+        await AnnaSends(HttpMethod.Post, "/v1/app-requests/answer", Json(new { code, allow = true, quota_mb = 250 }));
         var allowed = await Body(await _http.GetAsync($"/v1/app-ask/{id}"));
         Assert.Equal("allowed", allowed.GetProperty("state").GetString());
         string keyId = allowed.GetProperty("key_id").GetString()!;
@@ -180,8 +177,8 @@ public sealed class ServerRouteGroupsTests : PhoneServer
     [Fact]
     public async Task ThePhoneListsTheTopOfItsDriveAndMakesAFolderThere()
     {
-        var made = await Anna_(HttpMethod.Post, "/v1/drive/folder?path=Trips");
-        var top = await Anna_(HttpMethod.Get, "/v1/drive?path=");
+        var made = await AnnaSends(HttpMethod.Post, "/v1/drive/folder?path=Trips");
+        var top = await AnnaSends(HttpMethod.Get, "/v1/drive?path=");
         if (OperatingSystem.IsWindows())
         {
             Assert.Equal(HttpStatusCode.OK, made.StatusCode);
@@ -205,30 +202,27 @@ public sealed class ServerRouteGroupsTests : PhoneServer
         _plan.Update(JsonDocument.Parse("""{"phones":[{"id":101,"user_id":7,"features":{"drive":0,"chat":0}}]}""").RootElement);
         string convo = ChatStore.DirectId(7, 8);
 
-        var send = await Anna_(HttpMethod.Post, "/v1/chat/send", new { convo, client_id = "p1", body = "hi" });
+        var send = await AnnaSends(HttpMethod.Post, "/v1/chat/send", Json(new { convo, client_id = "p1", body = "hi" }));
         Assert.Equal(HttpStatusCode.Forbidden, send.StatusCode);
         var refused = await Body(send);
         Assert.Equal(("plan_locked", "chat"), (refused.GetProperty("code").GetString(), refused.GetProperty("feature").GetString()));
-        var folder = await Anna_(HttpMethod.Post, "/v1/drive/folder?path=Trips");
+        var folder = await AnnaSends(HttpMethod.Post, "/v1/drive/folder?path=Trips");
         Assert.Equal(HttpStatusCode.Forbidden, folder.StatusCode);
         Assert.Equal("plan_locked", (await Body(folder)).GetProperty("code").GetString());
         Assert.Empty(_chat.Store.Messages(convo, 7));
 
-        Assert.Equal(HttpStatusCode.OK, (await Anna_(HttpMethod.Get, $"/v1/chat/messages?convo={convo}")).StatusCode);
-        Assert.NotEqual(HttpStatusCode.Forbidden, (await Anna_(HttpMethod.Get, "/v1/drive?path=")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await AnnaSends(HttpMethod.Get, $"/v1/chat/messages?convo={convo}")).StatusCode);
+        Assert.NotEqual(HttpStatusCode.Forbidden, (await AnnaSends(HttpMethod.Get, "/v1/drive?path=")).StatusCode);
         // Ben's plan is the owner's: none, so everything is open to him.
         Assert.Equal(HttpStatusCode.Created, (await Send(Ben, _benKey, HttpMethod.Post, "/v1/chat/send",
-            JsonSerializer.SerializeToUtf8Bytes(new { convo, client_id = "p2", body = "hi" }))).StatusCode);
+            Json(new { convo, client_id = "p2", body = "hi" }))).StatusCode);
     }
 
     [Fact]
     public async Task TheOtherPcOfThePairReadsThisPcsLibraryAndAPhoneCannot()
     {
         byte[] photo = RandomNumberGenerator.GetBytes(3000);
-        string hash = Sha(photo);
-        Assert.Equal(HttpStatusCode.Created, (await Send(Anna, _annaKey, HttpMethod.Put,
-            $"/v1/photos/{hash}?name=beach.jpg&taken=2024-07-01T10:00:00Z", photo, hash,
-            r => r.Headers.Add("X-Total-Size", photo.Length.ToString()))).StatusCode);
+        string hash = await BackUp(photo);
         using var copyKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         TrustedPhones.UpdatePeers([new ReplicaPeerInfo { Id = 303, Name = "Copy PC", Role = "copy",
             PublicKey = Convert.ToBase64String(copyKey.ExportSubjectPublicKeyInfo()) }]);
@@ -255,6 +249,6 @@ public sealed class ServerRouteGroupsTests : PhoneServer
         Assert.Null(await peer.FacesAsync(7, default));
 
         // A phone of the account is not the other PC.
-        Assert.Equal(HttpStatusCode.Forbidden, (await Anna_(HttpMethod.Get, "/v1/replica/info")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await AnnaSends(HttpMethod.Get, "/v1/replica/info")).StatusCode);
     }
 }
