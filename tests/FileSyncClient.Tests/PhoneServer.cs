@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
@@ -61,7 +62,10 @@ public abstract class PhoneServer : IAsyncLifetime
 
     protected static string Sha(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
 
-    // Signs METHOD\nRawTarget\nX-Time\nbodyhash, where a PUT's body hash is its X-Content-Sha256.
+    // A phone's signature over METHOD\nRawTarget\nX-Time\nbodyhash, where a PUT's body hash is its X-Content-Sha256.
+    protected static string Sig(ECDsa key, string method, string target, long time, string bodyHash) =>
+        Convert.ToBase64String(key.SignData(Encoding.UTF8.GetBytes($"{method}\n{target}\n{time}\n{bodyHash}"), HashAlgorithmName.SHA256));
+
     protected Task<HttpResponseMessage> Send(long device, ECDsa key, HttpMethod method, string target, byte[]? body = null,
         string? contentHash = null, Action<HttpRequestMessage>? headers = null,
         HttpCompletionOption read = HttpCompletionOption.ResponseContentRead)
@@ -74,8 +78,7 @@ public abstract class PhoneServer : IAsyncLifetime
         if (contentHash is not null) req.Headers.Add("X-Content-Sha256", contentHash);
         req.Headers.Add("X-Device", device.ToString());
         req.Headers.Add("X-Time", time.ToString());
-        req.Headers.Add("X-Sig", Convert.ToBase64String(
-            key.SignData(Encoding.UTF8.GetBytes($"{method.Method}\n{target}\n{time}\n{bodyHash}"), HashAlgorithmName.SHA256)));
+        req.Headers.Add("X-Sig", Sig(key, method.Method, target, time, bodyHash));
         headers?.Invoke(req);
         return _http.SendAsync(req, read);
     }
@@ -99,6 +102,16 @@ public abstract class PhoneServer : IAsyncLifetime
         string hash = Sha(photo);
         Assert.Equal(System.Net.HttpStatusCode.Created, (await Upload(photo, hash, 0, photo.Length)).StatusCode);
         return hash;
+    }
+
+    // A frame as RtcTunnel and ShareSession read them from the data channel: [type][i32 id][payload].
+    protected static byte[] Frame(byte type, int id, byte[] payload)
+    {
+        var f = new byte[5 + payload.Length];
+        f[0] = type;
+        BinaryPrimitives.WriteInt32BigEndian(f.AsSpan(1), id);
+        payload.CopyTo(f, 5);
+        return f;
     }
 
     protected static async Task<JsonElement> Body(HttpResponseMessage r) => await r.Content.ReadFromJsonAsync<JsonElement>();

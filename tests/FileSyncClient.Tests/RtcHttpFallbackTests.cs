@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using FileSyncClient.Services;
 using Xunit;
@@ -31,14 +30,13 @@ public sealed class RtcHttpFallbackTests : PhoneServer
         string Job(long id, string path)
         {
             long time = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            var sig = _annaKey.SignData(Encoding.UTF8.GetBytes($"POST\n{path}\n{time}\n{Sha(body)}"), HashAlgorithmName.SHA256);
             return Convert.ToBase64String(RtcHttpCrypto.Seal(phoneKey, id, JsonSerializer.SerializeToUtf8Bytes(new
             {
                 method = "POST",
                 path,
                 headers = new Dictionary<string, string>
                 {
-                    ["X-Device"] = Anna.ToString(), ["X-Time"] = time.ToString(), ["X-Sig"] = Convert.ToBase64String(sig),
+                    ["X-Device"] = Anna.ToString(), ["X-Time"] = time.ToString(), ["X-Sig"] = Sig(_annaKey, "POST", path, time, Sha(body)),
                     ["Content-Type"] = "application/json", ["Host"] = "evil",
                 },
                 body_b64 = Convert.ToBase64String(body),

@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using System.Threading.Channels;
 using FileSyncClient.Services;
@@ -12,15 +11,6 @@ namespace FileSyncClient.Tests;
 [Collection("Network")]
 public sealed class RtcTunnelTests : PhoneServer
 {
-    static byte[] Frame(byte type, int id, byte[] payload)
-    {
-        var f = new byte[5 + payload.Length];
-        f[0] = type;
-        BinaryPrimitives.WriteInt32BigEndian(f.AsSpan(1), id);
-        payload.CopyTo(f, 5);
-        return f;
-    }
-
     [Fact]
     public async Task CarriesRequestAndWindowedAnswerToTheLocalServer()
     {
@@ -32,15 +22,14 @@ public sealed class RtcTunnelTests : PhoneServer
         var fromPc = Channel.CreateUnbounded<byte[]>();
         using var tunnel = new RtcTunnel((frame, _) => { fromPc.Writer.TryWrite(frame); return Task.CompletedTask; }, $"https://127.0.0.1:{LocalServer.Port}");
         async Task<byte[]> Next() => await fromPc.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10));
-        // Signed as the phone signs: METHOD\nRawTarget\nX-Time\nbodyhash, a PUT's body hash being its X-Content-Sha256.
+        // Signed as the phone signs.
         byte[] Head(string method, string target, string bodyHash, Dictionary<string, string>? more = null)
         {
             long time = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             var headers = new Dictionary<string, string>(more ?? new())
             {
                 ["X-Device"] = Anna.ToString(), ["X-Time"] = time.ToString(),
-                ["X-Sig"] = Convert.ToBase64String(_annaKey.SignData(
-                    Encoding.UTF8.GetBytes($"{method}\n{target}\n{time}\n{bodyHash}"), HashAlgorithmName.SHA256)),
+                ["X-Sig"] = Sig(_annaKey, method, target, time, bodyHash),
             };
             return JsonSerializer.SerializeToUtf8Bytes(new { method, target, body = more is not null, headers });
         }

@@ -83,12 +83,7 @@ public sealed class ShareLinkTests : PhoneServer, IAsyncLifetime
         public async Task<(string? Error, JsonElement Json, byte[] Body)> Ask(object request)
         {
             int id = ++_next;
-            var json = JsonSerializer.SerializeToUtf8Bytes(request);
-            var frame = new byte[5 + json.Length];
-            frame[0] = 1;
-            BinaryPrimitives.WriteInt32BigEndian(frame.AsSpan(1), id);
-            json.CopyTo(frame, 5);
-            _session.OnMessage(frame);
+            _session.OnMessage(Frame(1, id, JsonSerializer.SerializeToUtf8Bytes(request)));
             var body = new MemoryStream();
             while (true)
             {
