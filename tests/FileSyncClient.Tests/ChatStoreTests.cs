@@ -63,19 +63,6 @@ public class ChatStoreTests
     }
 
     [Fact]
-    public void OnlineRecipientGetsTheMessageAndItCountsDelivered()
-    {
-        var (chat, _) = Build(NewDir());
-        chat.Store.RememberPeople([new ChatPerson(1, "Ann"), new ChatPerson(2, "Bob")]);
-        using var bob = chat.Subscribe(2);
-        var sent = chat.SendText(1, "Ann", ChatStore.Family, "c1", "dinner?")!;
-        Assert.Equal("delivered", sent.Status);
-        Assert.True(bob.Reader.TryRead(out var frame));
-        Assert.StartsWith("event: message\ndata: ", frame);
-        Assert.Contains("\"body\":\"dinner?\"", frame);
-    }
-
-    [Fact]
     public void EncryptedStoreLocksWithoutTheRightKeyAndSealsAtExit()
     {
         var dir = NewDir();

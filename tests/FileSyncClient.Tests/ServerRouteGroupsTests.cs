@@ -47,13 +47,17 @@ public sealed class ServerRouteGroupsTests : PhoneServer
 
         var sent = await AnnaSends(HttpMethod.Post, "/v1/chat/send", Json(new { convo, client_id = "c1", body = "Dinner at 7?" }));
         Assert.Equal(HttpStatusCode.Created, sent.StatusCode);
-        long id = (await Body(sent)).GetProperty("id").GetInt64();
+        var message = await Body(sent);
+        long id = message.GetProperty("id").GetInt64();
+        // Ben is online: the message counts as delivered at once.
+        Assert.Equal("delivered", message.GetProperty("status").GetString());
 
         // Ben's open stream gets the message without asking.
         var live = new StringBuilder();
         using (var limit = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
             while (!live.ToString().Contains("Dinner at 7?"))
                 live.AppendLine(await reader.ReadLineAsync(limit.Token));
+        Assert.Contains("event: message", live.ToString());
 
         var listed = await Body(await Send(Ben, _benKey, HttpMethod.Get, $"/v1/chat/messages?convo={convo}"));
         Assert.Equal(id, listed.GetProperty("messages").EnumerateArray().Single().GetProperty("id").GetInt64());
