@@ -241,8 +241,6 @@ public class RemoteDesktopTests
 
         var peer = new MemoryPeer();
         var dir = Path.Combine(Path.GetTempPath(), "rd-" + Guid.NewGuid().ToString("N"));
-        new RemoteDesktopManager(settings, new RemoteDesktopManager.Site(api), new PinVault(dir), new Ui(), _ => peer).Dispose();
-
         var manager = new RemoteDesktopManager(settings, new RemoteDesktopManager.Site(api), new PinVault(dir), new Ui(), _ => peer);
         var sid = (await site.Control("remote_offer", new { host_id = settings.DeviceId, sdp = Offer, who = "Ann" })).GetProperty("sid").GetString();
         manager.Start();
