@@ -35,12 +35,7 @@ public abstract class PhoneServer : IAsyncLifetime
         _settings = new AppSettings { PhotosFolder = Photos, DeviceName = "Test PC" };
         _settings.EnsureKeyPair();
         TrustedPhones.Init(Data, _settings.PhotosFolder);
-        TrustedPhones.Update([
-            new PairedDevice { Id = Anna, Name = "Pixel", Type = "android", UserId = 7, UserName = "Anna",
-                PublicKey = Convert.ToBase64String(_annaKey.ExportSubjectPublicKeyInfo()) },
-            new PairedDevice { Id = Ben, Name = "Galaxy", Type = "android", UserId = 8, UserName = "Ben",
-                PublicKey = Convert.ToBase64String(_benKey.ExportSubjectPublicKeyInfo()) },
-        ]);
+        TrustedPhones.Update([Phone(Anna, "Pixel", 7, "Anna", _annaKey), Phone(Ben, "Galaxy", 8, "Ben", _benKey)]);
         _store = new PhotoStore(_settings.AllPhotoFolders, _settings.BackupFolders, Data,
             _settings.GetOrCreateSpace, _settings.SpaceFolders);
         _encryption = new EncryptionManager(Data);
@@ -48,6 +43,13 @@ public abstract class PhoneServer : IAsyncLifetime
         await StartServer(new DriveStore(() => Path.Combine(_root, "Drive")),
             new ChatService(new ChatStore(Path.Combine(Data, "chat.db")), () => Path.Combine(_root, "Chat")));
     }
+
+    // A phone as the website lists it to the PC.
+    internal static PairedDevice Phone(long id, string name, long user, string userName, ECDsa key) => new()
+    {
+        Id = id, Name = name, Type = "android", UserId = user, UserName = userName,
+        PublicKey = Convert.ToBase64String(key.ExportSubjectPublicKeyInfo()),
+    };
 
     protected virtual Task StartServer(DriveStore drive, ChatService chat) =>
         _server.StartAsync(_settings, _store, drive, chat, _encryption, () => Task.CompletedTask,

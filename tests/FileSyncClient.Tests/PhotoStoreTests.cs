@@ -16,11 +16,7 @@ public sealed class PhotoStoreTests : IDisposable
         try { Directory.Delete(_root, true); } catch (IOException) { }
     }
 
-    static PairedDevice Phone(long id, string name, long user, ECDsa key) => new()
-    {
-        Id = id, Name = name, Type = "android", UserId = user, UserName = "User " + user,
-        PublicKey = Convert.ToBase64String(key.ExportSubjectPublicKeyInfo()),
-    };
+    static PairedDevice Phone(long id, string name, long user, ECDsa key) => PhoneServer.Phone(id, name, user, "User " + user, key);
 
     [Fact]
     public void PhonesKeepTheirFoldersAndOnlyTheListedOnesAreTrusted()
