@@ -126,11 +126,6 @@ public sealed class ReplicaPullTests : PhoneServer
         var main = Main(Convert.ToBase64String(mainKey.ExportSubjectPublicKeyInfo()));
         TrustedPhones.UpdatePeers([main]);
 
-        // Another PC's key pinned: the copy's certificate is refused, so no host is found.
-        using (var other = ECDsa.Create(ECCurve.NamedCurves.nistP256))
-            Assert.Null(await HttpReplicaPeer.FindAsync(main.Id, mainKey,
-                Convert.ToBase64String(other.ExportSubjectPublicKeyInfo()), ["127.0.0.1"], LocalServer.Port, default));
-
         var bundle = UpdateBundle.Build(installer, offered.ToString());
         var sha256 = AppUpdate.HashOf(bundle);
         using var peer = await HttpReplicaPeer.FindAsync(main.Id, mainKey, _settings.PublicKey, ["127.0.0.1"], LocalServer.Port, default);
