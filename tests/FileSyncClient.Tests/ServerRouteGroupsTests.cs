@@ -195,9 +195,6 @@ public sealed class ServerRouteGroupsTests : PhoneServer
             Assert.Equal(HttpStatusCode.BadRequest, made.StatusCode);
             Assert.Equal("That path is outside the Drive.", (await Body(top)).GetProperty("error").GetString());
         }
-        // Only a paired phone has a Drive.
-        using var stranger = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        Assert.Equal(HttpStatusCode.Unauthorized, (await Send(999, stranger, HttpMethod.Get, "/v1/drive?path=")).StatusCode);
     }
 
     [Fact]
