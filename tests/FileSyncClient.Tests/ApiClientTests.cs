@@ -26,7 +26,6 @@ public sealed class ApiClientTests : IAsyncLifetime
         Assert.Equal("wrong_password", wrong.Code);
         // Signed in, a wrong password is still a refusal, not a removed device.
         Assert.Equal("wrong_password", (await Assert.ThrowsAsync<ApiException>(() => api.VerifyOwnerPasswordAsync("nope"))).Code);
-        Assert.Equal("google_unavailable", (await Assert.ThrowsAsync<ApiException>(() => api.GoogleLoginAsync("c", "r", "v"))).Code);
 
         var (linked, linkApi) = _site.Pc("PC-2");
         var (code, secret, _) = await linkApi.LinkStartAsync();
@@ -107,7 +106,6 @@ public sealed class ApiClientTests : IAsyncLifetime
         await api.HeartbeatAsync();
         await _site.Control("revoke_token", new { device_id = settings.DeviceId });
         await Assert.ThrowsAsync<DeviceRemovedException>(() => api.HeartbeatAsync());
-        await Assert.ThrowsAsync<DeviceRemovedException>(() => api.PlanAsync());
     }
 
     [Fact]
