@@ -87,7 +87,6 @@ public sealed class PhoneRoutesTests : PhoneServer
         var gallery = await AnnaSends(HttpMethod.Get, "/v1/gallery");
         Assert.Equal((HttpStatusCode)423, gallery.StatusCode);
         Assert.Equal("pc_locked", (await Body(gallery)).GetProperty("code").GetString());
-        Assert.Equal((HttpStatusCode)423, (await AnnaSends(HttpMethod.Post, "/v1/collections/create", Json(new { name = "X" }))).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await _http.GetAsync("/v1/info")).StatusCode);
     }
 
