@@ -59,6 +59,8 @@ public abstract class PhoneServer : IAsyncLifetime
     {
         await _server.StopAsync();
         _http.Dispose();
+        // TrustedPhones is static: a test that made a PC its peer leaves none for the next.
+        TrustedPhones.UpdatePeers([]);
         try { Directory.Delete(_root, true); } catch (IOException) { }
     }
 
