@@ -28,7 +28,7 @@ public sealed class RtcTunnel : IDisposable
     /// <summary>
     /// A frame is one type byte, a 4-byte big-endian stream id, then the payload.
     /// </summary>
-    private const byte ReqHead = 1, ReqBody = 2, ReqEnd = 3, ResHead = 4, ResBody = 5, ResEnd = 6, Cancel = 7, WinReq = 8, WinRes = 9;
+    internal const byte ReqHead = 1, ReqBody = 2, ReqEnd = 3, ResHead = 4, ResBody = 5, ResEnd = 6, Cancel = 7, WinReq = 8, WinRes = 9;
     // Small, so a close lands within a chunk; still well under SCTP's message cap.
     public static int ChunkSize = 15 * 1024;
 
@@ -280,7 +280,7 @@ public sealed class RtcTunnel : IDisposable
         return _send(frame, ct);
     }
 
-    private static byte[] WindowBytes(int n)
+    internal static byte[] WindowBytes(int n)
     {
         var b = new byte[4];
         BinaryPrimitives.WriteUInt32BigEndian(b, (uint)n);

@@ -4,6 +4,7 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Channels;
+using static FileSyncClient.Services.RtcTunnel;   // its frame types and WindowBytes: the frames are RtcTunnel's
 
 namespace FileSyncClient.Services.Replica;
 
@@ -23,9 +24,6 @@ namespace FileSyncClient.Services.Replica;
 /// </remarks>
 public sealed class PcRtcLink : IDisposable
 {
-    // The frame types, as RtcTunnel numbers them: one type byte, a 4-byte big-endian stream id,
-    // then the payload.
-    private const byte ReqHead = 1, ReqBody = 2, ReqEnd = 3, ResHead = 4, ResBody = 5, ResEnd = 6, Cancel = 7, WinReq = 8, WinRes = 9;
     private const long SendQueueLimit = 4 << 20;
 
     private readonly NativePeer _peer;
@@ -215,13 +213,6 @@ public sealed class PcRtcLink : IDisposable
             await Task.Delay(2, ct);
         }
         if (_closed || !_channel.Send(frame)) throw new IOException("The link to the other PC closed.");
-    }
-
-    private static byte[] WindowBytes(int n)
-    {
-        var b = new byte[4];
-        BinaryPrimitives.WriteUInt32BigEndian(b, (uint)n);
-        return b;
     }
 
     private async Task<HttpResponseMessage> ExchangeAsync(HttpRequestMessage request, CancellationToken ct)
