@@ -319,8 +319,9 @@ public class AppSettings
     public bool OpenAutomaticallyKnown { get; set; }
     public bool OpenAutomaticallyEnabled { get; set; }
 
-    /// <summary>The port phones reach this PC's local server on (LocalServer.Port).</summary>
-    public int WebPort { get; set; } = 47800;
+    /// <summary>The port phones reach this PC's local server on: LocalServer's own, not a saved copy.</summary>
+    [JsonIgnore]
+    public int WebPort => LocalServer.Port;
 
     /// <summary>Stop sending to another client's phone while one of their transfers is running.</summary>
     public bool LockPhoneTransfers { get; set; } = true;
