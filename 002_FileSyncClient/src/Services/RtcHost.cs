@@ -407,7 +407,7 @@ public sealed class RtcHost : IPollStatus
                 _httpFallbackKeys.TryRemove(entry.Key, out _);
     }
 
-    private static List<string> IceServers(JsonElement reply)
+    internal static List<string> IceServers(JsonElement reply)
     {
         var list = new List<string>();
         if (reply.TryGetProperty("ice_servers", out var arr))

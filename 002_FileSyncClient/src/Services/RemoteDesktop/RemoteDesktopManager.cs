@@ -81,11 +81,7 @@ public sealed class RemoteDesktopManager : IDisposable
     private void Poll(CancellationToken ct)
     {
         var reply = _site.Call(new { action = "poll" });
-        var ice = new List<string>();
-        if (reply.TryGetProperty("ice_servers", out var servers))
-            foreach (var server in servers.EnumerateArray())
-                foreach (var url in server.GetProperty("urls").EnumerateArray())
-                    if (url.GetString() is { } s) ice.Add(s);
+        var ice = RtcHost.IceServers(reply);
         if (reply.TryGetProperty("offers", out var offers))
             foreach (var offer in offers.EnumerateArray().Select(x => x.Clone()))
                 _ = Task.Run(() => AcceptAsync(offer, ice), ct);

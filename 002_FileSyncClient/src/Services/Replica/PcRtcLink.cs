@@ -58,11 +58,7 @@ public sealed class PcRtcLink : IDisposable
         var deadline = DateTime.UtcNow + timeout;
         var open = await signal(new { action = "invite" });
         var session = open.GetProperty("session").GetInt64();
-        var ice = new List<string>();
-        if (open.TryGetProperty("ice_servers", out var servers))
-            foreach (var server in servers.EnumerateArray())
-                foreach (var url in server.GetProperty("urls").EnumerateArray())
-                    if (url.GetString() is { } s) ice.Add(s);
+        var ice = RtcHost.IceServers(open);
 
         NativePeer peer;
         NativeChannel channel;
