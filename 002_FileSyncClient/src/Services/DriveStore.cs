@@ -129,7 +129,7 @@ public sealed partial class DriveStore(Func<string> rootFolder)
     }
 
     /// Where a name lands in a folder: the name itself, then name (2), name (3) while taken.
-    private static string UniquePath(string folder, string name)
+    internal static string UniquePath(string folder, string name)
     {
         // "report.pdf" becomes "report (2).pdf", then "report (3).pdf". A folder or a file of the
         // same name both count as taken.

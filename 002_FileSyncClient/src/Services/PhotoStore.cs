@@ -291,7 +291,7 @@ public sealed class PhotoStore
                 ? _getOrCreateSpace(ownerFolder ?? "", album!)
                 : Path.Combine(MainFolder, ownerFolder ?? "");
             Directory.CreateDirectory(folder);
-            string dest = FreeName(folder, SafeName(name, hash));
+            string dest = DriveStore.UniquePath(folder, SafeName(name, hash));
             File.Move(part, dest);
             if (wantEncrypted && key is not null)
                 EncryptedFile.EncryptInPlace(dest, key, Keys!.UserIdForOwner(ownerFolder!) ?? 0);
@@ -317,14 +317,6 @@ public sealed class PhotoStore
         var bad = Path.GetInvalidFileNameChars().Concat([':', '*', '?', '"', '<', '>', '|']).ToHashSet();
         name = new string(name.Where(ch => !bad.Contains(ch)).ToArray()).Trim().TrimEnd('.');
         return name.Length == 0 ? hash : name;
-    }
-
-    private static string FreeName(string folder, string name)
-    {
-        string path = Path.Combine(folder, name);
-        for (int n = 2; File.Exists(path); n++)
-            path = Path.Combine(folder, $"{Path.GetFileNameWithoutExtension(name)} ({n}){Path.GetExtension(name)}");
-        return path;
     }
 
     // --- backups ---
@@ -617,7 +609,7 @@ public sealed class PhotoStore
             if (File.Exists(file))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(row.Path)!);
-                string dest = FreeName(Path.GetDirectoryName(row.Path)!, Path.GetFileName(row.Path));
+                string dest = DriveStore.UniquePath(Path.GetDirectoryName(row.Path)!, Path.GetFileName(row.Path));
                 File.Move(file, dest);
                 row = row with { Path = dest };
                 Insert(c, row);
@@ -679,7 +671,7 @@ public sealed class PhotoStore
             try
             {
                 Directory.CreateDirectory(folder);
-                string dest = FreeName(folder, Path.GetFileName(row.Path));
+                string dest = DriveStore.UniquePath(folder, Path.GetFileName(row.Path));
                 File.Move(row.Path, dest);
                 Execute("UPDATE photos SET path = $p, album = $a, space = $s, seq = (SELECT MAX(seq) + 1 FROM photos) WHERE hash = $h",
                     ("$p", dest), ("$a", album), ("$s", space ? 1 : 0), ("$h", row.Hash));
@@ -770,7 +762,7 @@ public sealed class PhotoStore
     {
         try
         {
-            string dest = FreeName(Path.GetDirectoryName(row.Path)!, name);
+            string dest = DriveStore.UniquePath(Path.GetDirectoryName(row.Path)!, name);
             File.Move(row.Path, dest);
             Execute("UPDATE photos SET path = $p WHERE hash = $h", ("$p", dest), ("$h", row.Hash));
         }
@@ -795,7 +787,7 @@ public sealed class PhotoStore
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
-                dest = FreeName(Path.GetDirectoryName(dest)!, Path.GetFileName(dest));
+                dest = DriveStore.UniquePath(Path.GetDirectoryName(dest)!, Path.GetFileName(dest));
                 File.Move(row.Path, dest);
                 Execute("UPDATE photos SET path = $p WHERE hash = $h", ("$p", dest), ("$h", row.Hash));
                 moved++;
@@ -817,7 +809,7 @@ public sealed class PhotoStore
             {
                 string dest = Path.Combine(to, Path.GetRelativePath(from, file));
                 Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
-                File.Move(file, FreeName(Path.GetDirectoryName(dest)!, Path.GetFileName(dest)));
+                File.Move(file, DriveStore.UniquePath(Path.GetDirectoryName(dest)!, Path.GetFileName(dest)));
                 moved++;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { deferred++; }
@@ -855,7 +847,7 @@ public sealed class PhotoStore
                 if (copy is null) throw new FileNotFoundException();
                 string dest = Path.Combine(MainFolder, rel);
                 Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
-                dest = FreeName(Path.GetDirectoryName(dest)!, Path.GetFileName(dest));
+                dest = DriveStore.UniquePath(Path.GetDirectoryName(dest)!, Path.GetFileName(dest));
                 File.Copy(copy, dest);
                 Execute("UPDATE photos SET path = $p WHERE hash = $h", ("$p", dest), ("$h", row.Hash));
                 restored++;
