@@ -674,7 +674,7 @@ public sealed partial class PhoneTransfersWindow : Window
     }
 
     // Everything Windows itself will run by double click, by extension.
-    private static readonly HashSet<string> Runnable = new(StringComparer.OrdinalIgnoreCase)
+    internal static readonly HashSet<string> Runnable = new(StringComparer.OrdinalIgnoreCase)
     {
         ".exe", ".msi", ".bat", ".cmd", ".com", ".scr", ".ps1", ".psm1", ".vbs", ".vbe", ".js", ".jse", ".wsf", ".wsh",
         ".hta", ".lnk", ".reg", ".jar", ".dll", ".cpl", ".msc", ".appx", ".msix"
