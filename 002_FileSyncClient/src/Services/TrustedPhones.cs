@@ -158,11 +158,7 @@ public static class TrustedPhones
     /// <summary>An unpaired phone stops being trusted at once; its folder stays its account's.</summary>
     public static void Remove(long phoneId)
     {
-        lock (_lock)
-        {
-            if (_phones.Count == 0 || !_phones.ContainsKey(phoneId)) return;
-            _phones = _phones.Where(p => p.Key != phoneId).ToDictionary();
-        }
+        lock (_lock) _phones.Remove(phoneId);
     }
 
     public static Dictionary<long, string> PhoneFolders() { lock (_lock) return new(_saved.Folders); }
