@@ -164,9 +164,9 @@ public sealed partial class MainWindow : Window
         {
             var pick = NeedsHotspotPick(_duplicateEchoAddress, _replica is { } r0
                 && r0.TryGetProperty("stable", out var stableBit) && stableBit.GetBoolean());
-            // Without a pick, the start result replaces the status text, and null keeps the
-            // default message. With a pick, the client list is shown first and the start result
-            // follows afterwards.
+            // Without a pick, HotspotInvitation starts the hotspot and fills in the dialog: the
+            // network, its code, or why it did not start. With a pick, the client list is shown
+            // first and the start result follows afterwards.
             if (!pick) await new HotspotInvitation(this, dialog, progress, status, image, qrBox, names, clients).StartHotspotAsync();
             clients!.Start();
             _ = ShowHotspotClientListAsync(_duplicateEchoAddress, names,
