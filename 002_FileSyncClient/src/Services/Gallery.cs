@@ -1,1 +1,0 @@
-namespace FileSyncClient.Services.Gallery { } // FaceScanner imports it for PhotoStore and Thumbnails, which stand in FileSyncClient.Services
