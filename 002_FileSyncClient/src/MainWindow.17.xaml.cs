@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using FileSyncClient.Services;
 using FileSyncClient.Services.Replica;
+using FileSyncClient.Services.Scan;
 using FileSyncClient.Services.Transfer;
 using FileSyncClient.Services.Versions;
 using FileSyncClient.Services.Watching;
