@@ -305,7 +305,7 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// After a merge or split: the folder the photos went to is in the list (a split's new folder is
     /// added to the list its source came from), and a listed folder left without photos (the merged
-    /// one) is taken out.
+    /// one) is taken out. A folder whose drive is not connected is not looked into, so it stays.
     /// </summary>
     private void SaveFolderMoveupdateList(string dest, bool backup = false)
     {
@@ -313,9 +313,9 @@ public sealed partial class MainWindow : Window
             .Any(f => string.Equals(f, dest, StringComparison.OrdinalIgnoreCase));
         if (!listed) (backup ? _settings.BackupFolders : _settings.ExtraPhotoFolders).Add(dest);
         _settings.ExtraPhotoFolders.RemoveAll(f => !string.Equals(f, dest, StringComparison.OrdinalIgnoreCase)
-            && PhotoStore.PeopleIn(f).Count == 0);
+            && Directory.Exists(f) && PhotoStore.PeopleIn(f).Count == 0);
         _settings.BackupFolders.RemoveAll(f => !string.Equals(f, dest, StringComparison.OrdinalIgnoreCase)
-            && PhotoStore.PeopleIn(f).Count == 0);
+            && Directory.Exists(f) && PhotoStore.PeopleIn(f).Count == 0);
     }
 
     // ---- Sign in --------------------------------------------------------------------------------
