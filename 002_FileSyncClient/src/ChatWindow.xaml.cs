@@ -269,12 +269,14 @@ public sealed partial class ChatWindow : Window
     }
 
     // The picture behind an image message, as a path the preview can read: a decrypted temporary
-    // copy when the file in the chat folder is encrypted.
+    // copy when the file in the chat folder is encrypted, made once per message.
+    private readonly Dictionary<long, string> _imageFiles = new();
     private string? ImageFile(ChatMessage m)
     {
         if (m.Kind != "image" || _chat.Store.Attachment(m.Id, _me) is not { } info) return null;
+        if (_imageFiles.TryGetValue(m.Id, out var known)) return known;
         var path = Path.Combine(_chat.ChatFolder, info.Path);
-        try { return FileCrypto.IsEncrypted(path) ? EncryptedFile.DecryptToTemp(path, _encryption.Resolver) : path; }
+        try { return _imageFiles[m.Id] = FileCrypto.IsEncrypted(path) ? EncryptedFile.DecryptToTemp(path, _encryption.Resolver) : path; }
         catch (Exception) { return null; }
     }
 
