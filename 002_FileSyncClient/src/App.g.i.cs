@@ -1,7 +1,7 @@
 namespace FileSyncClient;
 
 // The XAML compiler's half of App, written as source (see BUILD.md, "XAML: no markup compiler"):
-// InitializeComponent, which loads App.xaml, and the program's entry point.
+// InitializeComponent, which loads App.xaml, the program's entry point, and App's metadata provider.
 
 #if !DISABLE_XAML_GENERATED_MAIN
 /// <summary>
@@ -51,5 +51,49 @@ partial class App : global::Microsoft.UI.Xaml.Application
             if (global::System.Diagnostics.Debugger.IsAttached) global::System.Diagnostics.Debugger.Break();
         };
 #endif
+    }
+}
+
+/// <summary>
+/// App hands the XAML parser the program's metadata provider: the program's own types the markup
+/// names, and through it the WinUI controls library's types.
+/// </summary>
+partial class App : global::Microsoft.UI.Xaml.Markup.IXamlMetadataProvider
+{
+    private global::FileSyncClient.FileSyncClient_XamlTypeInfo.XamlMetaDataProvider __appProvider;
+    private global::FileSyncClient.FileSyncClient_XamlTypeInfo.XamlMetaDataProvider _AppProvider
+    {
+        get
+        {
+            if (__appProvider == null)
+            {
+                __appProvider = new global::FileSyncClient.FileSyncClient_XamlTypeInfo.XamlMetaDataProvider();
+            }
+            return __appProvider;
+        }
+    }
+
+    /// <summary>
+    /// GetXamlType(Type)
+    /// </summary>
+    public global::Microsoft.UI.Xaml.Markup.IXamlType GetXamlType(global::System.Type type)
+    {
+        return _AppProvider.GetXamlType(type);
+    }
+
+    /// <summary>
+    /// GetXamlType(String)
+    /// </summary>
+    public global::Microsoft.UI.Xaml.Markup.IXamlType GetXamlType(string fullName)
+    {
+        return _AppProvider.GetXamlType(fullName);
+    }
+
+    /// <summary>
+    /// GetXmlnsDefinitions()
+    /// </summary>
+    public global::Microsoft.UI.Xaml.Markup.XmlnsDefinition[] GetXmlnsDefinitions()
+    {
+        return _AppProvider.GetXmlnsDefinitions();
     }
 }
