@@ -57,7 +57,6 @@ public sealed partial class MainWindow : Window
         _ = StartServerAsync();
         _heartbeat.Start();
         _ = RefreshAsync();
-        StartRemoteAccess();
         StartNearby();
         // The remote desktop host starts after the first heartbeat that reaches the website (RefreshAsync).
         // The progress pop-ups keep watching once made, through sign-outs.
@@ -81,11 +80,15 @@ public sealed partial class MainWindow : Window
             string dataDir = DataDir();
             if (_store == null) await NewStoresAsync(dataDir);
             if (_store == null) return;
+            // Remote access serves share links from the store, so it starts once there is one.
+            StartRemoteAccess();
             await _server.StartAsync(_settings, _store, _drive, _chat, _encryption, EncryptionSyncNow,
                 Shares, body => _api.ShareAsync(body), _faces, _faceScanner, _fromPhone, _toPhone,
                 replica: new ReplicaProvider(_settings, _store, _drive, Shares, _faces, _pairState, _encryption),
                 plan: _plan, apps: _apps, ocr: _ocr, ocrScanner: _ocrScanner);
             StartWatchers();
+            // What an earlier version kept at the Drive's top level goes into the owner's folder, once.
+            if (ProfileStore.Owner() is { } owner) _drive.Scope.MigrateOnce(owner.UserId, owner.Name);
             _readyText = "Ready";
             ServerText.Text = _readyText;
             AppLog.Info("server", $"The local server is listening on port {LocalServer.Port}");
@@ -111,6 +114,7 @@ public sealed partial class MainWindow : Window
         _fromPhone ??= new FromPhoneStore(Path.Combine(dataDir, "fromphone.db"), () => _encryption.DbKeys());
         _toPhone ??= new ToPhoneStore(Path.Combine(dataDir, "tophone.db"), Path.Combine(dataDir, "tophone"), () => _encryption.DbKeys());
         _apps ??= new AppGrantStore(Path.Combine(dataDir, "apps.json"));
+        _toPhone.Added = id => _ = WakePhoneAsync(id);
         _fromPhone.Added -= OnFromPhone;
         _fromPhone.Added += OnFromPhone;
         // The scanners work on one photo store; a new store gets new scanners.
@@ -121,6 +125,9 @@ public sealed partial class MainWindow : Window
         _faceScanner.Start();
         _ocrScanner.Start();
         _store = store;
+        // The share links of a running remote access serve the old store: StartServerAsync starts it again.
+        StopRemoteAccess();
+        _encryption.StartConversions(store, _drive, _chat);
         _library = new LibraryService(_settings, store, _encryption, dataDir, LibraryAccounts);
         // A library found on another drive is taken in: say so, and show its folders.
         _library.Changed += () => DispatcherQueue.TryEnqueue(() =>
@@ -138,7 +145,11 @@ public sealed partial class MainWindow : Window
     /// <summary>Asks the website (and through it the phones) for the encryption keys now.</summary>
     private async Task EncryptionSyncNow()
     {
-        try { await _encryption.SyncAsync(_api); }
+        try
+        {
+            await _encryption.SyncAsync(_api);
+            if (_store != null) _encryption.StartConversions(_store, _drive, _chat);
+        }
         catch (Exception ex) { AppLog.Warn("encryption", "Asking for the keys failed: " + ex.Message); }
     }
 

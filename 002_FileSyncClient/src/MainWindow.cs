@@ -242,7 +242,7 @@ public sealed partial class MainWindow : Window
 
     private PhotoStore NewStore() => new PhotoStore(
         _settings.AllPhotoFolders, _settings.BackupFolders, DataDir(),
-        _settings.GetOrCreateSpace, _settings.SpaceFolders);
+        _settings.GetOrCreateSpace, _settings.SpaceFolders) { Keys = _encryption };
 
     private void ShowSetupMessage(string text)
     {

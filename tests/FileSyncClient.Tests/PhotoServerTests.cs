@@ -47,6 +47,23 @@ public sealed class PhotoServerTests : PhoneServer
     }
 
     [Fact]
+    public async Task APhotoSentEncryptedIsKeptEncryptedWithItsAccountsKeyAndComesBackPlain()
+    {
+        // The website's answer once Anna's account (7) switched encryption on and gave this PC its key.
+        _encryption.ApplyPcState(JsonDocument.Parse(JsonSerializer.Serialize(new
+        {
+            users = new[] { new { user_id = 7L, enabled = true, key = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)) } },
+        })).RootElement);
+        byte[] photo = RandomNumberGenerator.GetBytes(5000);
+        string hash = Sha(photo);
+        Assert.Equal(HttpStatusCode.Created, (await Send(Anna, _annaKey, HttpMethod.Put, $"/v1/photos/{hash}?encrypt=1&name=a.jpg", photo, hash,
+            r => r.Headers.Add("X-Total-Size", photo.Length.ToString()))).StatusCode);
+
+        Assert.True(FileCrypto.IsEncrypted(_store.PathOf(hash)!));
+        Assert.Equal(photo, await (await AnnaSends(HttpMethod.Get, $"/v1/photos/{hash}")).Content.ReadAsByteArrayAsync());
+    }
+
+    [Fact]
     public async Task TheOwnerBrowsesItsPhotosAndAnotherAccountCannot()
     {
         byte[] photo = RandomNumberGenerator.GetBytes(5000);

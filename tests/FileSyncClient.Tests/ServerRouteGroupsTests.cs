@@ -128,16 +128,16 @@ public sealed class ServerRouteGroupsTests : PhoneServer
     }
 
     // A service signs "1\nMETHOD\ntarget\ntime\nnonce\nbodyhash" with its own key, as AppAuth checks.
-    Task<HttpResponseMessage> Service(ECDsa key, string keyId, string target, string nonce)
+    Task<HttpResponseMessage> Service(ECDsa key, string keyId, string target, string nonce, string method = "GET")
     {
-        var req = new HttpRequestMessage(HttpMethod.Get, target);
+        var req = new HttpRequestMessage(new HttpMethod(method), target);
         long time = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         req.Headers.Add("X-FS-Version", "1");
         req.Headers.Add("X-Key", keyId);
         req.Headers.Add("X-Time", time.ToString());
         req.Headers.Add("X-Nonce", nonce);
         req.Headers.Add("X-Sig", Convert.ToBase64String(key.SignData(
-            Encoding.UTF8.GetBytes($"1\nGET\n{target}\n{time}\n{nonce}\n{Sha([])}"), HashAlgorithmName.SHA256)));
+            Encoding.UTF8.GetBytes($"1\n{method}\n{target}\n{time}\n{nonce}\n{Sha([])}"), HashAlgorithmName.SHA256)));
         return _http.SendAsync(req);
     }
 
@@ -176,6 +176,34 @@ public sealed class ServerRouteGroupsTests : PhoneServer
         Assert.Equal(HttpStatusCode.Unauthorized, (await Service(serviceKey, keyId, "/v1/app/info", "nonce-0000000000001")).StatusCode);
         using var stranger = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         Assert.Equal(HttpStatusCode.Unauthorized, (await Service(stranger, keyId, "/v1/app/info", "nonce-0000000000003")).StatusCode);
+
+        // On a plan without the Drive there is no app layer: the service's Drive write is refused.
+        _plan.Update(JsonDocument.Parse("""{"entitlements":{"features":{"drive":0}}}""").RootElement);
+        var write = await Service(serviceKey, keyId, "/v1/app/drive/file?path=a.txt", "nonce-0000000000004", "PUT");
+        Assert.Equal((HttpStatusCode)423, write.StatusCode);
+        Assert.Equal("locked", (await Body(write)).GetProperty("code").GetString());
+    }
+
+    [Fact]
+    public async Task AnUploadFromThePhoneShowsAsItsTransferAndThePcsResumeReachesIt()
+    {
+        byte[] file = RandomNumberGenerator.GetBytes(5000);
+        string hash = Sha(file);
+        var put = await Send(Anna, _annaKey, HttpMethod.Put, "/v1/drive/file?path=clip.mp4", file[..2000], hash, r =>
+        {
+            r.Headers.Add("X-Hash", hash);
+            r.Headers.Add("X-Total-Size", "5000");
+        });
+        // Windows keeps the first part; on Linux the Drive's backslash rule refuses the path once the upload is counted.
+        Assert.Equal(OperatingSystem.IsWindows() ? HttpStatusCode.Accepted : HttpStatusCode.BadRequest, put.StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await AnnaSends(HttpMethod.Post, "/v1/drive/upload-state", Json(new { hash, state = "paused" }))).StatusCode);
+
+        var upload = TransferProgress.Active().Single(t => t.Key == "from:" + hash);
+        Assert.Equal((TransferKind.FromPhone, "clip.mp4", "Pixel", 7L, 5000L, "paused", "phone"),
+            (upload.Kind, upload.Name, upload.Phone, upload.UserId, upload.Total, upload.State, upload.StateBy));
+        TransferProgress.RequestCommand(upload.Key, "resume");
+        var command = (await Body(await AnnaSends(HttpMethod.Get, "/v1/to-phone/pending"))).GetProperty("commands").EnumerateArray().Single();
+        Assert.Equal((upload.Key, "resume"), (command.GetProperty("key").GetString(), command.GetProperty("cmd").GetString()));
     }
 
     [Fact]

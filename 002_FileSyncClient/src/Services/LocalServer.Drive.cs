@@ -35,13 +35,16 @@ partial class LocalServer {
         DriveScope scope = drive.Scope;
         // The phone reports that it paused, cancelled or resumed an upload.
         app.MapPost("/v1/drive/upload-state", async (HttpContext ctx) => {
-            if (Who(ctx) is null) return NotAPhone();
+            if (Who(ctx) is not (var userId, _)) return NotAPhone();
             UploadStateBody body;
             try { body = await ctx.Request.ReadFromJsonAsync<UploadStateBody>(); }
             catch (JsonException) { return Failed("Bad JSON.", 400); }
             if (body is null || !PhotoStore.IsHash(body.Hash ?? "")
                 || body.State is not ("paused" or "cancelled" or "resumed")) return Failed("Bad request.", 400);
-            TransferProgress.PhoneReported("from:" + body.Hash.ToLowerInvariant(), body.State);
+            long device = (long)ctx.Items["device"];
+            string key = "from:" + body.Hash.ToLowerInvariant();
+            TransferProgress.Ensure(TransferKind.FromPhone, key, "File", TrustedPhones.Info(device)?.Device ?? "", userId, 0, 0, device);
+            TransferProgress.PhoneReported(key, body.State);
             if (body.State == "cancelled") drive.DiscardPartial(body.Hash.ToLowerInvariant());
             return Results.Json(new { ok = true });
         });
@@ -75,8 +78,13 @@ partial class LocalServer {
                 long.TryParse(ctx.Request.Headers["X-Offset"], out long offset);
                 if (total - offset > drive.FreeBytes())
                     return Failed("Not enough free space on the PC.", 507);
+                long device = (long)ctx.Items["device"];
+                string key = TransferProgress.Join(TransferKind.FromPhone, "from:" + hash, Path.GetFileName(path ?? ""),
+                    TrustedPhones.Info(device)?.Device ?? "", userId, total, offset, device);
+                using var body = new ProgressReadStream(ctx.Request.Body, key);
                 // DriveStore takes no encrypt or locked option: a new file is protected by its TransformIncoming.
-                var result = await drive.ReceiveAsync(full, hash, offset, total, ctx.Request.Body, ctx.RequestAborted);
+                var result = await drive.ReceiveAsync(full, hash, offset, total, body, ctx.RequestAborted);
+                if (result.Status is ReceiveStatus.Complete or ReceiveStatus.AlreadyHave) TransferProgress.End(key);
                 ctx.Response.Headers["X-Received"] = result.Received.ToString();
                 AppLog.Info("drive", $"Upload from device {ctx.Items["device"]}: {result.Status} - {scope.Label(owner, path)}");
                 return result.Status switch {

@@ -190,7 +190,7 @@ public sealed partial class LocalServer {
         // requests the way a phone does.
         if (req.Path.StartsWithSegments("/v1/app-ask")) { await next(ctx); return; }
         if (req.Path.StartsWithSegments("/v1/app")) {
-            if (AppService is null) {
+            if (AppService is null || CurrentPlan?.Allows(Plan.PlanState.Drive) == false) {
                 // Locked or on a basic plan: there is no account layer to authenticate against.
                 ctx.Response.StatusCode = StatusCodes.Status423Locked;
                 await ctx.Response.WriteAsJsonAsync(new { error = "This PC is locked or not ready yet.", code = "locked", retry_after = 30 });
