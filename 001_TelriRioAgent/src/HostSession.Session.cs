@@ -9,7 +9,7 @@ namespace TelriRio.Agent;
 /// <summary>
 /// One viewer's session: answers its offer, holds it at the gate (PIN proof or the owner's yes),
 /// then captures the chosen monitor, encodes it and sends the pictures on the "media" channel.
-/// Control messages (the SRP exchange and its answer) are JSON on the "ctl" channel.
+/// Control messages (the SRP exchange and its answer, the pointer's shape) are JSON on the "ctl" channel.
 /// </summary>
 public sealed class HostSession : IDisposable
 {
@@ -164,6 +164,7 @@ public sealed class HostSession : IDisposable
         var frameTime = TimeSpan.FromSeconds(1.0 / _options.Fps);
         byte[] bgra = [], nv12 = [];
         bool have = false;
+        var cursor = "";
         try
         {
             while (!ct.IsCancellationRequested)
@@ -179,8 +180,11 @@ public sealed class HostSession : IDisposable
                         have = false;
                     }
                     var p = _pictures;
-                    if (p.TryGrab(bgra, (int)frameTime.TotalMilliseconds, out _)
-                        && (_options.AllowFrame?.Invoke(bgra, p.Width, p.Height) ?? true))
+                    var grabbed = p.TryGrab(bgra, (int)frameTime.TotalMilliseconds, out _);
+                    // The pointer's shape is read with each grab, a pointer-only one too, and goes out when it changes.
+                    var shape = p.Cursor;
+                    if (shape != cursor) { cursor = shape; SendControl(new { type = "cursor", shape }); }
+                    if (grabbed && (_options.AllowFrame?.Invoke(bgra, p.Width, p.Height) ?? true))
                     {
                         ToNv12(bgra, nv12, p.Width, p.Height);
                         have = true;
@@ -257,6 +261,7 @@ public sealed class HostSession : IDisposable
         public int Width => _capture.Width;
         public int Height => _capture.Height;
         public bool KeyRequested => _encoder.KeyRequested;
+        public string Cursor => CursorWatcher.Current();
         public bool TryGrab(byte[] bgra, int timeoutMs, out bool pointerOnly) => _capture.TryGrab(bgra, timeoutMs, out pointerOnly);
         public List<EncodedFrame> Encode(byte[] nv12)
         {
@@ -269,12 +274,14 @@ public sealed class HostSession : IDisposable
     }
 }
 
-/// <summary>Where a session's pictures come from: DesktopCapture and H264Encoder on Windows.</summary>
+/// <summary>Where a session's pictures and the pointer's shape come from: DesktopCapture, H264Encoder and CursorWatcher on Windows.</summary>
 internal interface IPictureSource : IDisposable
 {
     int Width { get; }
     int Height { get; }
     bool KeyRequested { get; }
+    /// <summary>The pointer's shape as a browser names it.</summary>
+    string Cursor { get; }
     bool TryGrab(byte[] bgra, int timeoutMs, out bool pointerOnly);
     List<EncodedFrame> Encode(byte[] nv12);
     void RequestKeyFrame();

@@ -73,6 +73,7 @@ public class RemoteDesktopTests
         public int Width => 4;
         public int Height => 2;
         public bool KeyRequested { get; private set; } = true;
+        public string Cursor => "default";
         public bool TryGrab(byte[] bgra, int timeoutMs, out bool pointerOnly) { pointerOnly = false; return true; }
         public List<EncodedFrame> Encode(byte[] nv12)
         {
