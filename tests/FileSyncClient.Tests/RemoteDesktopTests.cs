@@ -233,16 +233,13 @@ public class RemoteDesktopTests
         session.Dispose();
     }
 
-    [Fact]
-    public async Task Manager_AnswersAnOffer_SignOutWithdrawsTheHost()
+    /// <summary>A PC signed in to the website stand-in (as ApiClientTests sign in) hosts, with a viewer's offer
+    /// waiting for it; State reads remote_state for that offer until <c>until</c> holds.</summary>
+    static async Task<(RemoteDesktopManager Manager, Func<Func<JsonElement, bool>, Task<JsonElement>> State)> Offered(
+        Site site, PinVault vault, Func<List<string>, IRtcPeer> newPeer)
     {
-        // Against the website stand-in, signed in as ApiClientTests sign in; the peer stays in memory (the real one is native).
-        await using var site = await Site.StartAsync();
         var (settings, api) = await site.SignedInPc();
-
-        var peer = new MemoryPeer();
-        var dir = Path.Combine(Path.GetTempPath(), "rd-" + Guid.NewGuid().ToString("N"));
-        var manager = new RemoteDesktopManager(settings, new RemoteDesktopManager.Site(api), new PinVault(dir), new Ui(), _ => peer);
+        var manager = new RemoteDesktopManager(settings, new RemoteDesktopManager.Site(api), vault, new Ui(), newPeer);
         var sid = (await site.Control("remote_offer", new { host_id = settings.DeviceId, sdp = Offer, who = "Ann" })).GetProperty("sid").GetString();
         manager.Start();
         async Task<JsonElement> State(Func<JsonElement, bool> until)
@@ -251,6 +248,16 @@ public class RemoteDesktopTests
             for (int i = 0; i < 600 && !until(state); i++) { await Task.Delay(50); state = await site.Control("remote_state", new { sid }); }
             return state;
         }
+        return (manager, State);
+    }
+
+    [Fact]
+    public async Task Manager_AnswersAnOffer_SignOutWithdrawsTheHost()
+    {
+        // The peer stays in memory (the real one is native).
+        await using var site = await Site.StartAsync();
+        var peer = new MemoryPeer();
+        var (manager, State) = await Offered(site, new PinVault(Path.Combine(Path.GetTempPath(), "rd-" + Guid.NewGuid().ToString("N"))), _ => peer);
         var answered = await State(s => s.GetProperty("answer").ValueKind == JsonValueKind.String && s.GetProperty("candidates").GetArrayLength() > 0);
         Assert.Equal(peer.AnswerSdp, answered.GetProperty("answer").GetString());
         Assert.Equal(Offer, peer.RemoteSdp);
@@ -263,5 +270,18 @@ public class RemoteDesktopTests
         Assert.False(closed.GetProperty("hosting").GetBoolean());
         Assert.Equal(0, manager.Sessions);
         Assert.True(peer.Disposed);
+    }
+
+    [Fact]
+    public async Task Manager_OfferWhosePeerCannotStart_IsClosed()
+    {
+        // No datachannel library here: the native peer throws, no session is made, and remote.php lets the viewer go.
+        await using var site = await Site.StartAsync();
+        var (manager, State) = await Offered(site, new PinVault(Path.GetTempPath()), ice => new NativePeer(ice));
+        var closed = await State(s => s.GetProperty("closed").GetBoolean());
+        Assert.True(closed.GetProperty("closed").GetBoolean());
+        Assert.Equal(JsonValueKind.Null, closed.GetProperty("answer").ValueKind);
+        Assert.Equal(0, manager.Sessions);
+        manager.Dispose();
     }
 }

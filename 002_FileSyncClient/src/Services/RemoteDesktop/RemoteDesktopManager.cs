@@ -98,6 +98,12 @@ public sealed class RemoteDesktopManager : IDisposable
     private async Task AcceptAsync(JsonElement offer, List<string> ice)
     {
         var sid = offer.GetProperty("sid").GetString() ?? "";
+        // remote.php is told when this sid ends, whether or not a session was made for it.
+        void Closed()
+        {
+            lock (_sessions) _sessions.Remove(sid);
+            Later(new { action = "close", sid });
+        }
         try
         {
             var peer = _newPeer(ice);
@@ -116,18 +122,15 @@ public sealed class RemoteDesktopManager : IDisposable
                 },
             }, _ui);
             lock (_sessions) _sessions[sid] = (session, peer);
-            session.Closed += () =>
-            {
-                lock (_sessions) _sessions.Remove(sid);
-                Later(new { action = "close", sid });
-            };
+            session.Closed += Closed;
             if (!session.Answer(offer.GetProperty("sdp").GetString() ?? "")) return;
             _site.Call(new { action = "answer", sid, sdp = await answer.Task.WaitAsync(TimeSpan.FromSeconds(10)) });
         }
         catch (Exception ex)
         {
             AppLog.Warn("remote-desktop", "a viewer could not be answered: " + ex.Message);
-            lock (_sessions) if (_sessions.Remove(sid, out var s)) s.Session.Close();
+            lock (_sessions) if (_sessions.Remove(sid, out var s)) { s.Session.Close(); return; }
+            Closed();
         }
     }
 
