@@ -9,7 +9,7 @@ namespace TelriRio.Agent;
 /// <summary>
 /// One viewer's session: answers its offer, holds it at the gate (PIN proof or the owner's yes),
 /// then captures the chosen monitor, encodes it and sends the pictures on the "media" channel.
-/// Control messages (the SRP exchange and its answer, the pointer's shape) are JSON on the "ctl" channel.
+/// Control messages (the SRP exchange and its answer, the pointer's shape, no encoder) are JSON on the "ctl" channel.
 /// </summary>
 public sealed class HostSession : IDisposable
 {
@@ -194,6 +194,8 @@ public sealed class HostSession : IDisposable
                     else if (have && p.KeyRequested)
                         foreach (var frame in p.Encode(nv12)) if (_sender.Offer(frame)) lastFrame = DateTime.UtcNow;
                 }
+                // Without an encoder on this PC there is nothing to retry: the viewer is told and let go.
+                catch (NoEncoderException) { SendControl(new { type = "noencoder" }); Close(); break; }
                 catch (Exception) when (!ct.IsCancellationRequested)
                 {
                     // The capture was lost (a desktop switch, a display change): it is made again.
@@ -253,6 +255,7 @@ public sealed class HostSession : IDisposable
 
         public ScreenSource(HostSessionOptions o)
         {
+            if (H264Encoder.Available().Count == 0) throw new NoEncoderException();
             _capture = new DesktopCapture(o.Monitor);
             try { _encoder = new H264Encoder(_capture.Width, _capture.Height, o.Fps, o.Kbps, o.PreferHardware); }
             catch (Exception) { _capture.Dispose(); throw; }
@@ -272,6 +275,8 @@ public sealed class HostSession : IDisposable
         public void RequestKeyFrame() => _encoder.RequestKeyFrame();
         public void Dispose() { if (!_abandoned) _encoder.Dispose(); _capture.Dispose(); }
     }
+
+    private sealed class NoEncoderException() : Exception("No H.264 encoder on this PC.");
 }
 
 /// <summary>Where a session's pictures and the pointer's shape come from: DesktopCapture, H264Encoder and CursorWatcher on Windows.</summary>

@@ -284,4 +284,22 @@ public class RemoteDesktopTests
         Assert.Equal(0, manager.Sessions);
         manager.Dispose();
     }
+
+    [Fact]
+    public async Task Manager_NoEncoder_TellsTheViewerAndCloses()
+    {
+        // No H.264 encoder here (the Media Foundation stand-in finds none): past the PIN, the viewer is told and let go.
+        await using var site = await Site.StartAsync();
+        var peer = new MemoryPeer();
+        var (manager, State) = await Offered(site, Vault("2468"), _ => peer);
+        await State(s => s.GetProperty("answer").ValueKind == JsonValueKind.String);
+        var ctl = peer.Connect("ctl");
+        peer.Connect("media");
+        Assert.Equal("ok", (await ProvePin(ctl, "2468")).GetProperty("type").GetString());
+        Assert.Equal("noencoder", (await ctl.ReadJson()).GetProperty("type").GetString());
+        Assert.True((await State(s => s.GetProperty("closed").GetBoolean())).GetProperty("closed").GetBoolean());
+        Assert.Equal(0, manager.Sessions);
+        Assert.True(peer.Disposed);
+        manager.Dispose();
+    }
 }
