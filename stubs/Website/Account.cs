@@ -26,6 +26,12 @@ public sealed class Device
     public JsonElement? Status { get; set; }
     /// <summary>Offered as a remote-desktop host: set by its remote.php poll, cleared by withdraw.</summary>
     public bool Hosting { get; set; }
+    /// <summary>The share links a duplicate PC holds (share.php hold).</summary>
+    public List<string> Held { get; set; } = new();
+    /// <summary>The relays the owner assigned this PC, which its rtc.php poll returns when it asks for them.</summary>
+    public List<(string Host, int Port, string Pin, string Token)> Relays { get; set; } = new();
+    /// <summary>A phone's wake-ups a PC asked for (push.php wake_phone), kept since no push is sent.</summary>
+    public List<(long Pc, DateTime AtUtc)> Wakes { get; } = new();
 }
 
 /// <summary>A viewer's remote-desktop session with a PC (remote.php), as the website relays it.</summary>
@@ -40,6 +46,36 @@ public sealed class RemoteSession
     public bool Delivered { get; set; }
     public string? Answer { get; set; }
     public List<(string Candidate, string Mid)> HostCandidates { get; } = new();
+    public bool Closed { get; set; }
+}
+
+/// <summary>A phone's request sealed with its session's fallback key, handed to the PC as an rtc.php http_job.</summary>
+public sealed class HttpJob
+{
+    public long Id { get; init; }
+    public long Session { get; init; }
+    public long PcId { get; init; }
+    public long ReqId { get; init; }
+    public string Enc { get; init; } = "";
+    /// <summary>Whether the PC's poll has collected it.</summary>
+    public bool Delivered { get; set; }
+    /// <summary>The PC's http_result: the sealed answer, or an error.</summary>
+    public string? Result { get; set; }
+    public string? Error { get; set; }
+}
+
+/// <summary>A visitor's browser opening a share link (share.php), handed to a PC as an rtc.php guest.</summary>
+public sealed class ShareGuest
+{
+    public string Sid { get; init; } = "";
+    public string ShareId { get; init; } = "";
+    public long PcId { get; init; }
+    public string Offer { get; init; } = "";
+    public List<string> VisitorCandidates { get; } = new();
+    /// <summary>Whether the PC's poll has collected the offer.</summary>
+    public bool Delivered { get; set; }
+    public string? Answer { get; set; }
+    public List<string> PcCandidates { get; } = new();
     public bool Closed { get; set; }
 }
 
@@ -82,12 +118,21 @@ public sealed class Account
     /// <summary>Duplicate-PC codes (replica.php create_code): code to main PC id and expiry.</summary>
     public Dictionary<string, (long Main, DateTime ExpiresUtc)> CopyCodes { get; } = new();
     public Dictionary<string, LinkRequest> Links { get; } = new();
-    /// <summary>Share links registered by the PCs (share.php register): id to expiry.</summary>
-    public Dictionary<string, DateTime> Shares { get; } = new();
+    /// <summary>Share links registered by the PCs (share.php register): id to the PC and expiry.</summary>
+    public Dictionary<string, (long Pc, DateTime ExpiresUtc)> Shares { get; } = new();
+    /// <summary>Visitors of share links, by sid.</summary>
+    public Dictionary<string, ShareGuest> Guests { get; } = new();
     /// <summary>Remote-desktop sessions by sid.</summary>
     public Dictionary<string, RemoteSession> Remote { get; } = new();
-    /// <summary>Invitations from one PC of the account to another (PcLink.cs), by session id.</summary>
+    /// <summary>rtc.php sessions offered to a PC, by session id: another PC's invitations and the phones' offers (PcLink.cs).</summary>
     public Dictionary<long, PcLinkSession> PcLinks { get; } = new();
+    /// <summary>The phones' sealed requests for the PCs (rtc.php http_jobs), by id.</summary>
+    public Dictionary<long, HttpJob> HttpJobs { get; } = new();
+    /// <summary>The owner's encryption as their phone set it (keys.php pc_state): on or off, unlocked by the
+    /// phone, and the key the phone handed the website for each PC.</summary>
+    public bool Encrypted { get; set; }
+    public bool PhoneUnlock { get; set; }
+    public Dictionary<long, string> PcKeys { get; } = new();
     /// <summary>The Windows release the site offers (release_latest.php): none unless a test publishes one.</summary>
     public (string Version, byte[] Bytes)? Release { get; set; }
     /// <summary>The account's devices seen on a PC's hotspot (hotspot.php clients): none unless a test adds one.</summary>

@@ -130,12 +130,13 @@ public static partial class Website
             });
         });
 
-        // The stand-in has no push service: the wake-up is answered, never sent.
+        // The stand-in has no push service: each wake-up is kept for its phone (/test/wakes reads them), never sent.
         Post(app, a, "push.php", true, (b, me) =>
         {
             if (Str(b, "action") != "wake_phone") return BadAction();
             if (!a.Pairings.Contains((me!.Id, Long(b, "phone_id") ?? 0))) return Err(404, "That phone is not paired with this PC.");
-            return Ok(new { result = "not sent: the stand-in website has no push service" });
+            a.Devices[Long(b, "phone_id")!.Value].Wakes.Add((me.Id, DateTime.UtcNow));
+            return Ok(new { result = "kept: the stand-in website has no push service" });
         });
 
         // ---- plan and keys ---------------------------------------------------------------------
@@ -143,8 +144,9 @@ public static partial class Website
         Post(app, a, "plan.php", true, (_, me) =>
             Ok(new { entitlements = a.Plan.Entitlements(), phones = PhonePlans(a, me!), server_time = DateTime.UtcNow.ToString("o") }));
 
-        Post(app, a, "keys.php", true, (b, _) => Str(b, "action") == "pc_state"
-            ? Ok(new { users = new[] { new { user_id = a.UserId, enabled = false, phone_unlock = false } } })
+        // The owner's encryption as their phone set it (/test/set_encryption), with the key handed for this PC, if any.
+        Post(app, a, "keys.php", true, (b, me) => Str(b, "action") == "pc_state"
+            ? Ok(new { users = new[] { new { user_id = a.UserId, enabled = a.Encrypted, phone_unlock = a.PhoneUnlock, key = a.PcKeys.GetValueOrDefault(me!.Id) } } })
             : BadAction());
 
         // ---- the duplicate PC ------------------------------------------------------------------
@@ -153,8 +155,7 @@ public static partial class Website
 
         Post(app, a, "remote.php", true, (b, me) => RemoteCall(a, b, me!));
 
-        // ---- remote access and share links: no phone ever offers a session here; another PC of ----
-        // ---- the account does (PcLink.cs) ------------------------------------------------------
+        // ---- remote access and share links: another PC's or a phone's sessions, and visitors (PcLink.cs) ----
 
         Post(app, a, "rtc.php", true, (b, me) => RtcCall(a, b, me!));
 
@@ -163,22 +164,7 @@ public static partial class Website
 
         Post(app, a, "tuning.php", true, (_, _) => Ok(new { version = "stand-in-1", refresh_hours = 24, values = new { } }));
 
-        Post(app, a, "share.php", true, (b, _) =>
-        {
-            switch (Str(b, "action"))
-            {
-                case "register":
-                    if (Str(b, "share_id") is not { Length: > 0 } id) return Err(400, "No share_id.");
-                    a.Shares[id] = DateTime.UtcNow.AddMinutes(Long(b, "minutes") ?? 0);
-                    return Ok();
-                case "revoke":
-                    a.Shares.Remove(Str(b, "share_id") ?? "");
-                    return Ok();
-                case "candidates": return Ok(new { candidates = Array.Empty<object>() });
-                case "hold" or "answer" or "candidate" or "close": return Ok();
-                default: return BadAction();
-            }
-        });
+        Post(app, a, "share.php", true, (b, me) => ShareCall(a, b, me!));
 
         // ---- the PC's hotspot: the account's devices that called the website through it ----------
 
@@ -205,6 +191,40 @@ public static partial class Website
                     ? Results.Bytes(r.Bytes, "application/octet-stream")
                     : Err(404, "No such release.");
         });
+    }
+
+    /// <summary>share.php: the links a PC registers or a duplicate holds, and a link's visitors as the PC answers them.</summary>
+    static IResult ShareCall(Account a, JsonElement b, Device me)
+    {
+        ShareGuest? Mine() => a.Guests.TryGetValue(Str(b, "sid") ?? "", out var g) && g.PcId == me.Id ? g : null;
+
+        switch (Str(b, "action"))
+        {
+            case "register":
+                if (Str(b, "share_id") is not { Length: > 0 } id) return Err(400, "No share_id.");
+                a.Shares[id] = (me.Id, DateTime.UtcNow.AddMinutes(Long(b, "minutes") ?? 0));
+                return Ok();
+            case "revoke":
+                a.Shares.Remove(Str(b, "share_id") ?? "");
+                return Ok();
+            case "hold":
+                me.Held = Strings(b, "share_ids");
+                return Ok();
+            case "answer":
+                if (Mine() is not { } answered) return Err(404, "No such visitor.");
+                answered.Answer = Str(b, "sdp");
+                return Ok();
+            case "candidate":
+                if (Mine() is not { } g1) return Err(404, "No such visitor.");
+                g1.PcCandidates.Add(Str(b, "candidate") ?? "");
+                return Ok();
+            case "candidates":
+                return Mine() is { } g2 ? Ok(new { candidates = Since(g2.VisitorCandidates, Long(b, "after") ?? 0) }) : Err(404, "No such visitor.");
+            case "close":
+                if (Mine() is { } closed) closed.Closed = true;
+                return Ok();
+            default: return BadAction();
+        }
     }
 
     static bool RightPassword(Account a, string? email, string? password) =>

@@ -63,6 +63,12 @@ public static partial class Website
     internal static bool True(JsonElement b, string name) =>
         b.ValueKind == JsonValueKind.Object && b.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.True;
 
+    /// <summary>The items of an array field; none when it is missing or not an array.</summary>
+    internal static IEnumerable<JsonElement> Items(JsonElement b, string name) =>
+        b.ValueKind == JsonValueKind.Object && b.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Array ? v.EnumerateArray() : Enumerable.Empty<JsonElement>();
+
+    internal static List<string> Strings(JsonElement b, string name) => Items(b, name).Select(x => x.GetString() ?? "").ToList();
+
     static async Task<JsonElement> Body(HttpContext ctx)
     {
         try { return (await JsonDocument.ParseAsync(ctx.Request.Body)).RootElement.Clone(); }
