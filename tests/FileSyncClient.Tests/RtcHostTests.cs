@@ -6,71 +6,60 @@ using Xunit;
 
 namespace FileSyncClient.Tests;
 
+/// <summary>RtcHost polling the website stand-in's rtc.php as MainWindow.6 starts it, with a paired phone's offers and requests.</summary>
+[Collection("Network")]
 public class RtcHostTests
 {
     [Fact]
     public async Task SignedOffersAreTakenBadOnesRefusedAndWithoutTheNativeLibraryTheFallbackKeyStays()
     {
-        const long pcId = 900, phoneId = 17;
-        using var pcKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        await using var site = await Site.StartAsync();
+        var (settings, api) = await site.SignedInPc();
+        var (code, _) = await api.CreatePairingCodeAsync();
+        long pcId = settings.DeviceId, phoneId = (await site.Control("pair_phone", new { code })).GetProperty("phone_id").GetInt64();
         using var phoneKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         using var stranger = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var sdp = "v=0\r\no=- 1 1 IN IP4 127.0.0.1\r\n";
-        string Sig(ECDsa key, byte[] text) => Convert.ToBase64String(key.SignData(text, HashAlgorithmName.SHA256));
         var (_, kxPublic) = RtcHttpCrypto.GenerateEphemeral();
         var kx = RtcHttpCrypto.PackKx(kxPublic, phoneKey.SignData(RtcHost.OfferKxText(pcId, sdp, Convert.ToBase64String(kxPublic)), HashAlgorithmName.SHA256));
 
-        // The website's rtc.php as the host sees it: the first poll hands three offers, the next one two jobs.
-        var calls = new ConcurrentQueue<JsonElement>();
-        int polls = 0;
-        Task<JsonElement> Api(object body)
-        {
-            var call = JsonSerializer.SerializeToElement(body);
-            calls.Enqueue(call);
-            object reply = call.GetProperty("action").GetString() != "poll" ? new { ok = true }
-                : Interlocked.Increment(ref polls) == 1 ? new
-                {
-                    sessions = new object[]
-                    {
-                        new { session = 1, phone_id = phoneId, sdp, sig = Sig(phoneKey, RtcHost.OfferText(pcId, sdp)), kx },
-                        new { session = 2, phone_id = phoneId, sdp, sig = Sig(stranger, RtcHost.OfferText(pcId, sdp)) },
-                        new { session = 3, phone_id = phoneId, sdp, sig = Sig(phoneKey, RtcHost.OfferText(pcId, sdp)) },
-                    },
-                }
-                : polls == 3 ? new
-                {
-                    sessions = Array.Empty<object>(),
-                    http_jobs = new object[]
-                    {
-                        new { id = 10, req_id = 5, session = 1, enc_b64 = Convert.ToBase64String(new byte[40]) },
-                        new { id = 11, req_id = 6, session = 3, enc_b64 = Convert.ToBase64String(new byte[40]) },
-                    },
-                }
-                : new { sessions = Array.Empty<object>() };
-            return Task.FromResult(JsonSerializer.SerializeToElement(reply));
-        }
+        // The phone offers three sessions: signed with a fallback key exchange, signed by a stranger, signed without one.
+        async Task<long> Offer(ECDsa key, string? kx) => (await site.Control("rtc_offer", new { phone_id = phoneId, pc_id = pcId, sdp, kx,
+            sig = Convert.ToBase64String(key.SignData(RtcHost.OfferText(pcId, sdp), HashAlgorithmName.SHA256)) })).GetProperty("session").GetInt64();
+        long withKx = await Offer(phoneKey, kx), strange = await Offer(stranger, null), plain = await Offer(phoneKey, null);
 
-        var host = new RtcHost(() => true, Api, pcId, pcKey, id => id == phoneId ? phoneKey : null!, "https://127.0.0.1:1")
-        {
-            PollInterval = TimeSpan.FromMilliseconds(300),
-        };
+        var identity = ECDsa.Create();
+        identity.ImportPkcs8PrivateKey(settings.PrivateKeyBytes, out _);
+        RtcHost Host() => new(() => true, body => api.RtcAsync(body), pcId, identity, id => id == phoneId ? phoneKey : null!, "https://127.0.0.1:1")
+            { PollInterval = TimeSpan.FromMilliseconds(300) };
+        var host = Host();
         var log = new ConcurrentQueue<string>();
         host.Log += log.Enqueue;
-        using var stop = new CancellationTokenSource();
+        var stop = new CancellationTokenSource();
         var run = host.RunAsync(stop.Token);
+        bool Closed(JsonElement s) => s.GetProperty("closed").GetBoolean();
+        foreach (var session in new[] { strange, plain }) Assert.True(Closed(await site.Until("rtc_state", new { session }, Closed)));
 
-        List<JsonElement> Of(string action) => calls.Where(c => c.GetProperty("action").GetString() == action).ToList();
-        for (int i = 0; i < 600 && Of("http_result").Count < 2; i++) await Task.Delay(50);
+        // The phone's requests sealed for the session kept open reach the PC as http_jobs; its results come back.
+        async Task<string?> Request()
+        {
+            var id = (await site.Control("rtc_request", new { session = withKx, req_id = 5, enc_b64 = Convert.ToBase64String(new byte[40]) })).GetProperty("id").GetInt64();
+            return (await site.Until("rtc_result", new { id }, r => r.GetProperty("error").ValueKind == JsonValueKind.String)).GetProperty("error").GetString();
+        }
+        Assert.StartsWith("Could not read that request", await Request());
+        Assert.Contains(log, m => m.Contains($"refused connection request {strange}"));
+        // No datachannel library here: the first session fails to start but keeps its fallback key.
+        Assert.Contains(log, m => m.StartsWith($"connection request {withKx} failed") && m.Contains("datachannel"));
+        Assert.False(Closed(await site.Control("rtc_state", new { session = withKx })));
+        Assert.Equal(1, host.FallbackKeysHeld);
         stop.Cancel();
         await run;
 
-        Assert.Contains(log, m => m.Contains("refused connection request 2"));
-        // No datachannel library here: sessions 1 and 3 fail to start; 3 is closed, 1 keeps its fallback key.
-        Assert.Contains(log, m => m.StartsWith("connection request 1 failed") && m.Contains("datachannel"));
-        Assert.Equal(new long[] { 2, 3 }, Of("close").Select(c => c.GetProperty("session").GetInt64()).Order());
-        Assert.Equal(1, host.FallbackKeysHeld);
-        var results = Of("http_result").ToDictionary(c => c.GetProperty("id").GetInt64(), c => c.GetProperty("error").GetString());
-        Assert.StartsWith("Could not read that request", results[10]);
-        Assert.StartsWith("This connection is no longer available", results[11]);
+        // After a restart the PC holds no fallback key: the phone is told to reconnect.
+        stop = new CancellationTokenSource();
+        run = Host().RunAsync(stop.Token);
+        Assert.StartsWith("This connection is no longer available", await Request());
+        stop.Cancel();
+        await run;
     }
 }

@@ -51,5 +51,13 @@ public sealed class Site : IAsyncDisposable
         return await response.Content.ReadFromJsonAsync<JsonElement>();
     }
 
+    /// <summary>Asks a test-only control again until what it gives fits (for up to 30 s).</summary>
+    public async Task<JsonElement> Until(string name, object body, Func<JsonElement, bool> until)
+    {
+        var state = await Control(name, body);
+        for (int i = 0; i < 600 && !until(state); i++) { await Task.Delay(50); state = await Control(name, body); }
+        return state;
+    }
+
     public ValueTask DisposeAsync() => App.DisposeAsync();
 }
