@@ -1,6 +1,7 @@
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using FileSyncClient.Services;
 using FileSyncClient.Services.Relays;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -10,6 +11,7 @@ using Xunit;
 
 namespace FileSyncClient.Tests;
 
+[Collection("Network")]
 public class RelayLinkTests
 {
     [Fact]
@@ -36,14 +38,22 @@ public class RelayLinkTests
         await app.StartAsync();
         int port = new Uri(app.Urls.First()).Port;
 
+        // The owner assigns this PC the relay twice over, once with another certificate's pin; RtcHost's poll
+        // hands the assignment to its relay link, as MainWindow.6 joins them.
+        await using var site = await Site.StartAsync();
+        var (settings, api) = await site.SignedInPc();
+        await site.Control("assign_relays", new { pc_id = settings.DeviceId, relays = new[] {
+            new { host = "127.0.0.1", port, pin, token = "tok" }, new { host = "127.0.0.1", port, pin = Convert.ToBase64String(new byte[32]), token = "other" } } });
         using var link = new RelayLink { WakeGap = TimeSpan.Zero };
         int wakes = 0;
         link.Wake += () => Interlocked.Increment(ref wakes);
-        link.SetAssignments([
-            new RelayAssignment("127.0.0.1", port, pin, "tok"),
-            new RelayAssignment("127.0.0.1", port, Convert.ToBase64String(new byte[32]), "other"),
-        ]);
+        var host = new RtcHost(() => true, body => api.RtcAsync(body), settings.DeviceId, ECDsa.Create(), _ => null!, "https://127.0.0.1:1")
+            { Relays = link, UseRelays = () => true };
+        using var stop = new CancellationTokenSource();
+        var run = host.RunAsync(stop.Token);
         for (int i = 0; i < 600 && Volatile.Read(ref waits) < 6; i++) await Task.Delay(50);
+        stop.Cancel();
+        await run;
 
         Assert.True(waits >= 6);
         Assert.Equal(1, wakes);
