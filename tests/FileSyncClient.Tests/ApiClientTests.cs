@@ -41,7 +41,7 @@ public sealed class ApiClientTests : IAsyncLifetime
     [Fact]
     public async Task PairPhone_HeartbeatListsIt()
     {
-        var (_, api) = await _site.SignedInPc();
+        var (settings, api) = await _site.SignedInPc();
         var (code, expiresIn) = await api.CreatePairingCodeAsync();
         Assert.True(expiresIn > 0);
         string key = Convert.ToBase64String(System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256).ExportSubjectPublicKeyInfo());
@@ -60,6 +60,9 @@ public sealed class ApiClientTests : IAsyncLifetime
         TrustedPhones.Update(devices);
         Assert.NotNull(TrustedPhones.Get(phoneId));
         Assert.True(await api.IsPhonePairedAsync(phoneId));
+        // The PC wakes the phone for a file sent to it; the website keeps the wake for it.
+        await api.WakePhoneAsync(phoneId);
+        Assert.Equal(settings.DeviceId, Assert.Single((await _site.Control("wakes", new { phone_id = phoneId })).GetProperty("wakes").EnumerateArray()).GetProperty("pc_id").GetInt64());
 
         await api.UnpairPhoneAsync(phoneId);
         Assert.Empty(await api.HeartbeatAsync());
