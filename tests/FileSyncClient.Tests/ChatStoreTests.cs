@@ -1,9 +1,10 @@
-using System.Text.Json;
 using FileSyncClient.Services;
 using Xunit;
 
 namespace FileSyncClient.Tests;
 
+// The encrypted store's keys come from the website stand-in, which sets the static MachineId.
+[Collection("Network")]
 public class ChatStoreTests
 {
     private static string NewDir() => Directory.CreateTempSubdirectory().FullName;
@@ -16,12 +17,6 @@ public class ChatStoreTests
             () => Path.Combine(dir, "Chat"));
         return (chat, encryption);
     }
-
-    private static void Keys(EncryptionManager encryption, bool enabled, byte[] key) =>
-        encryption.ApplyPcState(JsonDocument.Parse(JsonSerializer.Serialize(new
-        {
-            users = new[] { new { user_id = 1L, enabled, key = Convert.ToBase64String(key) } },
-        })).RootElement);
 
     [Fact]
     public void SendReplyReceiptsReactDeleteAndSearch()
@@ -63,13 +58,22 @@ public class ChatStoreTests
     }
 
     [Fact]
-    public void EncryptedStoreLocksWithoutTheRightKeyAndSealsAtExit()
+    public async Task EncryptedStoreLocksWithoutTheRightKeyAndSealsAtExit()
     {
+        // The keys come from the website stand-in: the owner's phone switches encryption and hands it this
+        // PC's key; the PC asks for them (keys.php pc_state), as MainWindow's EncryptionSyncNow does.
+        await using var site = await Site.StartAsync();
+        var (settings, api) = await site.SignedInPc();
+        async Task Keys(EncryptionManager encryption, bool enabled, byte[] key)
+        {
+            await site.Control("set_encryption", new { enabled, pc_id = settings.DeviceId, key = Convert.ToBase64String(key) });
+            await encryption.SyncAsync(api);
+        }
         var dir = NewDir();
         var file = Path.Combine(dir, "chat.db");
         var key = System.Security.Cryptography.RandomNumberGenerator.GetBytes(32);
         var encryption = new EncryptionManager(dir, () => 1);
-        Keys(encryption, true, key);
+        await Keys(encryption, true, key);
         var first = new ChatService(new ChatStore(file, () => encryption.DbKeys()), () => dir);   // a new file, encrypted
         first.Store.RememberPeople([new ChatPerson(1, "Ann"), new ChatPerson(2, "Bob")]);
         first.SendText(1, "Ann", ChatStore.Family, "c1", "secret");
@@ -79,16 +83,16 @@ public class ChatStoreTests
         var (chat, restarted) = Build(dir);
         Assert.False(chat.Store.IsReady);
         Assert.Throws<StoreLockedException>(() => chat.Store.People());
-        Keys(restarted, true, System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
+        await Keys(restarted, true, System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
         Assert.Throws<StoreLockedException>(() => chat.Store.People());
-        Keys(restarted, true, key);
+        await Keys(restarted, true, key);
         Assert.Equal("secret", chat.Store.Messages(ChatStore.Family, 2).Single().Body);
 
         // Encryption switched off: the exit seal makes the file plain; on again: encrypted.
-        Keys(restarted, false, key);
+        await Keys(restarted, false, key);
         Assert.Null(chat.Store.SealAtExit(restarted.DbKeys()));
         Assert.True(EncryptedDb.IsPlainFile(file));
-        Keys(restarted, true, key);
+        await Keys(restarted, true, key);
         var plain = new ChatStore(file, () => restarted.DbKeys());
         Assert.Null(plain.SealAtExit(restarted.DbKeys()));
         Assert.False(EncryptedDb.IsPlainFile(file));
