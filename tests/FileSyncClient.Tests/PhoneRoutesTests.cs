@@ -75,8 +75,12 @@ public sealed class PhoneRoutesTests : PhoneServer
     [Fact]
     public async Task ALockedPcAnswersOnlyUnlockStatusAndInfo()
     {
+        // The keys are asked of the website stand-in, as MainWindow's EncryptionSyncNow asks; Anna is of its account, as its heartbeat lists her.
+        await using var site = await Site.StartAsync();
+        var (_, api) = await site.SignedInPc();
+        TrustedPhones.Update([Phone(Anna, "Pixel", site.Account.UserId, "Anna", _annaKey)]);
         await _server.StopAsync();
-        await _server.StartLockedAsync(_settings, _encryption, () => Task.CompletedTask);
+        await _server.StartLockedAsync(_settings, _encryption, () => _encryption.SyncAsync(api));
 
         var info = await Body(await AnnaSends(HttpMethod.Get, "/v1/info"));
         Assert.True(info.GetProperty("locked").GetBoolean());
@@ -88,6 +92,13 @@ public sealed class PhoneRoutesTests : PhoneServer
         Assert.Equal((HttpStatusCode)423, gallery.StatusCode);
         Assert.Equal("pc_locked", (await Body(gallery)).GetProperty("code").GetString());
         Assert.Equal(HttpStatusCode.Unauthorized, (await _http.GetAsync("/v1/info")).StatusCode);
+
+        // The phone's key is refused until its owner switches phone unlock on at the website; then it unlocks the PC.
+        var key = Json(new { key = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)) });
+        Assert.Equal(HttpStatusCode.Forbidden, (await AnnaSends(HttpMethod.Post, "/v1/encryption/unlock", key)).StatusCode);
+        await site.Control("set_encryption", new { enabled = true, phone_unlock = true });
+        Assert.Equal(HttpStatusCode.OK, (await AnnaSends(HttpMethod.Post, "/v1/encryption/unlock", key)).StatusCode);
+        Assert.True((await Body(await AnnaSends(HttpMethod.Get, "/v1/encryption/status"))).GetProperty("has_key").GetBoolean());
     }
 
     [Fact]
