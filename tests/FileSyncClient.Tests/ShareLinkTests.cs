@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Net;
+using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Channels;
 using FileSyncClient.Services;
@@ -16,6 +17,8 @@ namespace FileSyncClient.Tests;
 public sealed class ShareLinkTests : PhoneServer, IAsyncLifetime
 {
     Site _site = null!;
+    AppSettings _pc = null!;
+    ApiClient _api = null!;
     ShareStore _shares = null!;
 
     // A JPEG with an Exif segment, which a link that strips location leaves out.
@@ -25,10 +28,10 @@ public sealed class ShareLinkTests : PhoneServer, IAsyncLifetime
     protected override async Task StartServer(DriveStore drive, ChatService chat)
     {
         _site = await Site.StartAsync();
-        var (_, api) = await _site.SignedInPc("Test PC");
+        (_pc, _api) = await _site.SignedInPc("Test PC");
         _shares = new ShareStore(Path.Combine(Data, "shares.json"));
         await _server.StartAsync(_settings, _store, drive, chat, _encryption, () => Task.CompletedTask,
-            _shares, body => api.ShareAsync(body), plan: new Services.Plan.PlanState(null));
+            _shares, body => _api.ShareAsync(body), plan: new Services.Plan.PlanState(null));
     }
 
     async Task IAsyncLifetime.DisposeAsync()
@@ -49,6 +52,22 @@ public sealed class ShareLinkTests : PhoneServer, IAsyncLifetime
         Assert.Equal(ShareAccess.Granted, _shares.Authenticate(id, link.GetProperty("token").GetString()!, null, out var record));
         Assert.Equal(hash, Assert.Single(record!.Items).Hash);
         lock (_site.Account.Lock) Assert.True(_site.Account.Shares.ContainsKey(id));
+
+        // A visitor's browser opens the link: the website hands its offer to this PC's poll as a guest, and ShareHost,
+        // given to RtcHost as MainWindow.6 gives it, takes it; without the native library here it closes the visit.
+        var shareHost = new ShareHost(body => _api.ShareAsync(body), _shares, new PhotoShareMedia(_store, new Thumbnails(_store)));
+        var failed = "";
+        shareHost.Log += m => failed = m;
+        using (var stop = new CancellationTokenSource())
+        {
+            var sid = (await _site.Control("share_visit", new { share_id = id, sdp = "v=0" })).GetProperty("sid").GetString();
+            var run = new RtcHost(() => true, body => _api.RtcAsync(body), _pc.DeviceId, ECDsa.Create(), _ => null!, "https://127.0.0.1:1")
+                { GuestHandler = shareHost.AcceptAsync }.RunAsync(stop.Token);
+            Assert.True((await _site.Until("share_state", new { sid }, v => v.GetProperty("closed").GetBoolean())).GetProperty("closed").GetBoolean());
+            stop.Cancel();
+            await run;
+        }
+        Assert.Contains("datachannel", failed);
 
         var listed = Assert.Single((await Body(await AnnaSends(HttpMethod.Get, "/v1/shares"))).GetProperty("links").EnumerateArray());
         Assert.Equal((id, true, hash), (listed.GetProperty("id").GetString(), listed.GetProperty("mine").GetBoolean(),
