@@ -89,9 +89,7 @@ public static partial class Website
         // A device of the account calls the website through a PC's hotspot: {pc_id, ip, addresses, already_authorized}.
         Control("hotspot_client", b =>
         {
-            var addresses = b.TryGetProperty("addresses", out var list) && list.ValueKind == JsonValueKind.Array
-                ? list.EnumerateArray().Select(x => x.GetString() ?? "").ToList() : new List<string>();
-            a.HotspotClients.Add(new HotspotClient(Long(b, "pc_id") ?? 0, Str(b, "ip") ?? "", addresses, True(b, "already_authorized")));
+            a.HotspotClients.Add(new HotspotClient(Long(b, "pc_id") ?? 0, Str(b, "ip") ?? "", Strings(b, "addresses"), True(b, "already_authorized")));
             return Ok();
         });
 
