@@ -242,13 +242,7 @@ public class RemoteDesktopTests
         var manager = new RemoteDesktopManager(settings, new RemoteDesktopManager.Site(api), vault, new Ui(), newPeer);
         var sid = (await site.Control("remote_offer", new { host_id = settings.DeviceId, sdp = Offer, who = "Ann" })).GetProperty("sid").GetString();
         manager.Start();
-        async Task<JsonElement> State(Func<JsonElement, bool> until)
-        {
-            var state = await site.Control("remote_state", new { sid });
-            for (int i = 0; i < 600 && !until(state); i++) { await Task.Delay(50); state = await site.Control("remote_state", new { sid }); }
-            return state;
-        }
-        return (manager, State);
+        return (manager, until => site.Until("remote_state", new { sid }, until));
     }
 
     [Fact]
