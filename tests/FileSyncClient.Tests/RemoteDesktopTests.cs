@@ -271,7 +271,7 @@ public class RemoteDesktopTests
     {
         // No datachannel library here: the native peer throws, no session is made, and remote.php lets the viewer go.
         await using var site = await Site.StartAsync();
-        var (manager, State) = await Offered(site, new PinVault(Path.GetTempPath()), ice => new NativePeer(ice));
+        var (manager, State) = await Offered(site, new PinVault(Path.Combine(Path.GetTempPath(), "rd-" + Guid.NewGuid().ToString("N"))), ice => new NativePeer(ice));
         var closed = await State(s => s.GetProperty("closed").GetBoolean());
         Assert.True(closed.GetProperty("closed").GetBoolean());
         Assert.Equal(JsonValueKind.Null, closed.GetProperty("answer").ValueKind);
