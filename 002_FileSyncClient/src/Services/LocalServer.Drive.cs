@@ -42,10 +42,10 @@ partial class LocalServer {
             if (body is null || !PhotoStore.IsHash(body.Hash ?? "")
                 || body.State is not ("paused" or "cancelled" or "resumed")) return Failed("Bad request.", 400);
             long device = (long)ctx.Items["device"];
-            string key = "from:" + body.Hash.ToLowerInvariant();
+            string hash = body.Hash.ToLowerInvariant(), key = "from:" + hash;
             TransferProgress.Ensure(TransferKind.FromPhone, key, "File", TrustedPhones.Info(device)?.Device ?? "", userId, 0, 0, device);
             TransferProgress.PhoneReported(key, body.State);
-            if (body.State == "cancelled") drive.DiscardPartial(body.Hash.ToLowerInvariant());
+            if (body.State == "cancelled") drive.DiscardPartial(hash);
             return Results.Json(new { ok = true });
         });
         app.MapGet("/v1/drive/upload-state", (HttpContext ctx, string hash) => {
