@@ -91,12 +91,20 @@ public sealed class FrameSender(Func<byte[], bool> send, Func<long> buffered, Ac
             foreach (var part in FrameProtocol.Split(frame, number, (uint)(DateTime.UtcNow - _start).TotalMilliseconds))
             {
                 // Chunks sent before a failure are neither counted in flight nor in Sent.
-                if (!send(part)) return false;
+                if (!send(part))
+                {
+                    _waitingForKey = true;
+                    requestKey();
+                    return false;
+                }
                 BytesSent += part.Length;
                 sent += part.Length;
             }
-            _inflight.Enqueue((number, sent));
-            _inflightBytes += sent;
+            if (_useAcks)
+            {
+                _inflight.Enqueue((number, sent));
+                _inflightBytes += sent;
+            }
             // This size scales High and Low for later pictures.
             if (frame.Key) _lastKeyBytes = sent;
             Sent++;

@@ -36,6 +36,7 @@ public class FrameSenderTests
     public void AcksAreCumulativeAndThenCountAsBacklog()
     {
         var sender = new FrameSender(_ => true, () => 0, () => { });
+        sender.OnAck(uint.MaxValue);                     // the viewer acks, so what is sent is counted
         for (int i = 0; i < 3; i++) sender.Offer(Frame(i == 0, 1000 * (i + 1)));
         int size(int n) => n + FrameProtocol.HeaderSize;
         Assert.Equal(size(1000) + size(2000) + size(3000), sender.InFlight);
