@@ -42,7 +42,7 @@ public sealed partial class MainWindow : Window
         // Trimming the trailing backslash lets Path.GetFileName return the last folder name. With
         // the backslash left on, it returns an empty string and the FileSync name check never
         // matches.
-        var clean = Path.GetFullPath(path).TrimEnd('\\');
+        var clean = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
         // Throws when the folder does not exist, so the path must already exist. Any() stops at
         // the first entry instead of listing the whole folder.
         var empty = !Directory.EnumerateFileSystemEntries(clean).Any();

@@ -651,7 +651,7 @@ public sealed partial class MainWindow : Window
         // A trailing backslash would make GetFileName return an empty string. When the stored
         // folder is called Photos, its parent is the root. For example, D:\FileSync\Photos\ gives
         // D:\FileSync. For a drive root, GetDirectoryName is null, so the folder itself is kept.
-        string photos = Path.GetFullPath(_settings.PhotosFolder).TrimEnd('\\');
+        string photos = Path.TrimEndingDirectorySeparator(Path.GetFullPath(_settings.PhotosFolder));
         _wizRoot = string.Equals(Path.GetFileName(photos), "Photos", StringComparison.OrdinalIgnoreCase)
             ? Path.GetDirectoryName(photos) ?? photos
             : photos;
