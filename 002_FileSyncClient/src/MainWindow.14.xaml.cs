@@ -100,7 +100,10 @@ public sealed partial class MainWindow : Window
         // updated directly.
         clients.Tick += async (_, _) =>
         {
-            var fresh = await _api.HotspotClientsAsync();
+            List<(string Ip, List<string> Addresses, bool AlreadyAuthorized)> fresh;
+            // A failed query is skipped; the next tick asks again.
+            try { fresh = await _api.HotspotClientsAsync(); }
+            catch (Exception ex) { AppLog.Warn("hotspot", "Could not list the hotspot's clients: " + ex.Message); return; }
             var hostedCount = fresh.Count(c => c.Ip.StartsWith(FileSyncEndpoints.HotspotSubnet, StringComparison.Ordinal));
             var addrs = fresh
                 .SelectMany(c => c.Addresses)
