@@ -303,7 +303,7 @@ namespace FileSyncClient
             string id = (string)((Microsoft.UI.Xaml.FrameworkElement)sender).Tag;
             if (!await ConfirmAsync("Delete for good?", "This cannot be undone.", "Delete forever")) return;
             try { DScope.CheckBinItem(CurrentUserId, CurrentName, id); _drive.DeleteForever(id); }
-            catch (DriveException ex) { ShowBinMessage(ex.Message, Microsoft.UI.Xaml.Controls.InfoBarSeverity.Warning); }
+            catch (Exception ex) when (ex is DriveException or IOException or UnauthorizedAccessException) { ShowBinMessage(ex.Message, Microsoft.UI.Xaml.Controls.InfoBarSeverity.Warning); }
             RefreshBin();
         }
 
