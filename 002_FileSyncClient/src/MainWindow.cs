@@ -301,19 +301,24 @@ public sealed partial class MainWindow : Window
         SetupInfo.IsOpen = false;
         SetupError.IsOpen = false;
         string result;
+        var ok = false;
         try
         {
             var store = NewStore();
             // The store is built on the UI thread and the work runs on the thread pool; progress
             // reports are discarded.
             result = await Task.Run(() => work(store, /*progress:*/ _ => { }));
+            ok = true;
         }
         catch (Exception ex) { result = "Something went wrong: " + ex.Message; }
 
-        // This runs after the await on the UI thread and runs whether the work succeeded or threw,
-        // so settings are always applied and saved.
-        applySettings();
-        _settings.Save();
+        // This runs after the await on the UI thread; settings are applied and saved only when the
+        // work succeeded.
+        if (ok)
+        {
+            applySettings();
+            _settings.Save();
+        }
         SetupBusy.Visibility = Visibility.Collapsed;
         SetupCards.IsHitTestVisible = true;
         SetupCards.Opacity = 1;
