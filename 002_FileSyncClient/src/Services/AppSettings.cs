@@ -407,7 +407,7 @@ public class AppSettings
                     s.ApiBaseUrl = DefaultServer;
                 // Every successful load writes the file back, so properties added since it was
                 // written appear with their defaults.
-                s.Save();
+                try { s.Save(); } catch { /* keep the loaded settings even if the write-back fails */ }
                 return s;
             }
         }
