@@ -103,7 +103,9 @@ public sealed class AppGrantStore
             if (File.Exists(_file))
                 _state = JsonSerializer.Deserialize<State>(File.ReadAllText(_file));
         }
-        catch (Exception ex) when (ex is IOException or JsonException) { }
+        // A file that cannot be read right now throws, so nothing is cached or written over it and
+        // the next call tries again. A damaged one gives an empty state.
+        catch (JsonException) { }
         // Deserialize returns null for a JSON "null" document, which also lands here.
         return _state ?? (_state = new State());
     }
