@@ -211,6 +211,8 @@ public sealed class ServerRouteGroupsTests : PhoneServer
     {
         var made = await AnnaSends(HttpMethod.Post, "/v1/drive/folder?path=Trips");
         var top = await AnnaSends(HttpMethod.Get, "/v1/drive?path=");
+        // A way up out of her own folder, towards someone else's, is refused.
+        Assert.Equal("That path is not allowed.", (await Body(await AnnaSends(HttpMethod.Get, "/v1/drive?path=Trips/../../Ben"))).GetProperty("error").GetString());
         if (OperatingSystem.IsWindows())
         {
             Assert.Equal(HttpStatusCode.OK, made.StatusCode);

@@ -56,10 +56,11 @@ public sealed class DriveScope(DriveStore drive)
     {
         try
         {
-            // A missing, unreadable or unparsable map file gives an empty map.
+            // A missing or unparsable map file gives an empty map. One that cannot be read right now is an error, so nothing is written over it.
             if (File.Exists(this.mapFile)) return JsonSerializer.Deserialize<Map>(File.ReadAllText(this.mapFile)) ?? new();
         }
-        catch (Exception ex) when (ex is IOException or JsonException) { }
+        catch (JsonException) { }
+        catch (IOException) { throw new DriveException("The Drive is busy. Try again in a moment.", 503); }
         return new();
     }
 
@@ -151,6 +152,7 @@ public sealed class DriveScope(DriveStore drive)
     string MapPath(long userId, string name, string virt, bool write)
     {
         var s = Segs(virt);
+        if (s.Any(x => x == "..")) throw new DriveException("That path is not allowed.", 400);
         if (s.Length > 0 && s[0].Equals(SharedWithMe, StringComparison.OrdinalIgnoreCase))
         {
             if (s.Length == 1) throw new DriveException("Open one of the shared folders first.", 400);
