@@ -50,10 +50,12 @@ public sealed class PhotoServerTests : PhoneServer
     public async Task APhotoSentEncryptedIsKeptEncryptedWithItsAccountsKeyAndComesBackPlain()
     {
         // The website's answer once Anna's account (7) switched encryption on and gave this PC its key.
-        _encryption.ApplyPcState(JsonDocument.Parse(JsonSerializer.Serialize(new
+        byte[] key = RandomNumberGenerator.GetBytes(32);
+        var state = JsonDocument.Parse(JsonSerializer.Serialize(new
         {
-            users = new[] { new { user_id = 7L, enabled = true, key = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)) } },
-        })).RootElement);
+            users = new[] { new { user_id = 7L, enabled = true, key = Convert.ToBase64String(key) } },
+        })).RootElement;
+        _encryption.ApplyPcState(state);
         byte[] photo = RandomNumberGenerator.GetBytes(5000);
         string hash = Sha(photo);
         Assert.Equal(HttpStatusCode.Created, (await Send(Anna, _annaKey, HttpMethod.Put, $"/v1/photos/{hash}?encrypt=1&name=a.jpg", photo, hash,
@@ -61,6 +63,11 @@ public sealed class PhotoServerTests : PhoneServer
 
         Assert.True(FileCrypto.IsEncrypted(_store.PathOf(hash)!));
         Assert.Equal(photo, await (await AnnaSends(HttpMethod.Get, $"/v1/photos/{hash}")).Content.ReadAsByteArrayAsync());
+
+        // A later reply that sends the key again leaves the key a running conversion holds whole.
+        var held = _encryption.KeyForUser(7);
+        _encryption.ApplyPcState(state);
+        Assert.Equal(key, held);
     }
 
     [Fact]

@@ -106,7 +106,7 @@ public sealed class EncryptionManager : IEncryptionKeys
                 Forget(userId.Value);
                 return null;
             }
-            return key;
+            return (byte[])key.Clone();
         }
     }
 
@@ -293,8 +293,8 @@ public sealed class EncryptionManager : IEncryptionKeys
                 if (wasOffline && !enabled) OfflineKeyVault.Remove(_dir, id);
                 if (u.TryGetProperty("key", out var k) && k.ValueKind == JsonValueKind.String)
                 {
-                    // The old array is zeroed in place, so any caller still holding an array
-                    // returned earlier by KeyForUser sees all zeros.
+                    // The old array is zeroed in place. Callers hold their own copies returned
+                    // earlier by KeyForUser, so those are not affected.
                     if (_keys.TryGetValue(id, out var had)) CryptographicOperations.ZeroMemory(had);
                     _keys[id] = Convert.FromBase64String(k.GetString());
                     if (wasOffline && enabled) KeepSealed(id, _keys[id]);
