@@ -33,6 +33,7 @@ public sealed class FaceScanner : IDisposable
     private bool _modelsMissing; // the two files could not be read: stop asking, say so once
     private bool _waitingForKey; // the phone is sending photos this PC cannot read yet
     private long _scanningUser; // whose photos the scanner is looking at right now, 0 for nobody
+    private Task? _loop; // the background loop, once started
 
     // Whether the scanner may look at a user's photos, asked once per pass for each user.
     private readonly Func<long, bool> _allowed;
@@ -56,7 +57,7 @@ public sealed class FaceScanner : IDisposable
     /// Begins looking at photos in the background. It keeps looking for as long as the process is
     /// running, so a photo that arrives later is looked at on arrival.
     /// </summary>
-    public void Start() => _ = Task.Run(Loop);
+    public void Start() => _loop = Task.Run(Loop);
 
     /// <summary>
     /// The scanner is likely to have work: a photo has arrived, or the face switch has been
@@ -413,6 +414,8 @@ public sealed class FaceScanner : IDisposable
         // Unsubscribing first means the store no longer calls into a scanner that is stopping.
         _store.PhotoStored -= Nudge;
         _stop.Cancel();
+        // The engine is released only after the loop has stopped using it.
+        try { _loop?.Wait(); } catch (AggregateException) { /* the loop ended by cancellation */ }
         _engine?.Dispose();
     }
 }
