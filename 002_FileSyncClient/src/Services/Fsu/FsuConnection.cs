@@ -135,7 +135,7 @@ public sealed class FsuConnection : IDisposable
     /// </summary>
     public long BufferedAmount { get { lock (_gate) return _appended - _ackedPrefix; } }
 
-    private long Now() => _clock.ElapsedTicks * 1_000_000 / Stopwatch.Frequency;
+    private long Now() => _clock.Elapsed.Ticks / TimeSpan.TicksPerMicrosecond;
 
     public void Start()
     {
