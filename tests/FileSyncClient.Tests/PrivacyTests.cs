@@ -89,7 +89,17 @@ public class PrivacyTests
         Assert.True(clean.AsSpan().IndexOf(new byte[] { 0x01, 0x12, 0, 3, 0, 0, 0, 1, 0, 6 }) > 0);
         Assert.Equal(scan, clean[^scan.Length..]);
         Assert.Equal(new byte[] { 0xFF, 0xD8, 0xFF, 0xE0 }, clean[..4]);
+        // A source that hands out a few bytes at a time, as a decrypting stream may, is cleaned alike.
+        var trickled = new MemoryStream();
+        Assert.True(JpegPrivacy.TryWriteClean(new Trickle(jpeg), trickled));
+        Assert.Equal(clean, trickled.ToArray());
 
         Assert.False(JpegPrivacy.TryWriteClean(new MemoryStream("not a jpeg"u8.ToArray()), new MemoryStream()));
+    }
+
+    sealed class Trickle(byte[] data) : MemoryStream(data)
+    {
+        public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 5));
+        public override int Read(Span<byte> buffer) => base.Read(buffer[..Math.Min(buffer.Length, 5)]);
     }
 }

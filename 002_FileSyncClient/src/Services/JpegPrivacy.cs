@@ -20,7 +20,7 @@ public static class JpegPrivacy
     public static bool TryWriteClean(Stream source, Stream output)
     {
         var soi = new byte[2];
-        if (source.Read(soi, 0, 2) != 2 || soi[0] != 0xFF || soi[1] != 0xD8) return false;
+        if (source.ReadAtLeast(soi, 2, throwOnEndOfStream: false) != 2 || soi[0] != 0xFF || soi[1] != 0xD8) return false;
 
         var keep = new List<byte[]>();   // marker segments worth keeping, with their lengths
         int orientation = 1;
@@ -55,14 +55,14 @@ public static class JpegPrivacy
             if (marker is >= 0xD0 and <= 0xD7 || marker is 0x01)
                 continue;                           // markers without a length field
 
-            if (source.Read(lenBuf, 0, 2) != 2) return false;
+            if (source.ReadAtLeast(lenBuf.AsSpan(0, 2), 2, throwOnEndOfStream: false) != 2) return false;
             var segLen = BinaryPrimitives.ReadUInt16BigEndian(lenBuf);
             // The length counts its own two bytes, so 16 means a 14-byte body and anything below 2
             // cannot be a segment.
             if (segLen < 2) return false;
 
             var body = new byte[segLen - 2];
-            if (source.Read(body, 0, body.Length) != body.Length) return false;
+            if (source.ReadAtLeast(body, body.Length, throwOnEndOfStream: false) != body.Length) return false;
 
             if (marker == 0xE1 && body.Length >= 6 &&
                 body.AsSpan(0, 6).SequenceEqual(Encoding.ASCII.GetBytes("Exif\0\0")))
