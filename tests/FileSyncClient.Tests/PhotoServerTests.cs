@@ -84,6 +84,9 @@ public sealed class PhotoServerTests : PhoneServer
 
         var bens = await Body(await Send(Ben, _benKey, HttpMethod.Get, "/v1/gallery?after=0&limit=50"));
         Assert.Equal(0, bens.GetProperty("items").GetArrayLength());
+        // The older clients' list holds only the asking account's photos as well.
+        Assert.Equal(hash, (await Body(await AnnaSends(HttpMethod.Get, "/v1/photos"))).EnumerateArray().Single().GetProperty("hash").GetString());
+        Assert.Equal(0, (await Body(await Send(Ben, _benKey, HttpMethod.Get, "/v1/photos"))).GetArrayLength());
         Assert.Equal(HttpStatusCode.NotFound, (await Send(Ben, _benKey, HttpMethod.Get, $"/v1/photos/{hash}")).StatusCode);
     }
 

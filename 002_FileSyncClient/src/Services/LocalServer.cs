@@ -428,9 +428,13 @@ public sealed partial class LocalServer {
                 return Results.Json(new { error = "Send up to 5000 hashes." }, statusCode: 400);
             return Results.Json(new { missing = store.Missing(body.Hashes) });
         });
-        app.MapGet("/v1/photos", (int? offset, int? limit) =>
+        app.MapGet("/v1/photos", (HttpContext ctx, int? offset, int? limit) => {
+            long? user = TrustedPhones.Info((long)ctx.Items["device"])?.UserId;
             // Kept for older clients. New ones use /v1/gallery.
-            Results.Json(store.List(offset ?? 0, limit ?? 200).Select(p => new { hash = p.Hash, name = p.Name, taken = p.Taken, size = p.Size, type = p.Type })));
+            return Results.Json(store.List(offset ?? 0, limit ?? 200)
+                .Where(p => user is not null && store.OwnerOf(p.Hash) is string o && TrustedPhones.UserOfFolder(o) == user)
+                .Select(p => new { hash = p.Hash, name = p.Name, taken = p.Taken, size = p.Size, type = p.Type }));
+        });
 
         // Only the requesting phone's own files, not the whole room. Paging is keyed on the
         // change counter rather than the total, so an upload or a deletion in the middle of a
