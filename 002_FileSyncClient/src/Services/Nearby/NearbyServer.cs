@@ -348,6 +348,7 @@ public sealed class NearbyServer(NearbyIdentity identity, NearbyLists lists,
                         // and cancel reporting.
                         total += n; s.Done += n;
                         DateTime now = _clock();
+                        s.Last = now;
                         // Progress events go out at most once per 250 ms per session.
                         if ((now - s.LastEvent).TotalMilliseconds > 250)
                         {
@@ -374,6 +375,7 @@ public sealed class NearbyServer(NearbyIdentity identity, NearbyLists lists,
                 string actual = Convert.ToHexString(await SHA256.HashDataAsync(fs)).ToLowerInvariant();
                 if (actual != slot.Sha)
                 {
+                    await fs.DisposeAsync();
                     try { File.Delete(slot.TempPath); } catch (IOException) { }
                     // The temp file is gone, so the retry starts at offset 0. Its bytes are taken
                     // back out of the session total, which is clamped at zero.
