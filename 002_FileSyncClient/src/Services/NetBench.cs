@@ -301,6 +301,7 @@ public sealed class NetBench : IDisposable
         /// rule.
         /// </summary>
         private long _lastData = -1;
+        private long _waitFrom = long.MaxValue;
         private Thread? _thread;
 
         public Receiver(NetBench owner, BenchPlan plan, CancellationToken ct)
@@ -315,7 +316,11 @@ public sealed class NetBench : IDisposable
 
         public void Start() { _thread = new Thread(Loop) { IsBackground = true, Name = "bench receiver" }; _thread.Start(); }
         public void Stop() { _stop = true; _thread?.Join(2000); }
-        public void WaitDone(TimeSpan limit, CancellationToken token) => _done.Wait(limit, token);
+        public void WaitDone(TimeSpan limit, CancellationToken token)
+        {
+            Interlocked.Exchange(ref _waitFrom, _clock.ElapsedMilliseconds);
+            _done.Wait(limit, token);
+        }
 
         private void Loop()
         {
@@ -348,10 +353,10 @@ public sealed class NetBench : IDisposable
                 }
                 catch (SocketException)
                 {
-                    // Quiet for 4 s after data, or 20 s without any: the other side is done.
+                    // Quiet for 4 s after data, or 20 s of waiting without any: the other side is done.
                     long last = Interlocked.Read(ref _lastData);
                     if (last >= 0 && _clock.ElapsedMilliseconds - last > 4000) _done.Set();
-                    if (last < 0 && _clock.ElapsedMilliseconds > 20000) _done.Set();
+                    if (last < 0 && _clock.ElapsedMilliseconds - Interlocked.Read(ref _waitFrom) > 20000) _done.Set();
                 }
                 catch (ObjectDisposedException) { break; }
             }
