@@ -73,18 +73,19 @@ public static class PairingGuard
 
         // Concurrent calls for the same phone share one running question. The entry is removed
         // when that question ends, so a later call asks again.
-        return await _asking.GetOrAdd(phoneId, async id =>
+        var asking = _asking.GetOrAdd(phoneId, async id =>
         {
-            try
-            {
-                var answer = await ask(id);
-                // When no answer can be had, the phone stays shown rather than being hidden.
-                return answer ?? true;
-            }
-            finally
-            {
-                _asking.TryRemove(id, out _);
-            }
+            var answer = await ask(id);
+            // When no answer can be had, the phone stays shown rather than being hidden.
+            return answer ?? true;
         });
+        try
+        {
+            return await asking;
+        }
+        finally
+        {
+            _asking.TryRemove(new KeyValuePair<long, Task<bool>>(phoneId, asking));
+        }
     }
 }
