@@ -29,6 +29,7 @@ namespace FileSyncClient.Services.Relays
         private readonly object _lock = new();
         private readonly Dictionary<string, Line> _lines = new();
         private DateTime _lastWake = DateTime.MinValue;
+        private bool _wakePending;
 
         /// <summary>Held briefly, so the server's own wait runs out first and the
         /// normal empty answer comes back cleanly rather than a dropped connection.</summary>
@@ -148,9 +149,20 @@ namespace FileSyncClient.Services.Relays
         {
             lock (_lock)
             {
-                // A wake within WakeGap of the last raised one is dropped, not delayed. The window
-                // runs from the last wake raised, not from the last one dropped.
-                if (DateTime.UtcNow - _lastWake < WakeGap) return;
+                // A wake within WakeGap of the last raised one is delayed to the end of the window,
+                // and any others in that window share it. The window runs from the last wake raised.
+                var since = DateTime.UtcNow - _lastWake;
+                if (since < WakeGap)
+                {
+                    if (_wakePending) return;
+                    _wakePending = true;
+                    _ = Task.Delay(WakeGap - since).ContinueWith(_ =>
+                    {
+                        lock (_lock) _wakePending = false;
+                        Raise();
+                    });
+                    return;
+                }
                 _lastWake = DateTime.UtcNow;
             }
             // Raised outside the lock, so subscribers never run while _lock is held.
