@@ -156,7 +156,7 @@ public sealed class RtcTunnel : IDisposable
             case Cancel:
                 // Cancelling before completing the writer lets the handler's catch filter see
                 // cancellation rather than a normal end of body.
-                s2.Cts.Cancel();
+                try { s2.Cts.Cancel(); } catch (ObjectDisposedException) { /* handler already finished */ }
                 s2.Body.Writer.TryComplete();
                 break;
             case WinRes when payload.Length >= 4:
