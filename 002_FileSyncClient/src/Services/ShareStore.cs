@@ -55,6 +55,7 @@ public sealed class ShareStore
     private readonly Func<string, string>? _seal, _unseal;
     private readonly object _lock = new();
     private List<ShareRecord> _all = new();
+    private bool _loadFailed;
     public ShareStore(string path, Func<string, string>? seal = null, Func<string, string>? unseal = null)
     {
         // Purge runs straight after loading, so links past their keep time are dropped, and the
@@ -71,14 +72,16 @@ public sealed class ShareStore
         }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)
         {
-            // The list in memory stays empty after this, and the next Save writes that list to the
-            // same path.
+            // The list in memory stays empty after this, and Save leaves the file on disk as it is
+            // so the links in it are not lost.
             AppLog.Warn("share", "Could not read the list of share links (they are not available until it is repaired): " + ex.Message);
             _all = new();
+            _loadFailed = true;
         }
     }
     private void Save()
     {
+        if (_loadFailed) return;
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
