@@ -199,7 +199,18 @@ public sealed class Thumbnails
                 source = plain;
             }
             byte[]? bytes = await MakeAsync(source, size);
-            if (bytes != null && cacheFile != null) await File.WriteAllBytesAsync(cacheFile, bytes, cancel);
+            if (bytes != null && cacheFile != null)
+            {
+                // Written under a temporary name first, so the cache name only ever holds a complete picture.
+                string temp = cacheFile + "." + Guid.NewGuid().ToString("N") + ".tmp";
+                try
+                {
+                    await File.WriteAllBytesAsync(temp, bytes, cancel);
+                    try { File.Move(temp, cacheFile, overwrite: true); }
+                    catch (IOException) { /* another request put the same picture there first */ }
+                }
+                finally { TryDelete(temp); }
+            }
             return bytes;
         }
         // Drive can go away while the tile is being filled.
