@@ -14,6 +14,7 @@ public sealed class EncryptionManager : IEncryptionKeys
     private readonly Dictionary<long, ConversionStatus> _status = new();
     private readonly HashSet<long> _running = new();
     private readonly string _file;
+    private readonly bool _loadFailed;
     private readonly string _dir;
     private sealed record UserState(
         bool Enabled, bool OthersApplied = false, bool PhoneUnlock = false,
@@ -32,11 +33,13 @@ public sealed class EncryptionManager : IEncryptionKeys
         _pcAccount = pcAccount ?? (() => 0);
         try
         {
-            // An unreadable or corrupt file leaves no accounts, and the next Save overwrites it.
+            // An unreadable or corrupt file leaves no accounts. The next Save overwrites a corrupt
+            // one; one that cannot be read right now is not written over.
             if (File.Exists(_file))
                 _users = JsonSerializer.Deserialize<Dictionary<long, UserState>>(File.ReadAllText(_file)) ?? new();
         }
-        catch (Exception ex) when (ex is IOException or JsonException) { }
+        catch (JsonException) { }
+        catch (IOException) { _loadFailed = true; }
 
         // Read the old format, where the key itself was wrapped and stored
         // here. The key no longer lives on disk, so unwrap it once, remember
@@ -393,6 +396,7 @@ public sealed class EncryptionManager : IEncryptionKeys
 
     private void Save()
     {
+        if (_loadFailed) return;
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_file)!);

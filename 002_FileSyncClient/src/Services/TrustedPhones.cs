@@ -56,6 +56,8 @@ public static class TrustedPhones
             catch (Exception ex) when (ex is IOException or JsonException)
             {
                 AppLog.Warn("pairing", "Could not read the phones' folders: " + ex.Message);
+                // A file that cannot be read right now is not written over.
+                if (ex is IOException) _file = "";
             }
         }
     }
