@@ -1,7 +1,7 @@
 namespace FileSyncClient;
 
 // The markup compiler's other half for MainWindow.xaml, written by hand in the form the WinUI XAML
-// compiler generates (see BUILD.md, "XAML: no markup compiler"). Connect is in MainWindow.9.xaml.cs.
+// compiler generates (see BUILD.md, "XAML: no markup compiler"). Connect is in MainWindow.Connect.cs.
 public sealed partial class MainWindow : global::Microsoft.UI.Xaml.Window
 {
     // One field per x:Name in MainWindow.xaml, typed as Connect casts it. Each stays null until

@@ -1,5 +1,5 @@
 // Stand-in for the website's rtc.php signalling: the calling PC's side at
-// {ApiBaseUrl}/api/cloud/servers/{id}/invite (MainWindow.17's SignalingCall, for PcRtcLink), and the
+// {ApiBaseUrl}/api/cloud/servers/{id}/invite (SignalingCall in MainWindow.Versions.cs, for PcRtcLink), and the
 // other PC's side in rtc.php, where its RtcHost takes the offer as it takes a phone's. A phone's
 // session (offer with its kx, the PC's answer with its own), the phone's sealed requests and the PC's
 // results for them, share-link visitors (guests) and the relays the owner assigned ride the same poll;

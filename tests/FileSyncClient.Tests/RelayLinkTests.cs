@@ -39,7 +39,7 @@ public class RelayLinkTests
         int port = new Uri(app.Urls.First()).Port;
 
         // The owner assigns this PC the relay twice over, once with another certificate's pin; RtcHost's poll
-        // hands the assignment to its relay link, as MainWindow.6 joins them.
+        // hands the assignment to its relay link, as MainWindow.SendToPhone joins them.
         await using var site = await Site.StartAsync();
         var (settings, api) = await site.SignedInPc();
         await site.Control("assign_relays", new { pc_id = settings.DeviceId, relays = new[] {

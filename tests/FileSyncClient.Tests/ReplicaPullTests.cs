@@ -10,9 +10,9 @@ namespace FileSyncClient.Tests;
 
 /// <summary>
 /// A copy PC pulling from its main PC: the main PC's LocalServer on 127.0.0.1 with the replica
-/// provider MainWindow.19 gives it, and the copy's own stores in another folder, kept in step by
-/// ReplicaService as MainWindow.5 builds it, over HttpReplicaPeer pinned to the main PC's key.
-/// The same server, as a copy's, also takes "Update all" as MainWindow.17 pushes it.
+/// provider MainWindow.Engine gives it, and the copy's own stores in another folder, kept in step by
+/// ReplicaService as MainWindow.Startup builds it, over HttpReplicaPeer pinned to the main PC's key.
+/// The same server, as a copy's, also takes "Update all" as MainWindow.Versions pushes it.
 /// </summary>
 [Collection("Network")]
 public sealed class ReplicaPullTests : PhoneServer

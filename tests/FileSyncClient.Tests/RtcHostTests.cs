@@ -6,7 +6,7 @@ using Xunit;
 
 namespace FileSyncClient.Tests;
 
-/// <summary>RtcHost polling the website stand-in's rtc.php as MainWindow.6 starts it, with a paired phone's offers and requests.</summary>
+/// <summary>RtcHost polling the website stand-in's rtc.php as MainWindow.SendToPhone starts it, with a paired phone's offers and requests.</summary>
 [Collection("Network")]
 public class RtcHostTests
 {

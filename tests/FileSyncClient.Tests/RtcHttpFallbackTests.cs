@@ -7,7 +7,7 @@ namespace FileSyncClient.Tests;
 
 /// <summary>
 /// An http_jobs entry as RtcHost hands it to RtcHttpFallback: a phone's signed request sealed with
-/// the fallback key, answered from the LocalServer on the address MainWindow.6 gives RtcHost.
+/// the fallback key, answered from the LocalServer on the address MainWindow.SendToPhone gives RtcHost.
 /// </summary>
 [Collection("Network")]
 public sealed class RtcHttpFallbackTests : PhoneServer

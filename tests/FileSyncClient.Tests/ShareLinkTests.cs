@@ -54,7 +54,7 @@ public sealed class ShareLinkTests : PhoneServer, IAsyncLifetime
         lock (_site.Account.Lock) Assert.True(_site.Account.Shares.ContainsKey(id));
 
         // A visitor's browser opens the link: the website hands its offer to this PC's poll as a guest, and ShareHost,
-        // given to RtcHost as MainWindow.6 gives it, takes it; without the native library here it closes the visit.
+        // given to RtcHost as MainWindow.SendToPhone gives it, takes it; without the native library here it closes the visit.
         var shareHost = new ShareHost(body => _api.ShareAsync(body), _shares, new PhotoShareMedia(_store, new Thumbnails(_store)));
         var failed = "";
         shareHost.Log += m => failed = m;
