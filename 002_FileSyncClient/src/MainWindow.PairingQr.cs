@@ -30,7 +30,7 @@ public sealed partial class MainWindow : Window
         {
             try
             {
-                var (link, minutes) = await _api.CreatePairingCodeAsync();
+                var (link, seconds) = await _api.CreatePairingCodeAsync();
                 // The phone gets the API base URL along with the code.
                 var payload = JsonSerializer.Serialize(new
                 {
@@ -55,7 +55,7 @@ public sealed partial class MainWindow : Window
                 QrImage.Source = qrBitmap;
                 _phonesWhenQrShown = _pairedPhones.Select(p => p.Id).ToHashSet(); // for "is a NEW phone connecting?"
                 QrBox.Visibility = Visibility.Visible;
-                _qrExpires = DateTime.UtcNow.AddSeconds(minutes);
+                _qrExpires = DateTime.UtcNow.AddSeconds(seconds);
                 _countdown.Start();
                 UpdateCountdown();
             }
