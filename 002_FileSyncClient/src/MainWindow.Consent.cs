@@ -112,7 +112,7 @@ public sealed partial class MainWindow : Window
         if (await dlg.ShowAsync() != ContentDialogResult.Primary || combo.SelectedItem is not string dest) return;
         await RunFolderOperationAsync($"Merging {path} into {dest}…",
             (store, progress) => store.MergeInto(path, dest, progress),
-            () => SaveFolderMoveupdateList(dest));
+            () => UpdateFolderListsAfterMove(dest));
     }
 
     /// <summary>Split the chosen people's photos out of a folder into a new folder.</summary>
@@ -164,6 +164,6 @@ public sealed partial class MainWindow : Window
         if (dest == null || !CheckNewFolder(dest)) return;
         await RunFolderOperationAsync($"Moving {chosen.Count} person(s)' photos to {dest}…",
             (store, progress) => store.MoveFromPath(path, dest, ownerSet.Contains, progress),
-            () => SaveFolderMoveupdateList(dest, isBackup));
+            () => UpdateFolderListsAfterMove(dest, isBackup));
     }
 }

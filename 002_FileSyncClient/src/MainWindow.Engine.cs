@@ -318,7 +318,7 @@ public sealed partial class MainWindow : Window
     /// added to the list its source came from), and a listed folder left without photos (the merged
     /// one) is taken out. A folder whose drive is not connected is not looked into, so it stays.
     /// </summary>
-    private void SaveFolderMoveupdateList(string dest, bool backup = false)
+    private void UpdateFolderListsAfterMove(string dest, bool backup = false)
     {
         bool listed = _settings.AllPhotoFolders.Concat(_settings.BackupFolders)
             .Any(f => string.Equals(f, dest, StringComparison.OrdinalIgnoreCase));

@@ -55,7 +55,7 @@ public sealed partial class MainWindow : Window
 
     /// <summary>Size of a file in bytes, or 0 when it is missing or unreadable —the
     /// copy copies whatever is there, so a file that vanished mid-copy counts as empty.</summary>
-    internal static long FilePath(string? path)
+    internal static long FileSize(string? path)
     {
         // The file can vanish between File.Exists and reading Length. The resulting
         // FileNotFoundException is an IOException, so it also yields 0.

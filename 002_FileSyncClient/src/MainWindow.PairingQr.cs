@@ -30,13 +30,13 @@ public sealed partial class MainWindow : Window
         {
             try
             {
-                var (link, seconds) = await _api.CreatePairingCodeAsync();
+                var (code, seconds) = await _api.CreatePairingCodeAsync();
                 // The phone gets the API base URL along with the code.
                 var payload = JsonSerializer.Serialize(new
                 {
                     v = 1,
                     api = _settings.ApiBaseUrl,
-                    code = link,
+                    code,
                 });
 
                 // The image - read this before touching the screen.

@@ -376,7 +376,7 @@ public sealed partial class MainWindow : Window
         // Text items count toward neither total. For example, 2 files, 1 browser file and 1 link
         // give fileCount 3.
         int fileCount = files.Count + items.Count(i => i.FilePath != null);
-        long totalBytes = files.Sum(f => FilePath(f)) + items.Sum(i => FilePath(i.FilePath));
+        long totalBytes = files.Sum(f => FileSize(f)) + items.Sum(i => FileSize(i.FilePath));
         var tracker = new SendProgressTracker(DispatcherQueue, phone.Name, fileCount, totalBytes,
             ShowFromPhone, progressNow);
 
@@ -386,7 +386,7 @@ public sealed partial class MainWindow : Window
             {
                 foreach (var path in files)
                 {
-                    tracker.StartFile(Path.GetFileName(path), FilePath(path));
+                    tracker.StartFile(Path.GetFileName(path), FileSize(path));
                     var problem = sender.Stage(path, phone, copied: tracker.Copied, securing: tracker.Securing);
                     // The first item that succeeds names the result when only one was sent.
                     if (problem == null) { sent++; what ??= Path.GetFileName(path); }
@@ -398,7 +398,7 @@ public sealed partial class MainWindow : Window
                     {
                         if (item.FilePath != null)
                         {
-                            tracker.StartFile(item.Name ?? Path.GetFileName(item.FilePath), FilePath(item.FilePath));
+                            tracker.StartFile(item.Name ?? Path.GetFileName(item.FilePath), FileSize(item.FilePath));
                             var problem = sender.Stage(item.FilePath, phone, item.Name,
                                 copied: tracker.Copied, securing: tracker.Securing);
                             if (problem == null) { sent++; what ??= item.Label; }

@@ -132,12 +132,12 @@ public sealed partial class MainWindow
         bool updateThisPc = offered > AppUpdate.Current;
         // never the raw hosts list entry, it still begins with the Base64 device id
         string names = string.Join(", ", peers.Select(s => s.Name));
-        string? answer = peers.Count == 0
+        string? question = peers.Count == 0
             ? $"Version {offered} will be installed on this PC. DRL-FileSync restarts by itself; your files and settings are kept."
             : $"Version {offered} will be sent to {peers.Count} backup server{(peers.Count == 1 ? "" : "s")} ({names}). " +
               "Each one that is older closes and restarts by itself; its files and settings are kept." +
               (updateThisPc && cannotMove == null ? "\n\nThen this PC is updated too and restarts." : "");
-        if (!await ConfirmAsync(peers.Count == 0 ? "Update" : "Update all", answer,
+        if (!await ConfirmAsync(peers.Count == 0 ? "Update" : "Update all", question,
                 peers.Count == 0 ? "Update" : "Update all")) return;
 
         _updatingAll = true;
@@ -222,7 +222,7 @@ public sealed partial class MainWindow
 
                         // a long upload looks the same as a dead one; the card carries how far it got
                         long lastShown = -1;
-                        string answer2 = await peer.PushUpdateAsync(bundle, sha256, default,
+                        string reply = await peer.PushUpdateAsync(bundle, sha256, default,
                             (sent, total) =>
                             {
                                 // Progress is posted only when the whole percent grows, so the UI
@@ -239,9 +239,9 @@ public sealed partial class MainWindow
                                         "stopped");
                                 });
                             });
-                        log.Add($"{server.Name}: {answer2}");
-                        AppLog.Info("update", $"Sent {offered} to {server.Name}: {answer2}");
-                        ActivityFeed.Finish(card, "done", answer2);
+                        log.Add($"{server.Name}: {reply}");
+                        AppLog.Info("update", $"Sent {offered} to {server.Name}: {reply}");
+                        ActivityFeed.Finish(card, "done", reply);
                     }
                     finally
                     {

@@ -556,9 +556,9 @@ public static class ChatRoutes
 
             // Encrypted only when the source is, so a thumbnail never reveals more than the
             // file it came from.
-            if (info is (_, var keyId2))
-               if (encryption.KeyForUser(keyId2) is { } key)
-                  EncryptedFile.EncryptInPlace(destination, key, keyId2.GetValueOrDefault());
+            if (info is (_, var owner))
+               if (encryption.KeyForUser(owner) is { } key)
+                  EncryptedFile.EncryptInPlace(destination, key, owner.GetValueOrDefault());
             return true;
          }
       }

@@ -34,8 +34,8 @@ public static class PhoneActivity
             // Saved as id text mapped to round-trip date text. An entry that fails to parse is
             // skipped without losing the others.
             var saved = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(_backupFile)) ?? new();
-            foreach (var (fcm, when) in saved)
-                if (long.TryParse(fcm, out var id) && DateTime.TryParse(when,
+            foreach (var (idText, when) in saved)
+                if (long.TryParse(idText, out var id) && DateTime.TryParse(when,
                         System.Globalization.CultureInfo.InvariantCulture,
                         System.Globalization.DateTimeStyles.RoundtripKind, out var t))
                     _lastBackup[id] = t.ToUniversalTime();
@@ -151,28 +151,28 @@ public static class PhoneActivity
 
     private sealed class Listen : System.IDisposable
     {
-        private long fcm;
+        private readonly long _deviceId;
         private int _done;                // guards against the stream being dropped twice
-        public Listen(long deviceId) { fcm = deviceId; }
+        public Listen(long deviceId) { _deviceId = deviceId; }
         public void Dispose()
         {
             // Released more than once means the count would be decremented twice.
             if (Interlocked.Exchange(ref _done, 1) != 0) return;
             // An unknown id is added as 0, and the count never drops below zero.
-            _listening.AddOrUpdate(fcm, 0, (_, n) => Math.Max(0, n - 1));
+            _listening.AddOrUpdate(_deviceId, 0, (_, n) => Math.Max(0, n - 1));
 
             // Remember when the stream ended so the grace gap can keep the dot on
             // through a quick reconnect.
-            _listenEnd[fcm] = DateTime.UtcNow;
+            _listenEnd[_deviceId] = DateTime.UtcNow;
             // re-evaluate just after the grace window closes
             Task.Delay(ListenGap + TimeSpan.FromMilliseconds(250)).ContinueWith(_ =>
                 {
                     // Runs about 3.25 s after the stream closed with the default gap, on a pool
                     // thread. Changed and OnPhoneLeft may therefore fire off the UI thread.
-                    Announce(fcm);
+                    Announce(_deviceId);
                     // Nothing listens any more: let the app check whether the phone
                     // has really gone.
-                    if (!IsListening(fcm)) OnPhoneLeft?.Invoke();
+                    if (!IsListening(_deviceId)) OnPhoneLeft?.Invoke();
                 });
         }
     }

@@ -215,8 +215,8 @@ public sealed class FaceEngine : IDisposable
         // Keeps the divisions finite when all five landmarks fall on one point.
         if (sn < 1e-6) sn = 1e-6;
         // a and b are the scale times the cosine and sine of the landmark-to-template rotation,
-        // and deternant is the squared scale, so dividing by it inverts that map.
-        double a = num / sn, b = den / sn, deternant = a * a + b * b;
+        // and determinant is the squared scale, so dividing by it inverts that map.
+        double a = num / sn, b = den / sn, determinant = a * a + b * b;
 
         var aligned = new byte[112 * 112 * 3];
         for (int y = 0; y < 112; y++)
@@ -225,8 +225,8 @@ public sealed class FaceEngine : IDisposable
                 // Each crop pixel is mapped back into the picture and sampled there, so the crop
                 // has no holes whatever the face size.
                 double dx = x - tx, dy = y - ty;
-                double sx = (a * dx + b * dy) / deternant + mx;
-                double sy = (-b * dx + a * dy) / deternant + my;
+                double sx = (a * dx + b * dy) / determinant + mx;
+                double sy = (-b * dx + a * dy) / determinant + my;
                 for (int c = 0; c < 3; c++)
                     aligned[(y * 112 + x) * 3 + c] = (byte)Math.Clamp(Sample(px, w, h, (float)sx, (float)sy, c), 0, 255);
             }

@@ -159,19 +159,19 @@ public sealed class ToPhoneSender
             {
                 TransferProgress.SetStage(progressKey, "Encrypting");
                 securing?.Invoke();
-                var key48 = encryption.KeyForUser(phone.UserId);
-                if (key48 == null)
+                var key = encryption.KeyForUser(phone.UserId);
+                if (key == null)
                 {
                     // This return is inside the try, so the finally still ends the transfer.
                     Directory.Delete(Path.GetDirectoryName(dest)!, recursive: true);
                     return name + ": your files are encrypted and this PC is locked. Open WELVALIO-FileSync on your phone first.";
                 }
-                EncryptedFile.EncryptInPlace(dest, key48, phone.UserId);
+                EncryptedFile.EncryptInPlace(dest, key, phone.UserId);
                 if (thumb != null)
                 {
                     // The picture is encrypted with the same key as the file, which is why the
                     // thumb route opens it the same way.
-                    EncryptedFile.EncryptInPlace(Path.Combine(createdFolder!, "thumb.img"), key48, phone.UserId);
+                    EncryptedFile.EncryptInPlace(Path.Combine(createdFolder!, "thumb.img"), key, phone.UserId);
                 }
             }
 
