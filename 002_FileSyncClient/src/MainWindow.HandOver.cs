@@ -79,7 +79,6 @@ public sealed partial class MainWindow : Window
             new FontIcon { Glyph = "\uE73E", FontSize = 56, Foreground = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 46, 184, 92)), HorizontalAlignment = HorizontalAlignment.Center },
             new TextBlock { Text = "This phone connected successfully", FontSize = 22, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center }
         } };
-        var baseline = 0;
         var names = new TextBlock { TextWrapping = TextWrapping.Wrap, IsTextSelectionEnabled = true, Visibility = Visibility.Collapsed };
         var dialog = new ContentDialog
         {
@@ -137,13 +136,13 @@ public sealed partial class MainWindow : Window
                 status.Foreground = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 46, 184, 92));
                 _ = RefreshAsync();
 
-                var fresh2 = new QRCodeGenerator();
-                var q2 = fresh2.CreateQrCode($"http://{addrs[0]}:{_settings.WebPort}/join", QRCodeGenerator.ECCLevel.M);
-                var png2 = new PngByteQRCode(q2).GetGraphic(20);
-                var m2 = new System.IO.MemoryStream(png2);
-                var br2 = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage();
-                await br2.SetSourceAsync(m2.AsRandomAccessStream());
-                image.Source = br2;
+                var joinQrGenerator = new QRCodeGenerator();
+                var joinQr = joinQrGenerator.CreateQrCode($"http://{addrs[0]}:{_settings.WebPort}/join", QRCodeGenerator.ECCLevel.M);
+                var joinPng = new PngByteQRCode(joinQr).GetGraphic(20);
+                var joinPngStream = new System.IO.MemoryStream(joinPng);
+                var joinBitmap = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage();
+                await joinBitmap.SetSourceAsync(joinPngStream.AsRandomAccessStream());
+                image.Source = joinBitmap;
                 _duplicateBase = DuplicateBase?.TrimEnd('/');
                 return;
             }
@@ -165,8 +164,8 @@ public sealed partial class MainWindow : Window
 
         async void StartHotspot()
         {
-            var pick = NeedsHotspotPick(_duplicateEchoAddress, _replica is { } r0
-                && r0.TryGetProperty("stable", out var stableBit) && stableBit.GetBoolean());
+            var pick = NeedsHotspotPick(_duplicateEchoAddress, _replica is { } replica
+                && replica.TryGetProperty("stable", out var stableBit) && stableBit.GetBoolean());
             // Without a pick, HotspotInvitation starts the hotspot and fills in the dialog: the
             // network, its code, or why it did not start. With a pick, the client list is shown
             // first and the start result follows afterwards.

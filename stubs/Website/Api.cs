@@ -215,11 +215,11 @@ public static partial class Website
                 answered.Answer = Str(b, "sdp");
                 return Ok();
             case "candidate":
-                if (Mine() is not { } g1) return Err(404, "No such visitor.");
-                g1.PcCandidates.Add(Str(b, "candidate") ?? "");
+                if (Mine() is not { } guest) return Err(404, "No such visitor.");
+                guest.PcCandidates.Add(Str(b, "candidate") ?? "");
                 return Ok();
             case "candidates":
-                return Mine() is { } g2 ? Ok(new { candidates = Since(g2.VisitorCandidates, Long(b, "after") ?? 0) }) : Err(404, "No such visitor.");
+                return Mine() is { } polled ? Ok(new { candidates = Since(polled.VisitorCandidates, Long(b, "after") ?? 0) }) : Err(404, "No such visitor.");
             case "close":
                 if (Mine() is { } closed) closed.Closed = true;
                 return Ok();

@@ -105,7 +105,7 @@ public static partial class Website
                 Mine()?.ServerCandidates.Add(Str(b, "candidate") ?? "");
                 return Ok();
             case "candidates":
-                return Ok(new { candidates = Mine() is { } s1 ? Since(s1.CallerCandidates, Long(b, "after") ?? 0) : new List<object>() });
+                return Ok(new { candidates = Mine() is { } session ? Since(session.CallerCandidates, Long(b, "after") ?? 0) : new List<object>() });
             case "close":
                 if (Mine() is { } closed) closed.Closed = true;
                 return Ok();

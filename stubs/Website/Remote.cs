@@ -30,8 +30,8 @@ public static partial class Website
                 answered.Answer = Str(b, "sdp");
                 return Ok();
             case "candidate":
-                if (Mine() is not { } s1) return Err(404, "No such session.");
-                s1.HostCandidates.Add((Str(b, "candidate") ?? "", Str(b, "mid") ?? "0"));
+                if (Mine() is not { } session) return Err(404, "No such session.");
+                session.HostCandidates.Add((Str(b, "candidate") ?? "", Str(b, "mid") ?? "0"));
                 return Ok();
             case "close":
                 if (Mine() is { } closed) closed.Closed = true;

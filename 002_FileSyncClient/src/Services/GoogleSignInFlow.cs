@@ -133,10 +133,10 @@ public static class GoogleSignInFlow
     {
         try
         {
-            using var short5 = CancellationTokenSource.CreateLinkedTokenSource(cancel);
+            using var perConnection = CancellationTokenSource.CreateLinkedTokenSource(cancel);
             // Five seconds per connection, linked to the outer token, so the three-minute limit
             // still applies.
-            short5.CancelAfter(TimeSpan.FromSeconds(5));    // a stalled connection cannot hold the page
+            perConnection.CancelAfter(TimeSpan.FromSeconds(5));    // a stalled connection cannot hold the page
 
             var buffer = new byte[8192];
             int read = 0;
@@ -145,7 +145,7 @@ public static class GoogleSignInFlow
             // 8192 bytes. Only the request line is used.
             while (read < buffer.Length)
             {
-                int got = await stream.ReadAsync(buffer.AsMemory(read), short5.Token);
+                int got = await stream.ReadAsync(buffer.AsMemory(read), perConnection.Token);
                 if (got == 0) break;
                 read += got;
                 if (Encoding.ASCII.GetString(buffer, 0, read).Contains("\r\n\r\n")) break;

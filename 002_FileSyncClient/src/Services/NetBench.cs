@@ -526,9 +526,9 @@ public static class NetBenchHost
             {
                 // Keys from the shared nonce. 24 MB each way, measured in both directions
                 // rather than assumed equal.
-                var (key1, key2) = FsuWire.DeriveKeys(SHA256.HashData([.. bench.Nonce, .. "fsu bench"u8]), [1, 2, 3]);
+                var (phoneKey, pcKey) = FsuWire.DeriveKeys(SHA256.HashData([.. bench.Nonce, .. "fsu bench"u8]), [1, 2, 3]);
                 // Reusing the bench socket keeps the transfer on the path the punch opened.
-                connection = new FsuConnection(new FsuUdpPort(bench.Socket, endpoint), key2, key1, false);
+                connection = new FsuConnection(new FsuUdpPort(bench.Socket, endpoint), pcKey, phoneKey, false);
                 int received = 0;
                 var first = new Stopwatch();
                 double receiveSeconds = 0;

@@ -524,7 +524,7 @@ public sealed class RtcHost : IPollStatus
             var answerSdp = "FSU1 " + JsonSerializer.Serialize(new { ep = publicEndpoint.ToString(), key = Convert.ToBase64String(myPublic) });
             var signed = Convert.ToBase64String(_myKey.SignData(AnswerText(session, phoneId, answerSdp), HashAlgorithmName.SHA256));
             var answerKx = myKxPublic is null ? null : RtcHttpCrypto.PackKx(myKxPublic, _myKey.SignData(AnswerKxText(session, phoneId, answerSdp, Convert.ToBase64String(myKxPublic)), HashAlgorithmName.SHA256));
-            var connection = peer.Fsu = new FsuConnection(new FsuUdpPort(socket, phoneEndpoint), keys.Item2, keys.Item1, false);
+            var connection = peer.Fsu = new FsuConnection(new FsuUdpPort(socket, phoneEndpoint), keys.PcKey, keys.PhoneKey, false);
             var tunnel = peer.Tunnel = new RtcTunnel((data, token) => SendOnFsu(connection, data, token), _localUrl);
             // Handlers are attached before Start so no early event is missed. The answer goes out
             // only after Start, so this side is already listening when the phone learns the
@@ -651,11 +651,11 @@ public sealed class RtcHost : IPollStatus
                 // At least 0.5 s, so a short delay cannot inflate the rate.
                 var seconds = Math.Max(0.5, (now - last).TotalSeconds);
                 last = now;
-                var out_ = peer.Channel.BytesSent;
-                var in_ = peer.Channel.BytesReceived;
-                var outRate = (out_ - lastOut) / seconds;
-                var inRate = (in_ - lastIn) / seconds;
-                lastOut = out_; lastIn = in_;
+                var bytesOut = peer.Channel.BytesSent;
+                var bytesIn = peer.Channel.BytesReceived;
+                var outRate = (bytesOut - lastOut) / seconds;
+                var inRate = (bytesIn - lastIn) / seconds;
+                lastOut = bytesOut; lastIn = bytesIn;
                 // Logged the first time, and after that only while something is actually moving.
                 if (outRate + inRate < 20_000 && logged > 0) continue;
                 logged++;
@@ -694,11 +694,11 @@ public sealed class RtcHost : IPollStatus
                 var now = DateTime.UtcNow;
                 var seconds = Math.Max(0.5, (now - last).TotalSeconds);
                 last = now;
-                var out_ = connection.BytesSent;
-                var in_ = connection.BytesDelivered;
-                var outRate = (out_ - lastOut) / seconds;
-                var inRate = (in_ - lastIn) / seconds;
-                lastOut = out_; lastIn = in_;
+                var bytesOut = connection.BytesSent;
+                var bytesIn = connection.BytesDelivered;
+                var outRate = (bytesOut - lastOut) / seconds;
+                var inRate = (bytesIn - lastIn) / seconds;
+                lastOut = bytesOut; lastIn = bytesIn;
                 if (outRate + inRate < 20_000 && logged > 0) continue;
                 logged++;
                 Log?.Invoke($"phone {phoneId}: link speed: to phone {outRate / 1_000_000:0.00} MB/s, from phone {inRate / 1_000_000:0.00} MB/s, queued {connection.BufferedAmount / 1024} KB, pace {connection.RateMbit:0} Mbit/s, round trip {connection.SmoothedRttMs:0} ms, lost {connection.PacketsLost}/{connection.PacketsSent} (own transport)");

@@ -140,28 +140,28 @@ public sealed class RtcTunnel : IDisposable
             return;
         }
 
-        Stream? s2;
-        lock (_streams) _streams.TryGetValue(id, out s2);
-        if (s2 == null) return;
+        Stream? existing;
+        lock (_streams) _streams.TryGetValue(id, out existing);
+        if (existing == null) return;
         switch (type)
         {
             case ReqBody:
                 // The channel is unbounded, so the pace comes from the WinReq credit. After
                 // completion, TryWrite fails and late chunks are dropped.
-                s2.Body.Writer.TryWrite(payload.ToArray());
+                existing.Body.Writer.TryWrite(payload.ToArray());
                 break;
             case ReqEnd:
-                s2.Body.Writer.TryComplete();
+                existing.Body.Writer.TryComplete();
                 break;
             case Cancel:
                 // Cancelling before completing the writer lets the handler's catch filter see
                 // cancellation rather than a normal end of body.
-                try { s2.Cts.Cancel(); } catch (ObjectDisposedException) { /* handler already finished */ }
-                s2.Body.Writer.TryComplete();
+                try { existing.Cts.Cancel(); } catch (ObjectDisposedException) { /* handler already finished */ }
+                existing.Body.Writer.TryComplete();
                 break;
             case WinRes when payload.Length >= 4:
                 // Credit arrives as an unsigned 32-bit count.
-                s2.ResponseCredit.Add(BinaryPrimitives.ReadUInt32BigEndian(payload.Span));
+                existing.ResponseCredit.Add(BinaryPrimitives.ReadUInt32BigEndian(payload.Span));
                 break;
         }
     }

@@ -22,22 +22,22 @@ public static class SendQueue
     /// <summary>Folders queued for sharing.</summary>
     public static class Folders
     {
-        private static string File_ => Path.Combine(
+        private static string QueueFile => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FileSync", "share-folder.queue");
 
-        public static void Add(IEnumerable<string> paths) => SendQueue.AddTo(File_, paths);
+        public static void Add(IEnumerable<string> paths) => SendQueue.AddTo(QueueFile, paths);
 
-        public static List<string> Take() => SendQueue.TakeFrom(File_);
+        public static List<string> Take() => SendQueue.TakeFrom(QueueFile);
     }
 
     public static class Others
     {
-        private static string File_ => Path.Combine(
+        private static string QueueFile => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FileSync", "send-to-others.queue");
 
-        public static void Add(IEnumerable<string> paths) => SendQueue.AddTo(File_, paths);
+        public static void Add(IEnumerable<string> paths) => SendQueue.AddTo(QueueFile, paths);
 
-        public static List<string> Take() => SendQueue.TakeFrom(File_);
+        public static List<string> Take() => SendQueue.TakeFrom(QueueFile);
     }
 
     private static void AddTo(string QueueFile, IEnumerable<string> paths)

@@ -385,13 +385,13 @@ public sealed partial class ShareSession
                 if (op != "dfile" || (sub.Length != 0 && sub != only)) { await ErrAsync(id, "bad_request", "Unknown request.", ct); return; }
                 // A null slot means the line is full and is answered as busy_line. Each change of
                 // place is sent as a queue frame without holding this request up.
-                using var only_slot = await _gate.EnterAsync(place => _ = SafeQueueAsync(id, place, ct), ct, this);
-                if (only_slot == null) { await ErrAsync(id, "busy_line", "Too many people are waiting for this PC right now. Try again in a few minutes.", ct); return; }
-                await using var only_source = _media.OpenDrive(drive.Resolve(link.FolderPath));
+                using var onlySlot = await _gate.EnterAsync(place => _ = SafeQueueAsync(id, place, ct), ct, this);
+                if (onlySlot == null) { await ErrAsync(id, "busy_line", "Too many people are waiting for this PC right now. Try again in a few minutes.", ct); return; }
+                await using var onlySource = _media.OpenDrive(drive.Resolve(link.FolderPath));
                 // A stream that cannot seek is reported with size 0, which the feed shows with no
                 // size.
-                var visitOnly = Visit(link, only, only_source.CanSeek ? only_source.Length : 0);
-                await StreamOutAsync(id, only_source, MimeOf(only), only, ct, HeadLimit(request));
+                var visitOnly = Visit(link, only, onlySource.CanSeek ? onlySource.Length : 0);
+                await StreamOutAsync(id, onlySource, MimeOf(only), only, ct, HeadLimit(request));
                 ActivityFeed.Finish(visitOnly, "done");
                 return;
             }
@@ -409,8 +409,8 @@ public sealed partial class ShareSession
                 return;
             }
 
-            using var dslot = await _gate.EnterAsync(place => _ = SafeQueueAsync(id, place, ct), ct, this);
-            if (dslot == null) { await ErrAsync(id, "busy_line", "Too many people are waiting for this PC right now. Try again in a few minutes.", ct); return; }
+            using var driveSlot = await _gate.EnterAsync(place => _ = SafeQueueAsync(id, place, ct), ct, this);
+            if (driveSlot == null) { await ErrAsync(id, "busy_line", "Too many people are waiting for this PC right now. Try again in a few minutes.", ct); return; }
 
             if (op == "dfile")
             {

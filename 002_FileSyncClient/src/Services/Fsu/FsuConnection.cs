@@ -469,9 +469,9 @@ public sealed class FsuConnection : IDisposable
         int n = (int)Math.Min(max, available);
         var fresh = new byte[n];
         _sendBuffer.Read(_nextNew, fresh);
-        long offset2 = _nextNew;
+        long newOffset = _nextNew;
         _nextNew += n;
-        return (offset2, n, fresh);
+        return (newOffset, n, fresh);
     }
 
     private int WriteWindow(Span<byte> to)
@@ -796,9 +796,9 @@ public sealed class FsuConnection : IDisposable
                 at += 2;
                 // A length larger than the current number clamps the low end to zero instead of
                 // wrapping.
-                uint low0 = (uint)(range >= first ? range - first : 0);
-                AckRange(low0, range);
-                range = low0;
+                uint low = (uint)(range >= first ? range - first : 0);
+                AckRange(low, range);
+                range = low;
             }
             else
             {

@@ -193,9 +193,9 @@ public sealed class NearbySender(NearbyIdentity identity, Func<NearbyOptions> op
         protected override Task SerializeToStreamAsync(Stream stream, TransportContext? context)
             => SerializeToStreamAsync(stream, context, CancellationToken.None);
 
-        protected override bool TryComputeLength(out long length2)
+        protected override bool TryComputeLength(out long computedLength)
         {
-            length2 = length;
+            computedLength = length;
             return true;
         }
     }
