@@ -260,7 +260,7 @@ public sealed class H264Encoder : IDisposable
 
         // In 100 ns units. Multiplying before dividing keeps rounding from adding up: frame 30 at
         // 30 fps lands exactly on 10,000,000.
-        long stamp = (long)_frameNumber * 10_000_000 / _fps;
+        long stamp = _frameNumber * 10_000_000 / _fps;
         _frameNumber++;
 
         using var buffer = MediaFactory.MFCreateMemoryBuffer(nv12.Length);
@@ -360,11 +360,7 @@ public sealed class H264Encoder : IDisposable
         }
     }
 
-    EncodedFrame? ProcessOutputOnce()
-    {
-        var r = ProcessOutputOnce(out _);
-        return r;
-    }
+    EncodedFrame? ProcessOutputOnce() => ProcessOutputOnce(out _);
 
     EncodedFrame? ProcessOutputOnce(out bool needMore)
     {

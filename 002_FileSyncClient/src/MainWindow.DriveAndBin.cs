@@ -214,7 +214,7 @@ namespace FileSyncClient
         {
             string rel = (string)((Microsoft.UI.Xaml.FrameworkElement)sender).Tag;
             if (!await ConfirmAsync("Move to Bin?",
-                    $"“{rel}” goes to the Bin. You can recover it there for {30} days, then it is deleted for good.",
+                    $"“{rel}” goes to the Bin. You can recover it there for {DriveStore.BinDays} days, then it is deleted for good.",
                     "Move to Bin")) return;
             try
             {

@@ -503,7 +503,7 @@ public sealed partial class MainWindow
         RemoteAccessToggle.IsOn = _settings.RemoteAccess;
         // Only the displayed value is clamped to 1–20, so a stored 50 shows as 20 but is not
         // rewritten.
-        ShareLimitBox.Value = Math.Clamp(_settings.ShareMaxConcurrent, 1, 20);
+        ShareLimitBox.Value = Math.Clamp(_settings.ShareMaxConcurrent, ShareGate.MinLimit, ShareGate.MaxLimit);
         // The current profile's choice wins over the PC-wide setting.
         AlertsToggle.IsOn = _profile?.Alerts ?? _settings.BackupAlerts;
         ShowOwners();

@@ -103,7 +103,7 @@ public sealed partial class MainWindow : Window
             return;
         }
         // Clamped to 1..20 and then truncated, so 0 becomes 1, 25 becomes 20 and 3.7 becomes 3.
-        _settings.ShareMaxConcurrent = (int)Math.Clamp(args.NewValue, 1, 20);
+        _settings.ShareMaxConcurrent = (int)Math.Clamp(args.NewValue, ShareGate.MinLimit, ShareGate.MaxLimit);
         _settings.Save();
         // Saved before the gate is told, so the gate sees the new limit; nothing is told while no
         // share host is running.

@@ -282,7 +282,7 @@ public class AppSettings
     /// B5.3): the PC reads these back from the server at sign-in and
     /// whenever a change arrives, so every signed-in PC behaves the same.
     /// </summary>
-    public int ShareMaxConcurrent { get; set; } = 5;
+    public int ShareMaxConcurrent { get; set; } = ShareGate.DefaultLimit;
     public bool BackupAlerts { get; set; } = true;
     public int BackupAlertDays { get; set; } = 3;
     public bool ShowSendToPhoneMenu { get; set; } = true;

@@ -435,5 +435,5 @@ public record BinEntry(string Id, string Name, bool IsDir, long Size, string Fro
     /// <summary>
     /// An item expires 30 days after it was deleted.
     /// </summary>
-    public DateTime ExpiresUtc => DeletedUtc.AddDays(30);
+    public DateTime ExpiresUtc => DeletedUtc.AddDays(DriveStore.BinDays);
 }

@@ -404,8 +404,7 @@ public sealed class ShareStore
         {
             int n = _all.Count;
             var limit = DateTime.UtcNow.AddDays(-1);
-            // The 30 here is the same period as ExpiredKeepDays.
-            _all.RemoveAll(x => !x.Revoked && x.ExpiresUtc < DateTime.UtcNow.AddDays(-30));
+            _all.RemoveAll(x => !x.Revoked && x.ExpiresUtc < DateTime.UtcNow.AddDays(-ExpiredKeepDays));
             // A revoked link goes once either its expiry or its creation is more than a day past.
             _all.RemoveAll(x => x.Revoked && (x.ExpiresUtc < limit || x.CreatedUtc < limit));
             if (_all.Count != n) Save();

@@ -31,9 +31,9 @@ public sealed class FsuConnection : IDisposable
     private readonly object _gate = new();
     private readonly Stopwatch _clock = Stopwatch.StartNew();
     private readonly AutoResetEvent _wake = new(false);
-    private readonly byte[] _plain = new byte[1179 + 64];
-    private readonly byte[] _datagram = new byte[1200 + 64];
-    private readonly byte[] _inPlain = new byte[1200 + 64];
+    private readonly byte[] _plain = new byte[FsuWire.MaxPlain + 64];
+    private readonly byte[] _datagram = new byte[FsuWire.DatagramSize + 64];
+    private readonly byte[] _inPlain = new byte[FsuWire.DatagramSize + 64];
     private readonly BlockingCollection<byte[]> _messages = new();
 
     // What we have sent and what might still need resending.
@@ -301,7 +301,7 @@ public sealed class FsuConnection : IDisposable
         bool ackDue = _ackPending && (now >= _ackDueUs || _unackedEliciting >= 6);
         // Nothing new goes out while a full packet would not fit in the
         // congestion window.
-        bool congested = _inflightBytes + 1200 > CongestionWindow();
+        bool congested = _inflightBytes + FsuWire.DatagramSize > CongestionWindow();
         bool haveData = HasDataToSend() && !congested;
         // Data may leave up to BurstAllowanceMicros before its paced time.
         bool paceOk = now + BurstAllowanceMicros >= _nextSendUs;
@@ -354,7 +354,7 @@ public sealed class FsuConnection : IDisposable
         double measured = Math.Max(_bestDelivery, _rate * 0.5);
         long minRtt = _minRttUs == long.MaxValue ? 100_000 : _minRttUs;
         double bdp = measured * minRtt / 1_000_000;
-        return (long)Math.Max(12_000, (_startup ? 3 : 2) * bdp + 6 * 1200);
+        return (long)Math.Max(12_000, (_startup ? 3 : 2) * bdp + 6 * FsuWire.DatagramSize);
     }
 
     // ----- Packet assembly --------------------------------------------------
@@ -400,7 +400,7 @@ public sealed class FsuConnection : IDisposable
         {
             // The data budget is the plaintext left after the ack and window frames and the
             // 11-byte stream header.
-            var picked = PickRange(1179 - used - Overhead);
+            var picked = PickRange(FsuWire.MaxPlain - used - Overhead);
             if (picked != null)
             {
                 plain[used++] = 1; // stream frame

@@ -190,8 +190,7 @@ public sealed class HttpReplicaPeer : IReplicaPeer, IDisposable
             response.Dispose();
             throw new HttpRequestException("The other PC did not continue the file where it stopped.");
         }
-        var http = response;
-        return new ResponseStream(http, await response.Content.ReadAsStreamAsync(ct));
+        return new ResponseStream(response, await response.Content.ReadAsStreamAsync(ct));
     }
 
     // Sends the installer file together with its sha256, which is part of the signature. The other
