@@ -36,7 +36,7 @@ public class AppSettings
     /// </summary>
     public bool UseRelays { get; set; }
 
-    /// <summary>Light, dark, or follow Windows (new_plan.txt §11.6).</summary>
+    /// <summary>Light, dark, or follow Windows.</summary>
     public string Theme { get; set; } = AppTheme.Follow;
 
     /// <summary>All photo folders: PhotosFolder plus any extras.</summary>
@@ -49,7 +49,7 @@ public class AppSettings
 
     /// <summary>
     /// A backup folder on the same drive as the photos is no real backup —
-    /// if that drive fails, both go (restart_plan.md: G4/C4). For the status
+    /// if that drive fails, both go. For the status
     /// screen to show the moment the warning turns true.
     /// </summary>
     public string? BackupSameDriveWarning()
@@ -87,9 +87,9 @@ public class AppSettings
     public bool SetupDone { get; set; }
 
     /// <summary>
-    /// The setup step to come back to if it's interrupted — sign-in sens to
+    /// The setup step to come back to if it's interrupted — sign-in sends to
     /// an authenticator app, so the page can be away a while, and an
-    /// unplug mustn't take the place with it (lessons.md).
+    /// unplug mustn't take the place with it.
     /// </summary>
     public int SetupStep { get; set; }
 
@@ -104,7 +104,7 @@ public class AppSettings
     public List<string> BackupFolders { get; set; } = new();
 
     /// <summary>
-    /// Named space folders (SPACES_DESIGN.md). Each space is one folder the
+    /// Named space folders. Each space is one folder the
     /// user chose — a camera's, a client's, a project's — and lives under
     /// Photos\{device}\ so the phone can group it under that device.
     /// </summary>
@@ -234,7 +234,7 @@ public class AppSettings
     /// </summary>
     public AppSettings() { }
 
-    // ---- Login (restart_plan.md G4) ----
+    // ---- Login ----
     public long DeviceId { get; set; }
     public string? TokenProtected { get; set; }
     public string? PrivateKeyProtected { get; set; }
@@ -264,22 +264,20 @@ public class AppSettings
 
     /// <summary>
     /// Send to others: ask once whether to show it, then never unless they
-    /// turn it on in Settings (new_plan_RIGHT.md Part 12.3). Off by default.
+    /// turn it on in Settings. Off by default.
     /// </summary>
     public bool SendToOthersMenuAsked { get; set; }
     public bool ShowSendToOthersMenu { get; set; }
 
     /// <summary>
-    /// Open on a push instead of "Open?" for links, photos, and videos
-    /// (new_plan_RIGHT.md Parts 6.6, 6.9).
+    /// Open on a push instead of "Open?" for links, photos, and videos.
     /// </summary>
     public bool OpenPhotosAutomatically { get; set; }
     public bool OpenVideosAutomatically { get; set; }
     public bool OpenLinksAutomatically { get; set; }
 
     /// <summary>
-    /// The user-wide saves of a device's own settings (settings_fs_plan.md
-    /// B5.3): the PC reads these back from the server at sign-in and
+    /// The user-wide saves of a device's own settings: the PC reads these back from the server at sign-in and
     /// whenever a change arrives, so every signed-in PC behaves the same.
     /// </summary>
     public int ShareMaxConcurrent { get; set; } = ShareGate.DefaultLimit;
@@ -288,14 +286,13 @@ public class AppSettings
     public bool ShowSendToPhoneMenu { get; set; } = true;
 
     /// <summary>
-    /// Who to wake when the main services are down (restart_plan_Part9.md C2).
-    /// Off on the spare PC per B6.10.
+    /// Who to wake when the main services are down. Off on the spare PC.
     /// </summary>
     public bool WakeHelper { get; set; } = true;
 
     /// <summary>
     /// A full or standby PC calls itself a backup system while its USB
-    /// copies are down, and the phone offers to use it (restart_plan_Part9.md).
+    /// copies are down, and the phone offers to use it.
     /// </summary>
     public string PcRole { get; set; } = "";   // "main" | "backup" | ""
     public string LibraryId { get; set; } = "";   // which library this PC belongs to
@@ -303,14 +300,14 @@ public class AppSettings
     /// <summary>
     /// Doorbell ringing and air-drop reception for this PC; saved where
     /// they were changed so two PCs sharing the user-wide settings
-    /// can't fight over them [lessons.md].
+    /// can't fight over them.
     /// </summary>
     public bool NearbyEnabled { get; set; } = true;   // hear nearby announcements & ring the device
     public bool NearbyVisible { get; set; } = true;   // appear in nearby lists
     public string NearbyName { get; set; } = "";      // blank = this PC's name; else a pet name
     public string NearbyFolder { get; set; } = "";    // AirDrop folder; blank = Downloads\FileSync (see Nearby.cs)
 
-    /// <summary>Click tray = send clipboard; Shift+click = Open tray (new_plan_RIGHT.md Part 11.2).</summary>
+    /// <summary>Click tray = send clipboard; Shift+click = Open tray.</summary>
     public bool TrayClickSendsClipboard { get; set; } = true;
 
     /// <summary>The setup questions on the tray clipboard and on starting with Windows: asked, and the answer.</summary>
@@ -328,15 +325,14 @@ public class AppSettings
 
     /// <summary>
     /// Ask for the Windows login-safe password whenever a remote send needs
-    /// to open something (new_plan_RIGHT.md Part 20.12). Only relevant when
+    /// to open something. Only relevant when
     /// Windows accounts have passwords — per-PC because the answer depends on
     /// which machine's accounts are asked.
     /// </summary>
     public bool AskPasswordWhenOpened { get; set; }
 
     /// <summary>
-    /// Phone number of the user a copy PC belongs to (restart_plan_Part14.md
-    /// §C2.6.2): 0 = main account, non-zero = a staff copy waiting to be
+    /// Phone number of the user a copy PC belongs to: 0 = main account, non-zero = a staff copy waiting to be
     /// approved by that user. The phone chosen at copy setup is
     /// saved together with the plan, then sent once to the server.
         /// </summary>
@@ -344,8 +340,7 @@ public class AppSettings
     public string CopyOfName { get; set; } = "";
 
     /// <summary>
-    /// Which phone's shares this PC is working for (new_plan_RIGHT.md Parts
-    /// 20.9/20.10): a Full PC copy is registered on a client's phone and
+    /// Which phone's shares this PC is working for: a Full PC copy is registered on a client's phone and
     /// drives that phone's shares while the owner's PC is away. 0 = none.
     /// </summary>
     public long PcRoleUserId { get; set; }
@@ -353,28 +348,28 @@ public class AppSettings
     /// <summary>
     /// Don't ask for the sign-in token again on this computer. Off, the
     /// token is forgotten whenever the last window closes, so the next start
-    /// asks again — for shared computers (restart_plan_Part14.md §C3.10.1).
+    /// asks again — for shared computers.
     /// </summary>
     public bool KeepSignedIn { get; set; } = true;
 
     /// <summary>
-    /// Let the owning phone's remote-storage session reach this copy PC
-    /// (restart_plan_Part14.md §C3.11.3). Per-PC: off, only the logged-in
+    /// Let the owning phone's remote-storage session reach this copy PC.
+    /// Per-PC: off, only the logged-in
     /// staff member can view this PC's storage.
     /// </summary>
     public bool RemoteAccess { get; set; } = true;
 
     /// <summary>
-    /// Folders the user chose for each feature (new_plan_RIGHT.md Part 10.1).
+    /// Folders the user chose for each feature.
     /// Blank = the standard folder above; a chosen one may live on a disk that
-    /// isn't there (restart_plan_Part13.md Part 3) — everything keeps working
+    /// isn't there — everything keeps working
     /// from the saved folder, a newly chosen one is only offered when present.
     /// </summary>
     public string ChatFolder { get; set; } = DefaultFolder("Chat");
     public string DriveFolder { get; set; } = DefaultFolder("Drive");
 
     /// <summary>
-    /// Last login-mode check (09_FEATUREFLAGS_CHANGES.md §5.3): at most one
+    /// Last update check: at most one
     /// an hour across the whole fleet — a login spike on a big install is
     /// worse than the few minutes a fresher check would save.
     /// </summary>

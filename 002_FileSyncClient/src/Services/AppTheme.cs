@@ -125,6 +125,6 @@ public static class AppTheme
         catch (Exception ex) when (ex is InvalidOperationException or System.Runtime.InteropServices.COMException or NotImplementedException) { }
     }
 
-    /// <summary>The root element's theme, for drawing marks that have to read on the background they are drawn on (new_plan.txt §11.7).</summary>
+    /// <summary>The root element's theme, for drawing marks that have to read on the background they are drawn on.</summary>
     public static bool IsDark(FrameworkElement root) => root.ActualTheme == ElementTheme.Dark;
 }

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace FileSyncClient.Services.Replica;
 
 /// <summary>
-/// Wire record for one photo on the main PC (docs/replica.md). Kept apart from the
+/// Wire record for one photo on the main PC. Kept apart from the
 /// phone's records so the two contracts cannot drift together.
 /// </summary>
 /// <remarks>

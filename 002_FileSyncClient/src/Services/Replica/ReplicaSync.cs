@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 namespace FileSyncClient.Services.Replica;
 
 /// <summary>
-/// Pulls everything on the other PC into the local library (docs/replica.md).
+/// Pulls everything on the other PC into the local library.
 /// Given a list of what the peer has and a byte source,
 /// <see cref="PhotoStore.ReceiveAsync"/> does the actual storing.
 /// </summary>
@@ -456,7 +456,7 @@ public sealed class ReplicaSync
     }
 
     /// <summary>
-    /// People and face tags, per account (docs/replica.md).
+    /// People and face tags, per account.
     ///
     /// Each account's people data is compared by its edit revision on both PCs against the last
     /// revisions both agreed on. With no such record yet, a plain pull only records the current
