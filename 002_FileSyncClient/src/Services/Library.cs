@@ -4,7 +4,7 @@ using Microsoft.Data.Sqlite;
 
 namespace FileSyncClient.Services;
 
-public record PhotoRow(string Hash, string Name, string Taken, long Size, string Type);
+public record PhotoRow(string Hash, string Name, string Taken, long Size, string Type, string? Owner = null);
 public record ReceiveResult(ReceiveStatus Status, long Received);
 public record StorageSummary(long TotalBytes, long FreeBytes, long AppBytes, long Count);
 public sealed record GalleryRow(long Seq, string Hash, string Name, string Taken, long Size, string Type, string Album, string? Owner = null);

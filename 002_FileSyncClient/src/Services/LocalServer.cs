@@ -432,7 +432,7 @@ public sealed partial class LocalServer {
             long? user = TrustedPhones.Info((long)ctx.Items["device"])?.UserId;
             // Kept for older clients. New ones use /v1/gallery.
             return Results.Json(store.List(offset ?? 0, limit ?? 200)
-                .Where(p => user is not null && store.OwnerOf(p.Hash) is string o && TrustedPhones.UserOfFolder(o) == user)
+                .Where(p => user is not null && p.Owner is string o && TrustedPhones.UserOfFolder(o) == user)
                 .Select(p => new { hash = p.Hash, name = p.Name, taken = p.Taken, size = p.Size, type = p.Type }));
         });
 

@@ -189,7 +189,7 @@ public sealed class PhotoStore
         r.IsDBNull(8) ? null : r.GetString(8), r.GetInt64(9) != 0, r.GetInt64(10) != 0, r.GetInt64(11) != 0);
 
     private static GalleryRow ToGallery(Indexed i) => new(i.Seq, i.Hash, i.Name, i.Taken, i.Size, i.Type, i.Album, i.Owner);
-    private static PhotoRow ToRow(Indexed i) => new(i.Hash, i.Name, i.Taken, i.Size, i.Type);
+    private static PhotoRow ToRow(Indexed i) => new(i.Hash, i.Name, i.Taken, i.Size, i.Type, i.Owner);
 
     private Indexed? Find(string hash) =>
         Query($"SELECT {Columns} FROM photos WHERE hash = $h", ReadIndexed, ("$h", hash.ToLowerInvariant())).FirstOrDefault();
