@@ -108,8 +108,7 @@ public static partial class Website
 
         Post(app, a, "pairing_check.php", true, (b, me) =>
         {
-            var asked = b.ValueKind == JsonValueKind.Object && b.TryGetProperty("phone_ids", out var ids) && ids.ValueKind == JsonValueKind.Array
-                ? ids.EnumerateArray().Where(x => x.TryGetInt64(out _)).Select(x => x.GetInt64()) : Enumerable.Empty<long>();
+            var asked = Items(b, "phone_ids").Where(x => x.TryGetInt64(out _)).Select(x => x.GetInt64());
             return Ok(new { paired = asked.Where(id => a.Pairings.Contains((me!.Id, id))).ToList() });
         });
 
@@ -134,8 +133,9 @@ public static partial class Website
         Post(app, a, "push.php", true, (b, me) =>
         {
             if (Str(b, "action") != "wake_phone") return BadAction();
-            if (!a.Pairings.Contains((me!.Id, Long(b, "phone_id") ?? 0))) return Err(404, "That phone is not paired with this PC.");
-            a.Devices[Long(b, "phone_id")!.Value].Wakes.Add((me.Id, DateTime.UtcNow));
+            long phoneId = Long(b, "phone_id") ?? 0;
+            if (!a.Pairings.Contains((me!.Id, phoneId))) return Err(404, "That phone is not paired with this PC.");
+            a.Devices[phoneId].Wakes.Add((me.Id, DateTime.UtcNow));
             return Ok(new { result = "kept: the stand-in website has no push service" });
         });
 

@@ -17,8 +17,7 @@ public static partial class Website
         {
             case "poll":
                 me.Hosting = true;
-                var offers = a.Remote.Values.Where(s => s.HostId == me.Id && !s.Delivered && !s.Closed).ToList();
-                foreach (var s in offers) s.Delivered = true;
+                var offers = Deliver(a.Remote.Values.Where(s => s.HostId == me.Id && !s.Delivered && !s.Closed), s => s.Delivered = true);
                 return Ok(new
                 {
                     offers = offers.Select(s => new { sid = s.Sid, sdp = s.Offer, who = s.Who, fingerprint = s.Fingerprint }),
