@@ -134,8 +134,6 @@ public sealed class NearbySender(NearbyIdentity identity, Func<NearbyOptions> op
                     else if (++tries > MaxTries) throw new NearbyFailedException(file.Name + " could not be sent.");
                     continue;
                 }
-                string? error = (await ReadAsync<JsonElement>(r, ct)) is { ValueKind: JsonValueKind.Object } e
-                    && e.TryGetProperty("error", out JsonElement m) ? m.GetString() : null;
                 if (code is 422 or 423 && ++tries <= MaxTries)
                 {
                     // 423: the receiver is still busy with the broken-off upload.
@@ -143,6 +141,8 @@ public sealed class NearbySender(NearbyIdentity identity, Func<NearbyOptions> op
                     else await Task.Delay(TimeSpan.FromSeconds(1), ct);
                     continue;
                 }
+                string? error = (await ReadAsync<JsonElement>(r, ct)) is { ValueKind: JsonValueKind.Object } e
+                    && e.TryGetProperty("error", out JsonElement m) ? m.GetString() : null;
                 throw new NearbyFailedException(code == 404
                     ? "The other device ended the transfer."
                     : error ?? file.Name + " was refused (" + code + ").");
