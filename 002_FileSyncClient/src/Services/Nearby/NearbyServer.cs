@@ -370,18 +370,17 @@ public sealed class NearbyServer(NearbyIdentity identity, NearbyLists lists,
                 return Results.Json(new NearbyProtocol.FileStatus { Received = Received(slot) });
 
             // Complete means the bytes hash to what was offered.
+            string actual;
+            // Closed before a damaged file is deleted below.
             await using (var fs = new FileStream(slot.TempPath, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, useAsync: true))
+                actual = Convert.ToHexString(await SHA256.HashDataAsync(fs)).ToLowerInvariant();
+            if (actual != slot.Sha)
             {
-                string actual = Convert.ToHexString(await SHA256.HashDataAsync(fs)).ToLowerInvariant();
-                if (actual != slot.Sha)
-                {
-                    await fs.DisposeAsync();
-                    try { File.Delete(slot.TempPath); } catch (IOException) { }
-                    // The temp file is gone, so the retry starts at offset 0. Its bytes are taken
-                    // back out of the session total, which is clamped at zero.
-                    s.Done = Math.Max(0, s.Done - slot.Size);
-                    return Results.Json(new { error = "The file arrived damaged (checksum)." }, statusCode: 422);
-                }
+                try { File.Delete(slot.TempPath); } catch (IOException) { }
+                // The temp file is gone, so the retry starts at offset 0. Its bytes are taken
+                // back out of the session total, which is clamped at zero.
+                s.Done = Math.Max(0, s.Done - slot.Size);
+                return Results.Json(new { error = "The file arrived damaged (checksum)." }, statusCode: 422);
             }
             slot.Complete = true;
         }
