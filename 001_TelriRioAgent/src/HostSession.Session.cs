@@ -24,7 +24,7 @@ public sealed class HostSession : IDisposable
     private IPictureSource? _pictures;
     private FrameSender? _sender;
     private string _fpController = "", _fpHost = "";
-    private bool _allowed, _ctlUp, _running, _banner;
+    private bool _allowed, _ctlUp, _running;
     private int _closed;
 
     /// <summary>Raised once, when the session ends for any reason.</summary>
@@ -140,7 +140,7 @@ public sealed class HostSession : IDisposable
         lock (_lock)
         {
             if (!_allowed || _running || _closed != 0 || _media is not { IsOpen: true }) return;
-            _running = _banner = true;
+            _running = true;
         }
         _ui.ShowBanner(this, _options.Security?.Who ?? "someone");
         _ = Task.Run(RunAsync);
@@ -184,14 +184,14 @@ public sealed class HostSession : IDisposable
                     // The pointer's shape is read with each grab, a pointer-only one too, and goes out when it changes.
                     var shape = p.Cursor;
                     if (shape != cursor) { cursor = shape; SendControl(new { type = "cursor", shape }); }
-                    if (grabbed && (_options.AllowFrame?.Invoke(bgra, p.Width, p.Height) ?? true))
+                    bool fresh = grabbed && (_options.AllowFrame?.Invoke(bgra, p.Width, p.Height) ?? true);
+                    if (fresh)
                     {
                         ToNv12(bgra, nv12, p.Width, p.Height);
                         have = true;
-                        foreach (var frame in p.Encode(nv12)) if (_sender.Offer(frame)) lastFrame = DateTime.UtcNow;
                     }
                     // A still screen sends nothing, but a key picture asked for goes out from the last one.
-                    else if (have && p.KeyRequested)
+                    if (fresh || have && p.KeyRequested)
                         foreach (var frame in p.Encode(nv12)) if (_sender.Offer(frame)) lastFrame = DateTime.UtcNow;
                 }
                 // Without an encoder on this PC there is nothing to retry: the viewer is told and let go.
@@ -239,7 +239,7 @@ public sealed class HostSession : IDisposable
     {
         if (Interlocked.Exchange(ref _closed, 1) != 0) return;
         _cts.Cancel();
-        if (_banner) _ui.HideBanner(this);
+        if (_running) _ui.HideBanner(this);
         try { _peer.Dispose(); } catch (Exception) { }
         Closed?.Invoke();
     }
