@@ -341,6 +341,7 @@ public sealed class PhotoStore
         {
             if (!Directory.Exists(Path.GetPathRoot(Path.GetFullPath(backup)))) continue;
             var expected = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var copied = new List<string>();
             foreach (var row in rows)
             {
                 string to = Path.Combine(backup, Relative(row.Path));
@@ -353,12 +354,25 @@ public sealed class PhotoStore
                         Directory.CreateDirectory(Path.GetDirectoryName(to)!);
                         File.Copy(row.Path, to, overwrite: true);
                     }
-                    Execute("INSERT OR IGNORE INTO backups(path) VALUES($p)", ("$p", to));
+                    copied.Add(to);
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {
                     AppLog.Warn("backup", $"Could not copy {row.Name} to {backup}: {ex.Message}");
                 }
+            }
+            // Recorded over one connection once the copies are done, so the store is not held
+            // while they run.
+            lock (_gate)
+            {
+                using var c = Open();
+                int added = 0;
+                foreach (var to in copied)
+                {
+                    using var cmd = Command(c, "INSERT OR IGNORE INTO backups(path) VALUES($p)", ("$p", to));
+                    added += cmd.ExecuteNonQuery();
+                }
+                if (added > 0) _changed = DateTime.UtcNow;
             }
             foreach (var old in Query("SELECT path FROM backups", r => r.GetString(0)))
             {
