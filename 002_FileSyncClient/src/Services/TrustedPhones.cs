@@ -213,10 +213,12 @@ public static class TrustedPhones
         return folder;
     }
 
+    private static readonly HashSet<char> NotInFolderNames =
+        Path.GetInvalidFileNameChars().Concat(['\\', '/', ':', '*', '?', '"', '<', '>', '|']).ToHashSet();
+
     private static string Clean(string name)
     {
-        var bad = Path.GetInvalidFileNameChars().Concat(['\\', '/', ':', '*', '?', '"', '<', '>', '|']).ToHashSet();
-        var s = new string(name.Select(c => bad.Contains(c) ? '_' : c).ToArray()).Trim().TrimEnd('.');
+        var s = new string(name.Select(c => NotInFolderNames.Contains(c) ? '_' : c).ToArray()).Trim().TrimEnd('.');
         return s.Length == 0 ? "Phone" : s;
     }
 
