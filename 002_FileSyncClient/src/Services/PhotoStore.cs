@@ -610,11 +610,9 @@ public sealed class PhotoStore
     /// <summary>Puts a binned photo back where it was. IOException when there is no room for it.</summary>
     public bool RestoreFromBin(string id, string owner)
     {
-        var rows = Query($"SELECT hash, file, path, name, taken, size, type, album, owner, space, enc, locked FROM bin WHERE id = $id AND owner = $o",
-            r => (File: r.GetString(1), Row: new Indexed(r.GetString(0), 0, r.GetString(2), r.GetString(3), r.GetString(4),
-                r.GetInt64(5), r.GetString(6), r.IsDBNull(7) ? null : r.GetString(7), r.IsDBNull(8) ? null : r.GetString(8),
-                r.GetInt64(9) != 0, r.GetInt64(10) != 0, r.GetInt64(11) != 0)),
-            ("$id", id), ("$o", owner));
+        // The bin's columns in the order ReadIndexed reads, with no seq of their own, and the file last.
+        var rows = Query($"SELECT hash, 0, path, name, taken, size, type, album, owner, space, enc, locked, file FROM bin WHERE id = $id AND owner = $o",
+            r => (File: r.GetString(12), Row: ReadIndexed(r)), ("$id", id), ("$o", owner));
         if (rows.Count == 0) return false;
         var (file, row) = rows[0];
         lock (_gate)
