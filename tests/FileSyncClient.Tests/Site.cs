@@ -16,6 +16,7 @@ public sealed class Site : IAsyncDisposable
 {
     public readonly Account Account;
     public readonly WebApplication App;
+    readonly HttpClient _http = new();
     public string Url => Website.BaseUrl(App);
 
     Site(Account account, WebApplication app) => (Account, App) = (account, app);
@@ -45,8 +46,7 @@ public sealed class Site : IAsyncDisposable
     /// <summary>A test-only control on the stand-in: what a phone or the owner does on the website.</summary>
     public async Task<JsonElement> Control(string name, object body)
     {
-        using var http = new HttpClient();
-        var response = await http.PostAsJsonAsync($"{Url}/test/{name}", body);
+        var response = await _http.PostAsJsonAsync($"{Url}/test/{name}", body);
         response.EnsureSuccessStatusCode();
         return await response.Content.ReadFromJsonAsync<JsonElement>();
     }
@@ -59,5 +59,9 @@ public sealed class Site : IAsyncDisposable
         return state;
     }
 
-    public ValueTask DisposeAsync() => App.DisposeAsync();
+    public ValueTask DisposeAsync()
+    {
+        _http.Dispose();
+        return App.DisposeAsync();
+    }
 }
